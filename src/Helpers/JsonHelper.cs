@@ -1,0 +1,135 @@
+using Newtonsoft.Json;
+using Resto.Front.Api.ZenbeNo.Logger;
+using System;
+using System.IO;
+
+namespace Resto.Front.Api.ZenbeNo.Helpers
+{
+    internal static class JsonHelper
+    {
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(JsonHelper));
+
+        public static void SerilizeToFile(string filePath, object data, bool log = false, bool throwException = false)
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            // If serialization fails without throwing, null is still written, which leaves an
+            // empty file.
+            string bodyRequestStr = null;
+
+            try
+            {
+                bodyRequestStr = JsonConvert.SerializeObject(data);
+            }
+            catch (Exception ex)
+            {
+                // This overload logs before rethrowing; the generic one below rethrows without
+                // logging.
+                _logger.SignedError($"Error on serilize data for save in file '{filePath}'", ex);
+
+                if (throwException)
+                    throw;
+            }
+
+            try
+            {
+                File.WriteAllText(filePath, bodyRequestStr);
+            }
+            catch (Exception ex)
+            {
+                _logger.SignedError($"Error on write serilized data '{bodyRequestStr}' to file '{filePath}'", ex);
+
+                if (throwException)
+                    throw;
+            }
+
+            if (log)
+                _logger.SignedInfo($"Data '{bodyRequestStr}' saved to file '{filePath}'");
+        }
+
+        /// <summary>
+        /// Generic variant; when throwException is true, errors propagate without being logged.
+        /// </summary>
+        public static void SerilizeToFile<T>(string filePath, T data, bool log = false, bool throwException = false) where T : class
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            string bodyRequestStr = null;
+
+            try
+            {
+                bodyRequestStr = JsonConvert.SerializeObject(data);
+            }
+            catch (Exception ex)
+            {
+                if (throwException)
+                    throw;
+
+                _logger.SignedError($"Error on serilize data for save in file '{filePath}'", ex);
+            }
+
+            try
+            {
+                File.WriteAllText(filePath, bodyRequestStr);
+            }
+            catch (Exception ex)
+            {
+                if (throwException)
+                    throw;
+
+                _logger.SignedError($"Error on write serilized data '{bodyRequestStr}' to file '{filePath}'", ex);
+            }
+
+            if (log)
+                _logger.SignedInfo($"Data '{bodyRequestStr}' saved to file '{filePath}'");
+        }
+
+        public static T DeserilizeFromFile<T>(string filePath, bool throwException = false) where T : class
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            // A missing file, an unreadable file without throwException, or empty content all give
+            // null.
+            if (!File.Exists(filePath))
+                return null;
+
+            string bodyRequestStr = null;
+
+            try
+            {
+                bodyRequestStr = File.ReadAllText(filePath);
+            }
+            catch (Exception ex)
+            {
+                if (throwException)
+                    throw;
+
+                _logger.SignedError($"Error on read data from file '{filePath}'", ex);
+            }
+
+            if (string.IsNullOrEmpty(bodyRequestStr))
+                return null;
+
+            T result = null;
+
+            try
+            {
+                result = JsonConvert.DeserializeObject<T>(bodyRequestStr);
+            }
+            catch (Exception ex)
+            {
+                if (throwException)
+                    throw;
+
+                _logger.SignedError($"Error on deserialize data from file '{filePath}'", ex);
+            }
+
+            // Null when deserialization failed and throwException was false, or when the JSON
+            // itself is null.
+            return result;
+        }
+    }
+}

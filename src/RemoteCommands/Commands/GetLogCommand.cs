@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using Newtonsoft.Json;
+using Resto.Front.Api.ZenbeNo.Extensions;
+using Resto.Front.Api.ZenbeNo.Logger;
+using Resto.Front.Api.ZenbeNo.LogSender;
+using Resto.Front.Api.ZenbeNo.LogSender.Enums;
+using Resto.Front.Api.ZenbeNo.LogSender.Models;
+using Resto.Front.Api.ZenbeNo.RemoteCommands.Enums;
+using Resto.Front.Api.ZenbeNo.RemoteCommands.Models;
+
+namespace Resto.Front.Api.ZenbeNo.RemoteCommands.Commands
+{
+    /// <summary>
+    /// Sends the log files for one day to a target: "service" (the default) or "telegram".
+    /// </summary>
+    class GetLogCommand : BaseRemoteCommand
+    {
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(GetLogCommand));
+
+        private const string DATE_PARAMETER_NAME = "date";
+        private const string LOG_TYPES_PARAMETER_NAME = "logTypes";
+        private const string LOG_NAMES_PARAMETER_NAME = "logNames";
+        private const string TARGET_PARAMETER_NAME = "target";
+        private const string TELEGRAM_OPTIONS_PARAMETER_NAME = "telegramOptions";
+        private const string SERVICE_OPTIONS_PARAMETER_NAME = "serviceOptions";
+
+        private readonly string crmId;
+
+        public GetLogCommand(RemoteCommandResponse response)
+            : base(response)
+        {
+            // Null when the host restaurant is null, because the null-conditional chain stops
+            // there.
+            crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
+        }
+
+        public override bool CanBeExecute(out string description)
+        {
+            description = null;
+            if (Command.Parameters.IsNullOrEmpty())
+            {
+                description = "Parameters are not defined";
+                return false;
+            }
+
+            string dateParameter;
+            if (!Command.Parameters.TryGetValue(DATE_PARAMETER_NAME, out dateParameter))
+            {
+                description = "Parameter 'date' is not defined";
+                return false;
+            }
+
+            DateTime day;
+            // The date must match "yyyy-MM-dd" exactly: four-digit year, two-digit month and day.
+            // A null provider means the current culture is used.
+            if (!DateTime.TryParseExact(dateParameter, "yyyy-MM-dd", null, DateTimeStyles.None, out day))
+            {
+                description = "Parameter 'date' is invalid. Format string to 'yyyy-MM-dd'";
+                return false;
+            }
+
+            LogRequestTypes logTypes;
+            string logTypeString;
+            // logTypes is optional, but when the key is present its value must parse. An empty
+            // value is rejected.
+            if (Command.Parameters.TryGetValue(LOG_TYPES_PARAMETER_NAME, out logTypeString)
+                && !TryGetLogTypes(logTypeString, out logTypes))
+            {
+                description = "Parameter 'logTypes' is invalid";
+                return false;
+            }
+
+            return true;
+        }
+
+        protected override RemoteCommandExecuteResult Execute()
+        {
+            _logger.InfoCallerOnly(nameof(Execute));
+            // Parses without a fallback and relies on CanBeExecute having checked the date.
+            // Without that check it throws FormatException.
+            DateTime day = DateTime.ParseExact(Command.Parameters[DATE_PARAMETER_NAME], "yyyy-MM-dd", null);
+
+            LogRequestTypes logTypes;
+            string logTypeString;
+            // A missing or unparsable logTypes falls back to LogRequestTypes.None.
+            logTypes = Command.Parameters.TryGetValue(LOG_TYPES_PARAMETER_NAME, out logTypeString) && TryGetLogTypes(logTypeString, out logTypes)
+                ? logTypes
+                : LogRequestTypes.None;
+
+            string logNamesParameters;
+            // logNames is a JSON array of strings, such as ["a","b"]. A missing or empty value
+            // gives null.
+            List<string> logNames = Command.Parameters.TryGetValue(LOG_NAMES_PARAMETER_NAME, out logNamesParameters) && !string.IsNullOrEmpty(logNamesParameters)
+                ? JsonConvert.DeserializeObject<List<string>>(logNamesParameters)
+                : null;
+
+            string target;
+            // The target is lowercased. Values other than "service" and "telegram" match neither
+            // branch and are passed on with both options null.
+            target = Command.Parameters.TryGetValue(TARGET_PARAMETER_NAME, out target) && !string.IsNullOrEmpty(target) ? target.ToLower() : "service";
+
+            GetLogFileFromPluginServiceOptions serviceOptions = null;
+            GetLogFileFromPluginTelegramOptions telegramOptions = null;
+            if (target == "service")
+            {
+                string serviceOptionsParameter;
+                if (!Command.Parameters.TryGetValue(SERVICE_OPTIONS_PARAMETER_NAME, out serviceOptionsParameter) || string.IsNullOrEmpty(serviceOptionsParameter))
+                {
+                    return new RemoteCommandExecuteResult(RemoteCommandResult.Failed, "Parameter 'serviceOptions' not defined");
+                }
+
+                serviceOptions = JsonConvert.DeserializeObject<GetLogFileFromPluginServiceOptions>(serviceOptionsParameter);
+            }
+
+            if (target == "telegram")
+            {
+                string telegramOptionsParameter;
+                if (!Command.Parameters.TryGetValue(TELEGRAM_OPTIONS_PARAMETER_NAME, out telegramOptionsParameter) || string.IsNullOrEmpty(telegramOptionsParameter))
+                {
+                    return new RemoteCommandExecuteResult(RemoteCommandResult.Failed, "Parameter 'telegramOptions' not defined");
+                }
+
+                telegramOptions = JsonConvert.DeserializeObject<GetLogFileFromPluginTelegramOptions>(telegramOptionsParameter);
+            }
+
+            var dataForSend = new GetLogFilesFromPluginRequestData(day, logTypes, logNames, serviceOptions, telegramOptions);
+
+            // Blocks on the async send until it completes. This command therefore never reports
+            // Delayed.
+            LogSendResult logSendResult = LogSenderProvider.SendLogFilesToSender(dataForSend, crmId, null, target).GetAwaiter().GetResult();
+
+            return new RemoteCommandExecuteResult(logSendResult.Success ? RemoteCommandResult.Success : RemoteCommandResult.Failed, logSendResult.Data);
+        }
+
+        private bool TryGetLogTypes(string logTypeString, out LogRequestTypes logTypes)
+        {
+            logTypes = LogRequestTypes.None;
+            if (string.IsNullOrEmpty(logTypeString))
+            {
+                return false;
+            }
+
+            // "0x" is removed wherever it appears, then leading zeros. For example, "0x05" becomes
+            // "5", while an all-zero value becomes empty and is rejected.
+            logTypeString = logTypeString.Replace("0x", "");
+            logTypeString = logTypeString.TrimStart('0');
+
+            // Enum.TryParse also accepts member names and comma-separated lists of names.
+            return Enum.TryParse(logTypeString, out logTypes);
+        }
+    }
+}
