@@ -165,7 +165,7 @@ namespace Resto.Front.Api.ZenbeNo
             }            
             catch (PaymentActionCancelledException)
             {
-                _logger.SignedError("Cancellled", null, nameof(Pay));
+                _logger.SignedError("Cancellled", (Exception)null, nameof(Pay));
                 throw;
             }
             catch (PaymentActionFailedException ex_pa)

@@ -16,12 +16,12 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
     {
         private static readonly PluginLogger _logger = new PluginLogger(nameof(PaymentDataHelper));
 
-        public static PaymentData Create(Guid requestId, string pointOfSaleName = null)
+        public static PaymentData Create(Guid uuid, string name = null)
         {
             return new PaymentData
             {
-                id = requestId,
-                name = pointOfSaleName,
+                id = uuid,
+                name = name,
             };
         }
 

@@ -108,6 +108,39 @@ namespace Resto.Front.Api.ZenbeNo.Logger
             }
         }
 
+        public void Info(string message, [CallerMemberName] string methodName = "") => SignedInfo(message, methodName);
+
+        public void Warn(string message, Exception ex = null, [CallerMemberName] string methodName = "") => SignedWarn(message, ex, methodName);
+
+        public void Error(string message, Exception ex = null, [CallerMemberName] string methodName = "") => SignedError(message, ex, methodName);
+
+        public void InfoCallerOnly([CallerMemberName] string methodName = "") => SignedInfoCallerOnly(methodName);
+
+        public void InfoOrder(string message, IOrder order, [CallerMemberName] string methodName = "") => SignedInfo(message, order, methodName);
+
+        public void InfoOrder(string message, Guid orderId, [CallerMemberName] string methodName = "") => SignedInfo(BuildMessageWithOrderId(message, orderId), methodName);
+
+        public void WarnOrder(string message, IOrder order, [CallerMemberName] string methodName = "") => SignedWarn(message, order, methodName);
+
+        public void WarnOrder(string message, IOrder order, Exception ex, [CallerMemberName] string methodName = "") => SignedWarn(message, order, ex, methodName);
+
+        public void WarnOrder(string message, Guid orderId, [CallerMemberName] string methodName = "") => SignedWarn(BuildMessageWithOrderId(message, orderId), (Exception)null, methodName);
+
+        public void WarnOrder(string message, Guid orderId, Exception ex, [CallerMemberName] string methodName = "") => SignedWarn(BuildMessageWithOrderId(message, orderId), ex, methodName);
+
+        public void ErrorOrder(string message, IOrder order, [CallerMemberName] string methodName = "") => SignedError(message, order, methodName);
+
+        public void ErrorOrder(string message, IOrder order, Exception ex, [CallerMemberName] string methodName = "") => SignedError(message, order, ex, methodName);
+
+        public void ErrorOrder(string message, Guid orderId, [CallerMemberName] string methodName = "") => SignedError(BuildMessageWithOrderId(message, orderId), (Exception)null, methodName);
+
+        public void ErrorOrder(string message, Guid orderId, Exception ex, [CallerMemberName] string methodName = "") => SignedError(BuildMessageWithOrderId(message, orderId), ex, methodName);
+
+        private string BuildMessageWithOrderId(string message, Guid orderId)
+        {
+            return $"Order id: {orderId}. {message}";
+        }
+
         private string BuildMessageWithOrder(string message, IOrder order = null)
         {
             if (order == null)

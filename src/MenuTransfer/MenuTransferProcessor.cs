@@ -19,6 +19,7 @@ using Resto.Front.Api.ZenbeNo.Json;
 using Resto.Front.Api.ZenbeNo.Logger;
 using Resto.Front.Api.ZenbeNo.MenuTransfer.Enums;
 using Resto.Front.Api.ZenbeNo.MenuTransfer.Models;
+using Resto.Front.Api.ZenbeNo.Models;
 using Resto.Front.Api.ZenbeNo.Properties;
 using Resto.Front.Api.ZenbeNo.Setting;
 

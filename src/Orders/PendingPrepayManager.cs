@@ -127,7 +127,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         /// Определяет время ожидания предоплаты (сек.):
         /// переданное значение -> настройка плагина -> значение по умолчанию.
         /// </summary>
-        public static int GetTimeoutSeconds(int? timeoutSeconds)
+        public static int GetTimeoutSeconds(int? timeoutSeconds = null)
         {
             // Zero or negative values count as unset. Example: null with setting 0 gives 300; 0
             // with setting 120 gives 120.

@@ -53,7 +53,7 @@ namespace Resto.Front.Api.ZenbeNo.SessionReport
         }
 
         private void OnCafeSessionClosing(
-            (Data.Printing.IReceiptPrinter printer, UI.IViewManager viewManager) data)
+            (UI.IReceiptPrinter printer, UI.IViewManager viewManager) data)
         {
             CreateAndSendReport();
         }

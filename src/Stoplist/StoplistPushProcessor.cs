@@ -3,17 +3,14 @@ using Resto.Front.Api.Editors;
 using Resto.Front.Api.ZenbeNo.Extensions;
 using Resto.Front.Api.ZenbeNo.Helpers;
 using Resto.Front.Api.ZenbeNo.Json;
-using Resto.Front.Api.ZenbeNo.LocalDB;
 using Resto.Front.Api.ZenbeNo.Logger;
 using Resto.Front.Api.ZenbeNo.MenuTransfer;
 using Resto.Front.Api.ZenbeNo.MenuTransfer.Models;
 using Resto.Front.Api.ZenbeNo.Models;
-using Resto.Front.Api.ZenbeNo.PollingPayment;
 using Resto.Front.Api.ZenbeNo.Setting;
 using Resto.Front.Api.ZenbeNo.Stoplist.Enums;
 using Resto.Front.Api.ZenbeNo.Stoplist.Models;
-using Resto.Front.Api.MenuTransfer.Models;
-using Resto.Front.Api.MenuTransfer.Services;
+using Resto.Front.Api.ZenbeNo.MenuTransfer.Enums;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
@@ -115,7 +112,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
 
         private void MenuTransferProcessor_MenuSended(object sender, MenuSendEventArgs e)
         {
-            if (e.reason == SendReason.CafeSessionOpening)
+            if (e.reason == MenuTransferReason.CafeSessionOpened)
                 TrySendStoplist(StopListPushReason.CafeSessionOpened, out _);
         }
 

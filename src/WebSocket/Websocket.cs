@@ -16,7 +16,6 @@ using Resto.Front.Api.ZenbeNo.Models.ReqResp;
 using System.Net.WebSockets;
 using Resto.Front.Api.ZenbeNo.Extensions;
 using Resto.Front.Api.ZenbeNo.Troubles;
-using Resto.Front.Api.ZenbeNo.DataConverters;
 using Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -292,7 +291,7 @@ public class Websocket : IDisposable
             bool needAnswer = true;
             var response = new WebSocketResponse()
             {
-                id = request?.id,
+                id = request?.id ?? Guid.Empty,
                 pluginMethod = request?.pluginMethod,
                 pluginModuleId = request?.pluginModuleId,
                 organizationId = request?.organizationId,

@@ -392,7 +392,7 @@ public class PayAndCloseCommandHandler(
             else
             {
                 // если ранее была добавлена не этим плагином оплата - пытаемся ее удалить
-                foreach (var p in order.Payments.Where(a => a.Status == PaymentStatus.Proceed && !a.IsProcessedExternally))
+                foreach (var p in order.Payments.Where(a => a.Status == PaymentStatus.Valid && !a.IsProcessedExternally))
                 {
                     try
                     {

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-using Resto.Front.Api.ZenbeNo.Helpers;
 using Resto.Front.Api.ZenbeNo.LogSender.Enums;
 using Resto.Front.Api.ZenbeNo.LogSender.Helpers;
 using Resto.Front.Api.ZenbeNo.LogSender.Models;

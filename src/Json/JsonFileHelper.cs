@@ -3,11 +3,11 @@ using Resto.Front.Api.ZenbeNo.Logger;
 using System;
 using System.IO;
 
-namespace Resto.Front.Api.ZenbeNo.Helpers
+namespace Resto.Front.Api.ZenbeNo.Json
 {
-    internal static class JsonHelper
+    internal static class JsonFileHelper
     {
-        private static readonly PluginLogger _logger = new PluginLogger(nameof(JsonHelper));
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(JsonFileHelper));
 
         public static void SerilizeToFile(string filePath, object data, bool log = false, bool throwException = false)
         {
@@ -46,6 +46,28 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
 
             if (log)
                 _logger.SignedInfo($"Data '{bodyRequestStr}' saved to file '{filePath}'");
+        }
+
+        /// <summary>
+        /// Serializes with the given settings (indented on request) and writes the file; errors are
+        /// logged, and rethrown when throwException is set.
+        /// </summary>
+        public static void SerilizeToFile(string filePath, object data, bool indent, JsonSerializerSettings settings = null, bool throwException = false)
+        {
+            if (string.IsNullOrEmpty(filePath))
+                throw new ArgumentNullException(nameof(filePath));
+
+            try
+            {
+                File.WriteAllText(filePath, JsonConvert.SerializeObject(data, indent ? Formatting.Indented : Formatting.None, settings));
+            }
+            catch (Exception ex)
+            {
+                _logger.Error($"Error on save serilized data to file '{filePath}'", ex);
+
+                if (throwException)
+                    throw;
+            }
         }
 
         /// <summary>

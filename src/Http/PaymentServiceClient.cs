@@ -1,10 +1,10 @@
-using Resto.Front.Api.ZenbeNo.Helpers.BaseHttpClient;
+using Resto.Front.Api.ZenbeNo.Helpers;
 using Resto.Front.Api.ZenbeNo.Logger;
 using Resto.Front.Api.ZenbeNo.Setting;
 using System.Net;
 using System.Net.Http;
 
-namespace Resto.Front.Api.ZenbeNo.Helpers
+namespace Resto.Front.Api.ZenbeNo.Http
 {
     /// <summary>
     /// Base for payment-service calls; every request carries a bearer token built once per process
@@ -12,10 +12,10 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
     /// </summary>
     public abstract class PaymentServiceClient : BaseHttpClient.BaseHttpClient
     {
-        protected static string organizationId;
-        protected static string terminalId;
-        protected static string crmId;
-        protected static string token;
+        protected static string _organizationId;
+        protected static string _terminalId;
+        protected static string _crmId;
+        protected static string _token;
         protected readonly IPaymentServiceAddressProvider serviceAddressProvider;
 
         /// <summary>
@@ -24,23 +24,23 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
         /// </summary>
         static PaymentServiceClient()
         {
-            organizationId = PluginContext.Operations.GetHostRestaurant()?.DepartmentId.ToString();
-            terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
-            crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
-            token = PaymentServiceTokenGenerator.GenerateToken(organizationId, terminalId, crmId);
+            _organizationId = PluginContext.Operations.GetHostRestaurant()?.DepartmentId.ToString();
+            _terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
+            _crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
+            _token = PaymentServiceTokenGenerator.GenerateToken(_organizationId, _terminalId, _crmId);
         }
-        protected string serverAddress => serviceAddressProvider.Server;
+        protected string _serverAddress => serviceAddressProvider.Server;
         public PaymentServiceClient(IPaymentServiceAddressProvider serviceAddressProvider, string name, bool log = false, Newtonsoft.Json.JsonSerializerSettings jsonSerializerSettings = null)
             :base (name, serviceAddressProvider.Server, log, jsonSerializerSettings)
         {
             // Set after the base constructor, which has already received the server address.
-            skipBaseUrl = true;
+            SkipBaseUrl = true;
             this.serviceAddressProvider = serviceAddressProvider;
         }
 
         protected override void AddDefaultHeadersToRequest(HttpRequestMessage request)
         {
-            request.Headers.Add("Authorization", $"Bearer {token}");
+            request.Headers.Add("Authorization", $"Bearer {_token}");
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
     /// Keeps a cache of table id to order ids on the main terminal so orders can be looked up for
     /// payment without scanning every order.
     /// </summary>
-    public class OrdersManager : IDisposable
+    public class OrdersTablesManager : IDisposable
     {
         private static readonly PluginLogger _logger = new PluginLogger("OrdersManager");
 
@@ -44,11 +44,12 @@ namespace Resto.Front.Api.ZenbeNo.Orders
 
         public System.Collections.Generic.IReadOnlyList<System.Guid> Tables => this.tables;
 
-        public OrdersManager()
+        public OrdersTablesManager()
         {
             // Read once at construction; on other terminals Init does nothing and the cache stays
             // empty.
             isMainTerminal = PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal;
+            Init();
         }
 
         public void Init()
@@ -197,7 +198,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
                 {
                     OrderId = args.Entity.Id,
                     TableId = args.Entity.Tables[0].Id,
-                    IsDeleted = args.EventType == EntityEventType.Deleted
+                    IsDeleted = args.EventType == EntityEventType.Removed
                 });
             }
             catch (Exception e)

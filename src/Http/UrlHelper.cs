@@ -1,4 +1,4 @@
-namespace Resto.Front.Api.ZenbeNo.LogSender.Helpers
+namespace Resto.Front.Api.ZenbeNo.Http
 {
     internal static class UrlHelper
     {
