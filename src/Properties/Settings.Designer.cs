@@ -373,5 +373,17 @@ namespace Resto.Front.Api.ZenbeNo.Properties {
                 this["waiter_roles_names"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.telegram.org")]
+        public string telegram_api_url {
+            get {
+                return ((string)(this["telegram_api_url"]));
+            }
+            set {
+                this["telegram_api_url"] = value;
+            }
+        }
     }
 }

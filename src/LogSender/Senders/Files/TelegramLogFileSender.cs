@@ -25,8 +25,8 @@ namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
     internal class TelegramLogFileSender : ILogFileSender
     {
         private const string CHAT_ID = "<CHAT_ID>";
-        private const string SEND_DOCUMENT_REQUEST_URI = "https://api.telegram.org/bot<BOT_TOKEN>/sendDocument";
-        private const string SEND_MEDIA_GROUP_REQUEST_URI = "https://api.telegram.org/bot<BOT_TOKEN>/sendMediaGroup";
+        private static string SEND_DOCUMENT_REQUEST_URI => Properties.Settings.Default.telegram_api_url + "/bot<BOT_TOKEN>/sendDocument";
+        private static string SEND_MEDIA_GROUP_REQUEST_URI => Properties.Settings.Default.telegram_api_url + "/bot<BOT_TOKEN>/sendMediaGroup";
 
         private const string STRING_FORMAT_CAPTION = "Логи из ресторана с CRM_ID: {0} от {1}";
 
