@@ -54,6 +54,12 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Thread.Sleep(200);
             }
 
+            PointPluginSettings();
+        }
+
+        /// <summary>Points the plug-in's server settings at the stand-in under the host name cloud.test.</summary>
+        public void PointPluginSettings()
+        {
             PluginSettings.Default["websocket_server"] = WebSocketUrl;
             PluginSettings.Default["saved_websocket_server"] = WebSocketUrl;
             PluginSettings.Default["cloudSettings_Url"] = BaseUrl;

@@ -6,10 +6,14 @@ namespace Resto.Front.Api.ZenbeNo.Tests
     [Collection(CloudServerCollection.Name)]
     public class OrderCommandsTests
     {
+        private readonly CloudServerFixture cloud;
+
+        public OrderCommandsTests(CloudServerFixture cloud) => this.cloud = cloud;
+
         [Fact]
         public void CreateOrder_ForATableWithTwoProducts_IsReturnedByGetOrder()
         {
-            using (var plugin = new PluginHarness())
+            using (var plugin = new PluginHarness(cloud))
             {
                 var table = plugin.Front.Sections[0].Tables[0];
                 var coffee = plugin.Front.Products.First(p => p.Name == "Coffee");

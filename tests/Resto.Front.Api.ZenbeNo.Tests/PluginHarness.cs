@@ -27,14 +27,24 @@ namespace Resto.Front.Api.ZenbeNo.Tests
 
         public StandInFront Front { get; }
 
-        public PluginHarness(bool mainTerminal = true)
+        /// <summary>
+        /// Starts from the default settings, pointed at the cloud stand-in; configure may change
+        /// them before the services start. The payment types are registered as the constructor does.
+        /// </summary>
+        public PluginHarness(CloudServerFixture cloud, bool mainTerminal = true, Action<PluginSettings> configure = null)
         {
+            PluginSettings.Default.Reset();
+            cloud.PointPluginSettings();
+            configure?.Invoke(PluginSettings.Default);
             Front = StandInFront.Seed(PluginSettings.Default.pin);
             if (!mainTerminal)
                 Front.Use(Front.SecondTerminal);
             entry = (Entry)FormatterServices.GetUninitializedObject(typeof(Entry));
-            typeof(Entry).GetField("subscriptions", Private).SetValue(entry, new Stack<IDisposable>());
+            var subscriptions = new Stack<IDisposable>();
+            typeof(Entry).GetField("subscriptions", Private).SetValue(entry, subscriptions);
             typeof(Entry).GetMethod("InitServices", Private).Invoke(entry, null);
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecPaymentProcessor()));
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecDiscountPaymentProcessor()));
         }
 
         /// <summary>A service that InitServices created, by its field name in ZenbeNo.</summary>
