@@ -187,6 +187,10 @@ namespace Resto.Front.Api.ZenbeNo
                 // Session report logic
                 sessionReportManager = new SessionReportManager(settingsManager, PaymentType);
                 subscriptions.Push(sessionReportManager);
+                pingManager = new PingManager(settingsManager, () => (socket.State, socket.CloseStatusDescription));
+                subscriptions.Push(pingManager);
+                remoteCommandManager = new RemoteCommandManager(settingsManager);
+                subscriptions.Push(remoteCommandManager);
             }
             else
             {

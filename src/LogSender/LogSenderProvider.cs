@@ -26,14 +26,42 @@ namespace Resto.Front.Api.ZenbeNo.LogSender
         private const string ERROR_LOG_NAME = "error";
 
         private static readonly _PluginLogger _logger = new _PluginLogger("LogSenderProvider");
-        private static List<ILogFileSender> logFileSenders = Assembly.GetExecutingAssembly().GetTypes()
+        private static List<ILogFileSender> logFileSenders = LogSenderTypes()
             .Where(x => typeof(ILogFileSender).IsAssignableFrom(x) && x.IsClass)
             .Select(x => (ILogFileSender)Activator.CreateInstance(x)).ToList()
             ?? new List<ILogFileSender>();
-        private static List<ILogTextSender> logTextSenders = Assembly.GetExecutingAssembly().GetTypes()
+        private static List<ILogTextSender> logTextSenders = LogSenderTypes()
             .Where(x => typeof(ILogTextSender).IsAssignableFrom(x) && x.IsClass)
             .Select(x => (ILogTextSender)Activator.CreateInstance(x)).ToList()
             ?? new List<ILogTextSender>();
+
+        /// <summary>
+        /// The assembly's log senders. Where some of its types cannot be loaded (the WPF window
+        /// without WPF), the senders among those that can.
+        /// </summary>
+        private static IEnumerable<Type> LogSenderTypes()
+        {
+            Type[] types;
+            try
+            {
+                types = Assembly.GetExecutingAssembly().GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types;
+            }
+            return types.Where(x =>
+            {
+                try
+                {
+                    return x != null && typeof(ILogSender).IsAssignableFrom(x);
+                }
+                catch (TypeLoadException)
+                {
+                    return false;
+                }
+            }).ToList();
+        }
 
         private static string logFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko", "CashServer", "Logs");
 
@@ -362,7 +390,7 @@ namespace Resto.Front.Api.ZenbeNo.LogSender
                 throw new ArgumentNullException(nameof(target));
 
             using (var sr = new StreamReader(source))
-            using (var sw = new StreamWriter(target, System.Text.Encoding.UTF8, 1024, true))
+            using (var sw = new StreamWriter(target, new System.Text.UTF8Encoding(false), 1024, true))
             {
                 string line = null;
                 while ((line = await sr.ReadLineAsync()) != null)

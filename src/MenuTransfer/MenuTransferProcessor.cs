@@ -89,6 +89,10 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
 
             _subscriptions.Push(PluginContext.Notifications.CafeSessionClosing
                 .Subscribe(OnCafeSessionClosing));
+            _subscriptions.Push(PluginContext.Notifications.CompoundItemTemplateChanged.Subscribe(OnCompoundItemTemplateChanged));
+            _subscriptions.Push(PluginContext.Notifications.PriceCategoryChanged.Subscribe(OnPriceCategoryChanged));
+            _subscriptions.Push(PluginContext.Notifications.ProductGroupChanged.Subscribe(OnProductGroupChanged));
+            _subscriptions.Push(PluginContext.Notifications.ProductChanged.Subscribe(OnProductChanged));
 
             var allCafeSessionOpened = PluginContext.Operations.IsAllCafeSessionsOpen();
             _logger.Info("All cafe session opened");

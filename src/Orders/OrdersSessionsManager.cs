@@ -24,6 +24,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         private class OrderHold
         {
             public readonly ManualResetEventSlim Released = new ManualResetEventSlim(false);
+            public readonly ManualResetEventSlim Ended = new ManualResetEventSlim(false);
             public DateTime Deadline;
             public IOperationService Session;
         }
@@ -88,6 +89,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
                 lock (holds)
                     if (holds.TryGetValue(order.Id, out var registered) && registered == hold)
                         holds.Remove(order.Id);
+                hold.Ended.Set();
                 _logger.InfoOrder("Order block ended", order);
             }
         }
@@ -134,7 +136,8 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         }
 
         /// <summary>
-        /// Wakes the holding operation so its session ends. Unknown ids are ignored.
+        /// Wakes the holding operation and waits (5 s at most) until its session has ended, so the
+        /// order can be held or edited again at once. Unknown ids are ignored.
         /// </summary>
         public void UnblockOrder(Guid orderId)
         {
@@ -146,6 +149,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
                 holds.Remove(orderId);
             }
             hold.Released.Set();
+            hold.Ended.Wait(TimeSpan.FromSeconds(5));
         }
 
         /// <summary>

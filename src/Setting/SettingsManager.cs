@@ -21,7 +21,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
         private readonly CloudSettingsClient cloudSettingsClient;
         
         public string WebSocketServer { get; private set; } 
-            = Resto.Front.Api.ZenbeNo.Properties.Settings.Default.saved_websocket_server ?? Resto.Front.Api.ZenbeNo.Properties.Settings.Default.websocket_server;
+            = string.IsNullOrEmpty(Settings.Default.saved_websocket_server) ? Settings.Default.websocket_server : Settings.Default.saved_websocket_server;
             
         public string Server => WebSocketServer?.Replace("wss", "https").Replace("ws", "http");
 
@@ -114,13 +114,12 @@ namespace Resto.Front.Api.ZenbeNo.Setting
         /// </summary>
         public string GetAndUpdateWebSocketServerAddress()
         {
-            var websocketServer = Resto.Front.Api.ZenbeNo.Properties.Settings.Default.saved_websocket_server ?? Resto.Front.Api.ZenbeNo.Properties.Settings.Default.websocket_server;
+            var websocketServer = string.IsNullOrEmpty(Settings.Default.saved_websocket_server) ? Settings.Default.websocket_server : Settings.Default.saved_websocket_server;
             
             try
             {
                 websocketServer = cloudSettingsClient.GetCloudSettings()?.websocket_server 
-                                  ?? Resto.Front.Api.ZenbeNo.Properties.Settings.Default.saved_websocket_server
-                                  ?? Resto.Front.Api.ZenbeNo.Properties.Settings.Default.websocket_server;
+                                  ?? websocketServer;
                 
                 // Writing only on a real change avoids saving the settings file on every start. An
                 // empty value is never saved.

@@ -39,12 +39,19 @@ namespace Resto.Front.Api.ZenbeNo.Tests
             Front = StandInFront.Seed(PluginSettings.Default.pin);
             if (!mainTerminal)
                 Front.Use(Front.SecondTerminal);
-            entry = (Entry)FormatterServices.GetUninitializedObject(typeof(Entry));
-            var subscriptions = new Stack<IDisposable>();
-            typeof(Entry).GetField("subscriptions", Private).SetValue(entry, subscriptions);
-            typeof(Entry).GetMethod("InitServices", Private).Invoke(entry, null);
+            entry = InitServices();
+            var subscriptions = (Stack<IDisposable>)typeof(Entry).GetField("subscriptions", Private).GetValue(entry);
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecPaymentProcessor()));
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecDiscountPaymentProcessor()));
+        }
+
+        /// <summary>ZenbeNo's own InitServices, on an instance made without the constructor.</summary>
+        private static Entry InitServices()
+        {
+            var entry = (Entry)FormatterServices.GetUninitializedObject(typeof(Entry));
+            typeof(Entry).GetField("subscriptions", Private).SetValue(entry, new Stack<IDisposable>());
+            typeof(Entry).GetMethod("InitServices", Private).Invoke(entry, null);
+            return entry;
         }
 
         /// <summary>A service that InitServices created, by its field name in ZenbeNo.</summary>
@@ -53,18 +60,39 @@ namespace Resto.Front.Api.ZenbeNo.Tests
         public CommandHandlerFactory Commands => Service<CommandHandlerFactory>("commandHandlerFactory");
 
         /// <summary>Runs one websocket command through its handler and returns the result as JSON.</summary>
-        public JObject Run(string pluginMethod, object data)
-        {
-            var request = new WebSocketRequest { id = Guid.NewGuid(), pluginMethod = pluginMethod, data = JObject.FromObject(data) };
-            var result = Commands.GetHandler(request).Handle(request).GetAwaiter().GetResult();
-            return JObject.Parse(JsonConvert.SerializeObject(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
-        }
+        public JObject Run(string pluginMethod, object data) => Run(pluginMethod, data, Guid.NewGuid());
 
         public void Dispose()
         {
             var subscriptions = (Stack<IDisposable>)typeof(Entry).GetField("subscriptions", Private).GetValue(entry);
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
+        }
+
+        /// <summary>
+        /// The services of another terminal of main's front, as InitServices creates them there, with
+        /// the settings as they stand; PluginContext goes back to the main terminal afterwards.
+        /// </summary>
+        public PluginHarness(PluginHarness main, Terminal terminal)
+        {
+            Front = main.Front;
+            Front.Use(terminal);
+            try
+            {
+                entry = InitServices();
+            }
+            finally
+            {
+                Front.Use(Front.MainTerminal);
+            }
+        }
+
+        /// <summary>Runs one websocket command under the given request id: the key by which a repeated request is known.</summary>
+        public JObject Run(string pluginMethod, object data, Guid id)
+        {
+            var request = new WebSocketRequest { id = id, pluginMethod = pluginMethod, data = JObject.FromObject(data) };
+            var result = Commands.GetHandler(request).Handle(request).GetAwaiter().GetResult();
+            return JObject.Parse(JsonConvert.SerializeObject(result, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     return blockResult;
                 }
 
-                string _orderId = request.data.GetValue("orderId").ToString();
+                string _orderId = request.data.GetValue("orderId")?.ToString();
                 // The request's timeout wins. Otherwise the setting is used, and a setting of zero
                 // or less falls back to 300 seconds.
                 string _timeout = request.data.GetValue("timeout")?.ToString() ??

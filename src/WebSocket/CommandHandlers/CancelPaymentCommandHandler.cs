@@ -38,8 +38,8 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     return result;
                 }
 
-                // Null data yields a null id, which is reported as INVALID_INPUT below.
-                string _orderId = request.data?.GetValue("orderId").ToString();
+                // Null data or a missing orderId yields a null id, which is reported as INVALID_INPUT below.
+                string _orderId = request.data?.GetValue("orderId")?.ToString();
                 if (string.IsNullOrEmpty(_orderId))
                 {
                     result.success = false;

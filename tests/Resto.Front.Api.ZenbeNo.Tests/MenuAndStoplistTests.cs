@@ -1,0 +1,108 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Resto.Front.Api.ZenbeNo.Setting;
+using Xunit;
+using PluginSettings = Resto.Front.Api.ZenbeNo.Properties.Settings;
+
+namespace Resto.Front.Api.ZenbeNo.Tests
+{
+    [Collection(CloudServerCollection.Name)]
+    public class MenuAndStoplistTests
+    {
+        private readonly CloudServerFixture cloud;
+
+        public MenuAndStoplistTests(CloudServerFixture cloud) => this.cloud = cloud;
+
+        [Fact]
+        public void TheMenu_IsUploadedAtStartUp_OnCafeSessionOpening_AndWhenTheScheduleMatches()
+        {
+            // The scheduler checks at each minute start: start clear of a minute's end, match the next one.
+            if (DateTime.Now.Second >= 50)
+                Thread.Sleep((61 - DateTime.Now.Second) * 1000);
+            var pattern = "*" + DateTime.Now.AddMinutes(1).ToString("HH:mm", CultureInfo.InvariantCulture).Substring(1);
+            var before = Last("/api/menu/plugin");
+            using (var plugin = new PluginHarness(cloud, configure: s =>
+            {
+                s.menu_upload_enabled = true;
+                s.start_upload_random_delay_min = 0;
+                s.menu_upload_debounce_ms = 0;
+                s.menu_upload_schedule = pattern;
+            }))
+            {
+                Assert.Single(Since("/api/menu/plugin", before, 1));
+                plugin.Front.CloseCafeSession();
+                plugin.Front.OpenCafeSession();
+                Assert.Equal(2, Since("/api/menu/plugin", before, 2).Length);
+
+                var menus = Since("/api/menu/plugin", before, 3, 75);
+                Assert.Equal(3, menus.Length);
+                Assert.All(menus, m => Assert.Contains("\"Name\":\"Coffee\"", (string)m["body"]["data"]));
+            }
+        }
+
+        [Fact]
+        public void AFailedMenuUpload_IsRetriedAfterTheRetryDelay()
+        {
+            var before = Last("/api/menu/plugin");
+            var log = Watch.LogLength();
+            // The service is out of reach at start-up: the start-up upload fails.
+            using (var plugin = new PluginHarness(cloud, configure: s =>
+            {
+                s["cloudSettings_Url"] = "http://cloud.test:1";
+                s.saved_websocket_server = "ws://cloud.test:1";
+                s.menu_upload_enabled = true;
+                s.menu_upload_retries = 3;
+                s.menu_upload_retry_delay_sec = 2;
+            }))
+            {
+                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("Wait 00:00:02 ms before next attempt to send menu")));
+                PluginSettings.Default["cloudSettings_Url"] = cloud.BaseUrl;
+                plugin.Service<SettingsManager>("settingsManager").GetAndUpdateWebSocketServerAddress();
+
+                Assert.Single(Since("/api/menu/plugin", before, 1));
+                Assert.Contains("Menu sent successfully by 'CafeSessionOpened' on 2/3 attempt", Watch.LogSince(log));
+            }
+        }
+
+        [Fact]
+        public void StopListChanges_ArePushedDebounced_OnlyAfterTheOpeningSend()
+        {
+            var before = Last("/api/stoplist/plugin");
+            using (var plugin = new PluginHarness(cloud, configure: s =>
+            {
+                s.stopList_push_enabled = true;
+                s.stopList_push_debounce_ms = 300;
+                s.start_upload_random_delay_min = 0;
+            }))
+            {
+                var products = plugin.Front.Products;
+                plugin.Front.SetStopListAmount(products.First(p => p.Name == "Tea"), null, 0);
+                plugin.Front.OpenCafeSession();
+                var opening = Since("/api/stoplist/plugin", before, 1).Single();
+                Assert.Equal(new[] { "Tea" }, opening["body"]["positions"].Select(p => (string)p["product"]["Name"]));
+
+                plugin.Front.SetStopListAmount(products.First(p => p.Name == "Burger"), null, 0);
+                plugin.Front.SetStopListAmount(products.First(p => p.Name == "Tea"), null, null);
+                Thread.Sleep(1500);
+                var pushes = Since("/api/stoplist/plugin", before, 2);
+                Assert.Equal(2, pushes.Length);
+                Assert.Equal("cloud-stoplist.test", ((string)pushes[1]["host"]).Split(':')[0]);
+                Assert.Equal(new[] { "Burger" }, pushes[1]["body"]["positions"].Select(p => (string)p["product"]["Name"]));
+            }
+        }
+
+        /// <summary>The number of the last call under path so far.</summary>
+        private int Last(string path) => cloud.Received(path).Select(r => (int)r["n"]).DefaultIfEmpty(0).Max();
+
+        /// <summary>Calls under path after the one numbered after, waited for until there are count (bounded).</summary>
+        private JToken[] Since(string path, int after, int count, int timeoutSeconds = 15)
+        {
+            JToken[] calls = null;
+            Watch.Until(() => (calls = cloud.Received(path).Where(r => (int)r["n"] > after).ToArray()).Length >= count, timeoutSeconds);
+            return calls;
+        }
+    }
+}
