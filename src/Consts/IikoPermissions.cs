@@ -10,6 +10,6 @@ namespace Resto.Front.Api.ZenbeNo.Consts
         /// <summary>
         /// Any one of these lets a user take an order created by the plugin.
         /// </summary>
-        public static readonly IEnumerable<string> PermissionsToAssignOrder = new[] { "CHANGE_ORDER_WAITER", "EDIT_ANY_ORDER" };
+        public static readonly IEnumerable<string> PermissionsToAssignOrder = new[] { "ASSIGN_ORDER_TO_WAITER", "EDIT_OTHER_WAITERS_ORDERS" };
     }
 }

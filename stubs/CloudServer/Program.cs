@@ -130,8 +130,8 @@ app.MapPost("/{bot:regex(^bot.)}/sendDocument", async (HttpRequest r) =>
     var form = await r.ReadFormAsync();
     var doc = form.Files.GetFile("document");
     if (string.IsNullOrEmpty(form["chat_id"]) || doc == null)
-        return Results.Json(new { ok = false, error_code = 400, description = "Bad Request: chat_id and document are required" }, statusCode: 400);
-    return Results.Json(new { ok = true, result = new { chat = new { id = form["chat_id"].ToString() }, caption = form["caption"].ToString(), document = new { file_name = doc.FileName, file_size = doc.Length } } });
+        return Results.Json(new { ok = false }, statusCode: 400);
+    return Results.Json(new { ok = true });
 });
 app.MapPost("/{bot:regex(^bot.)}/sendMediaGroup", async (HttpRequest r) =>
 {
@@ -139,8 +139,8 @@ app.MapPost("/{bot:regex(^bot.)}/sendMediaGroup", async (HttpRequest r) =>
     var media = Parse(form["media"].ToString()) as JsonArray;
     var files = media?.Select(m => form.Files.GetFile(m?["media"]?.ToString().Replace("attach://", "") ?? "")).ToList();
     if (string.IsNullOrEmpty(form["chat_id"]) || files == null || files.Count is < 2 or > 10 || files.Contains(null))
-        return Results.Json(new { ok = false, error_code = 400, description = "Bad Request: 2-10 media items, each attached, and chat_id are required" }, statusCode: 400);
-    return Results.Json(new { ok = true, result = files.Select(f => new { chat = new { id = form["chat_id"].ToString() }, document = new { file_name = f!.FileName, file_size = f.Length } }) });
+        return Results.Json(new { ok = false }, statusCode: 400);
+    return Results.Json(new { ok = true });
 });
 
 // Control endpoints for the tests.

@@ -28,7 +28,7 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 var data = plugin.Run("HEALTH_CHECK", new { })["data"];
 
                 Assert.Equal("1.0.128.63319", data.Value<string>("pluginVersion"));
-                Assert.Equal("1.0.0.0", data.Value<string>("iikoVersion"));
+                Assert.Equal(plugin.Front.Integration.GetApplicationVersion(), data.Value<string>("iikoVersion"));
                 Assert.Equal("1001", data.Value<string>("crmId"));
             }
         }

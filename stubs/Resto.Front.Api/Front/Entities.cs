@@ -219,10 +219,6 @@ namespace Resto.Front.Api.StandIn
     }
 
     /// <summary>Screens that a caller passes to Notifications.ScreenChanged.</summary>
-    public class Screen : IScreen
-    {
-    }
-
     public class OrderScreen : IScreenWithOrder
     {
         public OrderScreen(IOrder order) => Order = order;

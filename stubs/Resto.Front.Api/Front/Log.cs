@@ -40,6 +40,7 @@ namespace Resto.Front.Api.StandIn
 
         public string GetConfigsDirectoryPath() => Path.Combine(Root, "Configs");
         public string GetDataStorageDirectoryPath() => Path.Combine(Root, "Data");
-        public string GetApplicationVersion() => "1.0.0.0";
+        public string ApplicationVersion { get; set; }
+        public string GetApplicationVersion() => ApplicationVersion;
     }
 }

@@ -22,6 +22,7 @@ namespace Resto.Front.Api.StandIn
         public static StandInFront Seed(string pin = "", string integrationRoot = null)
         {
             var front = new StandInFront(integrationRoot) { Restaurant = new Restaurant { DepartmentId = Id(1), CrmId = 1001 } };
+            front.Integration.ApplicationVersion = "8.4.1";
             front.MainTerminal = new Terminal { Id = Id(11), Number = 1, Name = "Main terminal", Address = "main-terminal.test", PointOfSale = new PointOfSale { Name = "Cash register 1" } };
             front.SecondTerminal = new Terminal { Id = Id(12), Number = 2, Name = "Second terminal", Address = "second-terminal.test", PointOfSale = new PointOfSale { Name = "Cash register 2" } };
             front.Group = new TerminalsGroup { Id = Id(10), Name = "Hall terminals", MainTerminal = front.MainTerminal, Terminals = { front.MainTerminal, front.SecondTerminal } };
@@ -41,7 +42,7 @@ namespace Resto.Front.Api.StandIn
             };
             front.Sections = new List<RestaurantSection> { hall };
 
-            var manager = new Role { Name = "Manager", Permissions = new[] { "CHANGE_ORDER_WAITER", "EDIT_ANY_ORDER" } };
+            var manager = new Role { Name = "Manager", Permissions = new[] { "ASSIGN_ORDER_TO_WAITER", "EDIT_OTHER_WAITERS_ORDERS" } };
             var waiter = new Role { Name = "Waiter" };
             var cashier = new Role { Name = "Cashier" };
             front.Users = new List<User>
