@@ -84,8 +84,8 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         private void InitTablesOrders()
         {
             _logger.SignedInfo("Fill orders cache", "InitTablesOrders");
-            // Groups open orders by their first table, and skips groups whose table is not known.
-            var ordersByTables = PluginContext.Operations.GetOrders(false, true).ToList()
+            // Groups open orders but deliveries by their first table, and skips groups whose table is not known.
+            var ordersByTables = PluginContext.Operations.GetOrders(false, true).Where(x => !(x is IDeliveryOrder)).ToList()
                 .GroupBy(x => x.Tables.First().Id).Where(g => tables.Contains(g.Key));
             foreach (var orders in ordersByTables)
             {
@@ -188,7 +188,7 @@ namespace Resto.Front.Api.ZenbeNo.Orders
             try
             {
                 // Delivery orders are not tracked by table.
-                if (args.Entity.OrderType is IDeliveryOrder)
+                if (args.Entity is IDeliveryOrder)
                 {
                     return;
                 }

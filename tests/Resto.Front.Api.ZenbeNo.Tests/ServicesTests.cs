@@ -99,6 +99,32 @@ namespace Resto.Front.Api.ZenbeNo.Tests
         }
 
         [Fact]
+        public void AnOpenDeliveryOrder_StaysOutOfTheTableCache_AtStartUpAndCafeSessionOpening()
+        {
+            var log = Watch.LogLength();
+            using (var plugin = new PluginHarness(cloud, configure: s => { s.stopList_push_enabled = true; s.start_upload_random_delay_min = 0; }))
+            {
+                var delivery = plugin.Run("CREATE_ORDER", new
+                {
+                    delivery = true, timeout = 3000, customer = new { name = "Finn", phone = "+10000000666" },
+                    items = new[] { new { type = "Product", productId = plugin.Front.Products.First(p => p.Name == "Burger").Id, amount = 1 } }
+                });
+                Assert.True(delivery.Value<bool>("success"), delivery.ToString());
+
+                // The services start again on the main terminal while the delivery order is open.
+                using (new PluginHarness(plugin, plugin.Front.MainTerminal))
+                {
+                    var before = cloud.Received("/api/stoplist/plugin").Select(r => (int)r["n"]).DefaultIfEmpty(0).Max();
+                    plugin.Front.CloseCafeSession();
+                    plugin.Front.OpenCafeSession();
+                    Assert.NotNull(Watch.Received(cloud, "/api/stoplist/plugin", r => (int)r["n"] > before));
+                }
+
+                Assert.DoesNotContain("] ERROR", Watch.LogSince(log));
+            }
+        }
+
+        [Fact]
         public void TheDiscountPaymentType_IsRegistered_AndRefusesToBeAddedByHand()
         {
             using (var plugin = new PluginHarness(cloud))
