@@ -68,6 +68,12 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
         /// </summary>
         private int _disposeState;
 
+        /// <summary>
+        /// Held for reading by each send and taken for writing by Dispose, which so returns only
+        /// after the sends in progress have ended.
+        /// </summary>
+        private readonly ReaderWriterLockSlim _sendLock = new ReaderWriterLockSlim();
+
         public MenuTransferProcessor(IPaymentServiceAddressProvider serviceAddressProvider)
         {
             _client = new MenuTransferClient(serviceAddressProvider);
@@ -460,8 +466,15 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
         private void SendMenuInternal(MenuTransferReason reason)
         {
             var isSuccess = false;
+            _sendLock.EnterReadLock();
             try
             {
+                // A send that starts once Dispose has begun does nothing.
+                if (_disposeState != 0)
+                {
+                    return;
+                }
+
                 // The pending debounce timer is taken out atomically and stopped. A direct send
                 // therefore cancels any queued debounced send, and a firing timer clears itself.
                 var debounceTimer = Interlocked.Exchange(ref _delayedSendTimer, null);
@@ -509,6 +522,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                 }
 
                 RaiseMenuSendEvent(isSuccess, reason);
+                _sendLock.ExitReadLock();
             }
         }
 
@@ -749,6 +763,9 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
             _sendCts?.Dispose();
 
             _client?.Dispose();
+            // Waits for the sends in progress, which the cancellation and the closed client end.
+            _sendLock.EnterWriteLock();
+            _sendLock.ExitWriteLock();
 
             //subscriptions
             while (_subscriptions.Count > 0)

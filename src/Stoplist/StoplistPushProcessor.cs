@@ -58,6 +58,12 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
         /// 0 so it can be tried again.
         /// </summary>
         private int _disposeState;
+
+        /// <summary>
+        /// Held for reading by each send and taken for writing by Dispose, which so returns only
+        /// after the sends in progress have ended.
+        /// </summary>
+        private readonly ReaderWriterLockSlim _sendLock = new ReaderWriterLockSlim();
         #endregion Fields
 
         #region Constructors
@@ -197,8 +203,15 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
         /// </summary>
         private void SendStoplistInternal(StopListPushReason reason)
         {
+            _sendLock.EnterReadLock();
             try
             {
+                // A send that starts once Dispose has begun does nothing.
+                if (_disposeState != 0)
+                {
+                    return;
+                }
+
                 // Takes the pending debounce timer atomically and stops it. A send that starts now
                 // covers any change the timer was waiting to send.
                 var tmp = Interlocked.Exchange(ref _delayedSendTimer, null);
@@ -230,6 +243,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 // unblocked once the opening attempt has been made, whatever its result.
                 if (reason == StopListPushReason.CafeSessionOpened)
                     _cafeSessionOpenedStoplistSended = true;
+                _sendLock.ExitReadLock();
             }
         }
 
@@ -450,6 +464,9 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             _sendCts?.Dispose();
 
             _client?.Dispose();
+            // Waits for the sends in progress, which the cancellation and the closed client end.
+            _sendLock.EnterWriteLock();
+            _sendLock.ExitWriteLock();
             while (_subscriptions.Count > 0)
             {
                 _subscriptions.Pop()

@@ -2,8 +2,11 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api.ZenbeNo.MenuTransfer;
 using Resto.Front.Api.ZenbeNo.Setting;
+using Resto.Front.Api.ZenbeNo.Stoplist;
 using Xunit;
 using PluginSettings = Resto.Front.Api.ZenbeNo.Properties.Settings;
 
@@ -91,6 +94,70 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Assert.Equal(2, pushes.Length);
                 Assert.Equal("cloud-stoplist.test", ((string)pushes[1]["host"]).Split(':')[0]);
                 Assert.Equal(new[] { "Burger" }, pushes[1]["body"]["positions"].Select(p => (string)p["product"]["Name"]));
+            }
+        }
+
+        [Fact]
+        public void Dispose_ReturnsOnlyAfterTheMenuAndStopListSendsInProgressHaveEnded()
+        {
+            var log = Watch.LogLength();
+            // The service is out of reach: each send fails at once and waits to retry.
+            using (var plugin = new PluginHarness(cloud, configure: s =>
+            {
+                s["cloudSettings_Url"] = "http://cloud.test:1";
+                s.saved_websocket_server = "ws://cloud.test:1";
+                s.menu_upload_debounce_ms = s.stopList_push_debounce_ms = 0;
+            }))
+            {
+                // The start-up send, with the upload off, lets sends on request go.
+                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("Menu upload is disabled")));
+                PluginSettings.Default.menu_upload_enabled = PluginSettings.Default.stopList_push_enabled = true;
+                var menu = plugin.Service<MenuTransferProcessor>("menuTransferProvider");
+                var stoplist = plugin.Service<StoplistPushProcessor>("stoplistProvider");
+                Assert.True(menu.TrySendMenu(out _) && stoplist.TrySendStoplist(out _));
+                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("before next attempt to send menu") && Watch.LogSince(log).Contains("before next attempt to send stoplist")));
+
+                // Both sends are held where they log their cancelled retry wait.
+                var held = new HeldLog(plugin.Front.Log, "send delay cancelled", 2);
+                PluginContext.Setup(PluginContext.Operations, PluginContext.Notifications, held, PluginContext.Integration);
+                try
+                {
+                    var disposing = new[] { Task.Run(() => stoplist.Dispose()), Task.Run(() => menu.Dispose()) };
+                    Assert.True(held.Reached.Wait(TimeSpan.FromSeconds(15)));
+                    Assert.False(Task.WaitAny(disposing, 500) >= 0, "Dispose returned while its send was still running");
+                    held.Release.Set();
+                    Assert.True(Task.WaitAll(disposing, 15000));
+                }
+                finally
+                {
+                    held.Release.Set();
+                    PluginContext.Setup(PluginContext.Operations, PluginContext.Notifications, plugin.Front.Log, PluginContext.Integration);
+                }
+            }
+        }
+
+        /// <summary>The front's log, holding each thread that writes a warning with the given text until released.</summary>
+        private sealed class HeldLog : ILog
+        {
+            private readonly ILog log;
+            private readonly string text;
+            public readonly CountdownEvent Reached;
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+
+            public HeldLog(ILog log, string text, int count) => (this.log, this.text, Reached) = (log, text, new CountdownEvent(count));
+
+            public void Info(string message) => log.Info(message);
+            public void Error(string message) => log.Error(message);
+            public void Error(string message, Exception exception) => log.Error(message, exception);
+
+            public void Warn(string message)
+            {
+                log.Warn(message);
+                if (message.Contains(text))
+                {
+                    Reached.Signal();
+                    Release.Wait();
+                }
             }
         }
 
