@@ -145,9 +145,9 @@ namespace Resto.Front.Api.ZenbeNo
         private void FillOrders()
         {
             PluginContext.Log.Info("Запрашиваем заказы с кеша");
-            // Groups by the first table of each order; an order with no table makes First throw
-            // and abort seeding.
-            var orders = PluginContext.Operations.GetOrders(false, true).ToList().GroupBy(x => x.Tables.First().Id).Where(g => tables.Contains(g.Key));
+            // Groups by the first table of each order; orders with no table, such as deliveries,
+            // are left out.
+            var orders = PluginContext.Operations.GetOrders(false, true).Where(x => x.Tables.Any()).ToList().GroupBy(x => x.Tables.First().Id).Where(g => tables.Contains(g.Key));
             foreach (var g in orders)
             {
                 tableOrders[g.Key] = new List<Guid>(g.Select(o => o.Id));
@@ -257,11 +257,11 @@ namespace Resto.Front.Api.ZenbeNo
                     if (orderAction.IsDeleted)
                     {
                         PluginContext.Log.Info($"Обрабатываем удаление {orderAction.OrderId}");
-                        // Removes every table entry that holds the deleted order, together with
-                        // any other orders on those tables.
+                        // Takes the deleted order off every table entry that holds it; the other
+                        // orders on those tables stay.
                         foreach (var x in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
                         {
-                            tableOrders.TryRemove(x.Key, out _);
+                            x.Value.Remove(orderAction.OrderId);
                         }
                     }
                     else if (!tableOrders.Any(a => a.Key == orderAction.TableId && a.Value.Contains(orderAction.OrderId)))

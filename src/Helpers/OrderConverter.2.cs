@@ -203,7 +203,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
                                     {
                                         id = m.Product.Id.ToString(),
                                         name = m.Product.Name,
-                                        cost = m.Cost * m.Amount * 100,
+                                        cost = m.Cost * m.Amount,
                                         quantity = m.Amount,
                                         price = m.Price,
                                         discount = (m.Price*m.Amount) - m.ResultSum
@@ -220,7 +220,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
                             {
                                 id = m.Product.Id.ToString(),
                                 name = m.Product.Name,
-                                cost = m.Cost * m.Amount * 100,
+                                cost = m.Cost * m.Amount,
                                 quantity = m.Amount,
                                 price = m.Price,
                                 discount = (m.Price * m.Amount) - m.ResultSum,

@@ -180,7 +180,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
                 markings = GetMarkings(product.Product.BarcodeContainers)
             };
 
-            foreach (var modifier in product.AssignedModifiers)
+            foreach (var modifier in product.AssignedModifiers.Where(m => !m.Deleted))
             {
                 item.modifiers.Add(ConvertModifier(modifier));
             }

@@ -168,8 +168,12 @@ namespace Resto.Front.Api.ZenbeNo.Orders
                     }
 
                     // Each item has already left the queue when it is sent. SendNotification logs
-                    // its own failures and does not throw.
-                    SendNotification(orderId, notification);
+                    // its own failures and does not throw; a failed item is queued again unless a
+                    // newer snapshot replaces it.
+                    if (!SendNotification(orderId, notification) && CanRetryNotification(orderId, notification))
+                    {
+                        EnqueueNotification(orderId, notification.Data, notification.IsReplaceable);
+                    }
                 }
             }
             catch (Exception e)

@@ -22,8 +22,8 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         private CancellationTokenSource cts;
 
         /// <summary>
-        /// Map keys are table ids; the inner lists are changed only on the consumer task after
-        /// Init.
+        /// Map keys are table ids. The map and its lists are read and changed only under a lock on
+        /// the map: the consumer task, session opening and closing, and lookups run on other threads.
         /// </summary>
         private ConcurrentDictionary<Guid, List<Guid>> tableOrders =
             new ConcurrentDictionary<Guid, List<Guid>>();
@@ -84,13 +84,17 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         private void InitTablesOrders()
         {
             _logger.SignedInfo("Fill orders cache", "InitTablesOrders");
-            // Groups open orders but deliveries by their first table, and skips groups whose table is not known.
-            var ordersByTables = PluginContext.Operations.GetOrders(false, true).Where(x => !(x is IDeliveryOrder)).ToList()
-                .GroupBy(x => x.Tables.First().Id).Where(g => tables.Contains(g.Key));
-            foreach (var orders in ordersByTables)
+            lock (tableOrders)
             {
-                // Replaces any existing list for that table.
-                tableOrders[orders.Key] = new List<Guid>(orders.Select(o => o.Id));
+                // Groups open orders but deliveries and orders without a table by their first table, and
+                // skips groups whose table is not known.
+                var ordersByTables = PluginContext.Operations.GetOrders(false, true).Where(x => !(x is IDeliveryOrder) && x.Tables.Any()).ToList()
+                    .GroupBy(x => x.Tables.First().Id).Where(g => tables.Contains(g.Key));
+                foreach (var orders in ordersByTables)
+                {
+                    // Replaces any existing list for that table.
+                    tableOrders[orders.Key] = new List<Guid>(orders.Select(o => o.Id));
+                }
             }
         }
 
@@ -110,66 +114,72 @@ namespace Resto.Front.Api.ZenbeNo.Orders
             // GetConsumingEnumerable.
             foreach (var orderAction in ordersActions.GetConsumingEnumerable(token))
             {
-                try
+                lock (tableOrders)
                 {
-                    if (orderAction.IsDeleted)
+                    try
                     {
-                        _logger.SignedInfo($"Handle delete of order: {orderAction.OrderId}", "HandleOrderActionsProcess");
-                        // A deleted order removes the whole entry of every table that listed it,
-                        // including that table's other order ids.
-                        foreach (var orders in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
+                        if (orderAction.IsDeleted)
                         {
-                            tableOrders.TryRemove(orders.Key, out _);
+                            _logger.SignedInfo($"Handle delete of order: {orderAction.OrderId}", "HandleOrderActionsProcess");
+                            // A deleted order is taken off every table that listed it; the tables'
+                            // other order ids stay.
+                            foreach (var orders in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
+                            {
+                                orders.Value.Remove(orderAction.OrderId);
+                            }
+
+                            continue;
                         }
 
-                        continue;
-                    }
-
-                    // The order is already listed under its table, so there is nothing to change.
-                    if (tableOrders.Any(a =>
-                                                a.Key == orderAction.TableId && a.Value.Contains(orderAction.OrderId)))
-                    {
-                        continue;
-                    }
-
-                    var order = PluginContext.Operations.TryGetOrderById(orderAction.OrderId);
-                    if (order == null)
-                    {
-                        tableOrders.TryRemove(orderAction.OrderId, out _);
-                        continue;
-                    }
-
-                    var table = order.Tables[0].Id;
-                    _logger.SignedInfo($"Add order {order.Id} to table {table}", "HandleOrderActionsProcess");
-                    // Takes the order off tables it no longer sits on, so that a moved order is
-                    // listed only under its new table.
-                    foreach (var old in tableOrders.Where(x => x.Value.Contains(order.Id)))
-                    {
-                        if (old.Key != Guid.Empty && order.Tables.ToList().Exists(a => a.Id == old.Key) == false)
+                        // The order is already listed under its table, so there is nothing to change.
+                        if (tableOrders.Any(a =>
+                                                    a.Key == orderAction.TableId && a.Value.Contains(orderAction.OrderId)))
                         {
-                            _logger.SignedInfo($"Delete order {order.Id} from table {old.Key}",
-                                               "HandleOrderActionsProcess");
-                            tableOrders[old.Key].Remove(order.Id);
+                            continue;
+                        }
+
+                        var order = PluginContext.Operations.TryGetOrderById(orderAction.OrderId);
+                        if (order == null)
+                        {
+                            foreach (var orders in tableOrders.Where(x => x.Value.Contains(orderAction.OrderId)))
+                            {
+                                orders.Value.Remove(orderAction.OrderId);
+                            }
+                            continue;
+                        }
+
+                        var table = order.Tables[0].Id;
+                        _logger.SignedInfo($"Add order {order.Id} to table {table}", "HandleOrderActionsProcess");
+                        // Takes the order off tables it no longer sits on, so that a moved order is
+                        // listed only under its new table.
+                        foreach (var old in tableOrders.Where(x => x.Value.Contains(order.Id)))
+                        {
+                            if (old.Key != Guid.Empty && order.Tables.ToList().Exists(a => a.Id == old.Key) == false)
+                            {
+                                _logger.SignedInfo($"Delete order {order.Id} from table {old.Key}",
+                                                   "HandleOrderActionsProcess");
+                                tableOrders[old.Key].Remove(order.Id);
+                            }
+                        }
+
+                        // Appends to the first table's list, or creates the list when the table has
+                        // none yet.
+                        if (tableOrders.TryGetValue(order.Tables[0].Id, out List<Guid> currentList))
+                        {
+                            currentList.Add(order.Id);
+                        }
+                        else
+                        {
+                            tableOrders[order.Tables[0].Id] = new List<Guid>
+                            {
+                                order.Id
+                            };
                         }
                     }
-
-                    // Appends to the first table's list, or creates the list when the table has
-                    // none yet.
-                    if (tableOrders.TryGetValue(order.Tables[0].Id, out List<Guid> currentList))
+                    catch (Exception e)
                     {
-                        currentList.Add(order.Id);
+                        _logger.SignedError("Error", e, "HandleOrderActionsProcess");
                     }
-                    else
-                    {
-                        tableOrders[order.Tables[0].Id] = new List<Guid>
-                        {
-                            order.Id
-                        };
-                    }
-                }
-                catch (Exception e)
-                {
-                    _logger.SignedError("Error", e, "HandleOrderActionsProcess");
                 }
             }
         }
@@ -180,7 +190,10 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         private void ClearTableOrders()
         {
             _logger.SignedInfo("Clear orders cache", "ClearTableOrders");
-            tableOrders.Clear();
+            lock (tableOrders)
+            {
+                tableOrders.Clear();
+            }
         }
 
         private void OrderChanged(EntityChangedEventArgs<IOrder> args)
@@ -213,7 +226,13 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         /// </summary>
         public List<IOrder> GetAllOrdersForTable(Guid tableId)
         {
-            if (tableOrders.TryGetValue(tableId, out List<Guid> ordersIds))
+            List<Guid> ordersIds;
+            lock (tableOrders)
+            {
+                ordersIds = tableOrders.TryGetValue(tableId, out List<Guid> cached) ? cached.ToList() : null;
+            }
+
+            if (ordersIds != null)
             {
                 _logger.SignedInfo($"Orders ids on table {tableId}: {string.Join(",", ordersIds)}", "GetAllOrdersForTable");
                 var iikoOrders = ordersIds

@@ -62,6 +62,12 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Assert.Equal(150, order["items"][1].Value<decimal>("price"));
                 Assert.Equal("Cheese", order["items"][2]["compound"]["commonModifiers"].Single().Value<string>("name"));
                 Assert.Equal((300 + 30 + 2 * 10) + 2 * 150 + (400 + 500 + 30), order.Value<decimal>("sum"));
+
+                // A deleted modifier of a product is no longer reported, as for compound components.
+                var burger = (IOrderProductItem)PluginContext.Operations.GetOrderById(Guid.Parse(orderId)).Items[0];
+                ((ModifierItem)burger.AssignedModifiers[1]).Deleted = true;
+                var modifiers = plugin.Run("GET_ORDER", new { orderId })["data"]["orders"][0]["items"][0]["modifiers"];
+                Assert.Equal(new[] { "Cheese 1" }, modifiers.Select(m => $"{m["name"]} {m["quantity"]}"));
             }
         }
 
@@ -139,6 +145,12 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 JToken orders = null;
                 Assert.True(WaitFor(() => (orders = plugin.Run("GET_ORDER", new { tableId = table.Id, status = new[] { "new", "bill" } })["data"]["orders"]).Count() == 2));
                 Assert.Equal(new[] { $"{open.Id} New", $"{billed.Id} Bill" }.OrderBy(o => o), orders.Select(o => $"{o["id"]} {o["status"]}").OrderBy(o => o));
+
+                // Deleting one order of the table keeps the table's other orders; a later order joins them.
+                PluginContext.Operations.DeleteOrder(PluginContext.Operations.GetOrderById(open.Id), credentials);
+                var later = NewOrder(table, Product(plugin.Front, "Tea"));
+                Assert.True(WaitFor(() => (orders = plugin.Run("GET_ORDER", new { tableId = table.Id, status = new[] { "new", "bill" } })["data"]["orders"]).Count() == 2), orders.ToString());
+                Assert.Equal(new[] { $"{later.Id} New", $"{billed.Id} Bill" }.OrderBy(o => o), orders.Select(o => $"{o["id"]} {o["status"]}").OrderBy(o => o));
 
                 Assert.Equal("INVALID_INPUT", plugin.Run("GET_ORDER", new { status = new[] { "new" } }).Value<string>("errorCode"));
                 Assert.Equal("ORDER_NOT_FOUND", plugin.Run("GET_ORDER", new { orderId = Guid.NewGuid() }).Value<string>("errorCode"));

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StandIn;
@@ -71,7 +73,15 @@ namespace Resto.Front.Api.ZenbeNo.Tests
             {
                 var id = CreateOrder(plugin, "Tea");
                 var session = Held(plugin, id);
+
+                // While the service cannot be reached, the change is kept and sent once it can.
+                var settings = plugin.Service<SettingsManager>("settingsManager");
+                var server = settings.WebSocketServer;
+                var log = Watch.LogLength();
+                typeof(SettingsManager).GetProperty(nameof(SettingsManager.WebSocketServer)).SetValue(settings, "ws://cloud.test:1");
                 session.BillOrder(session.GetOrderById(Guid.Parse(id)), 0, CredentialsHelper.GetCredentials());
+                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("Order change notification was not sent")));
+                typeof(SettingsManager).GetProperty(nameof(SettingsManager.WebSocketServer)).SetValue(settings, server);
 
                 Assert.NotNull(Watch.Received(cloud, "/api/webhook/plugin", r => (string)r["body"]?["order"]?["id"] == id && (string)r["body"]["order"]["status"] == "Bill"));
             }
@@ -99,11 +109,17 @@ namespace Resto.Front.Api.ZenbeNo.Tests
         }
 
         [Fact]
-        public void AnOpenDeliveryOrder_StaysOutOfTheTableCache_AtStartUpAndCafeSessionOpening()
+        public void OpenDeliveryAndTablelessOrders_StayOutOfTheTableCache_AtStartUpAndCafeSessionOpening()
         {
-            var log = Watch.LogLength();
             using (var plugin = new PluginHarness(cloud, configure: s => { s.stopList_push_enabled = true; s.start_upload_random_delay_min = 0; }))
             {
+                // An open order without a table, made on the front, stays out of the cache too.
+                var session = PluginContext.Operations.CreateEditSession();
+                var tableless = session.CreateOrder(new List<ITable>(), true, false, null);
+                session.AddOrderProductItem(1, plugin.Front.Products.First(p => p.Name == "Tea"), tableless, null, null, OrderItemCourse.AllSamePriority, null);
+                PluginContext.Operations.SubmitChanges(session, CredentialsHelper.GetCredentials());
+
+                var log = Watch.LogLength();
                 var delivery = plugin.Run("CREATE_ORDER", new
                 {
                     delivery = true, timeout = 3000, customer = new { name = "Finn", phone = "+10000000666" },
