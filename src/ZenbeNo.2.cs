@@ -76,6 +76,7 @@ namespace Resto.Front.Api.ZenbeNo
         {
             if (Application.Current != null)
                 return;
+            uiDispatcherStarted = true;
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 var uiThread = new Thread(() =>
@@ -103,16 +104,23 @@ namespace Resto.Front.Api.ZenbeNo
             }
         }
 
+        /// <summary>
+        /// Set when InitializeUiDispatcher started the application; an application the host
+        /// already had is not shut down.
+        /// </summary>
+        private static bool uiDispatcherStarted;
+
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            if (uiDispatcherStarted)
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
 
         public void Dispose()
         {
-            // This shuts down Application.Current even when InitializeUiDispatcher reused an
-            // existing application instead of creating one.
+            // This shuts down Application.Current only when InitializeUiDispatcher created it.
             ShutdownUiDispatcher();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             while (subscriptions.Count > 0) subscriptions.Pop().Dispose();
         }
 
@@ -444,8 +452,15 @@ namespace Resto.Front.Api.ZenbeNo
                 // field when it has one; otherwise the raw text is kept.
                 if (error.Contains("{"))
                 {
-                    error = error.Substring(error.IndexOf('{'));
-                    error = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(error).GetValue("message")?.ToString() ?? error;
+                    try
+                    {
+                        error = error.Substring(error.IndexOf('{'));
+                        error = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(error).GetValue("message")?.ToString() ?? error;
+                    }
+                    catch (Newtonsoft.Json.JsonException)
+                    {
+                        // Not one JSON object: the text is shown as it is.
+                    }
                 }
                 ctx.ui.ShowErrorPopup(error);
                 return;
@@ -456,6 +471,8 @@ namespace Resto.Front.Api.ZenbeNo
             {
                 Properties.Settings.Default.connect_to_socket = true;
                 Properties.Settings.Default.Save();
+                // The timer opens the socket from now on, so it is closed with the plugin.
+                subscriptions.Push(socket);
             }
 
             ctx.ui.ChangeProgressBarMessage("Обновляем и синхронизируем настройки с остальными терминалами");
@@ -464,7 +481,7 @@ namespace Resto.Front.Api.ZenbeNo
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            _logger.SignedError(e.ToString());
+            _logger.SignedError(e.ExceptionObject.ToString());
         }
         private void InitServices()
         {

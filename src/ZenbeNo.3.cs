@@ -40,6 +40,8 @@ namespace Resto.Front.Api.ZenbeNo
             {
                 subscriptions.Pop().Dispose();
             }
+            handleOrders.CompleteAdding();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
         }
         
         internal static readonly string PluginName = "ObdatecQr";
@@ -116,9 +118,8 @@ namespace Resto.Front.Api.ZenbeNo
 
         private BillCheque BillChequePrinting(Guid orderId)
         {
-            // No QR is added only when printing is off and no URL is set; either one alone is
-            // enough to print.
-            if (!Properties.Settings.Default.print_precheque && string.IsNullOrWhiteSpace(Properties.Settings.Default.precheque_url))
+            // No QR is added when printing is off or no URL is set.
+            if (!Properties.Settings.Default.print_precheque || string.IsNullOrWhiteSpace(Properties.Settings.Default.precheque_url))
             {
                 return null;
             }
@@ -216,8 +217,15 @@ namespace Resto.Front.Api.ZenbeNo
                 // when present, otherwise the whole text.
                 if (msg.Contains("{"))
                 {
-                    msg = msg.Substring(msg.IndexOf('{'));
-                    msg = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(msg).GetValue("message")?.ToString() ?? msg;
+                    try
+                    {
+                        msg = msg.Substring(msg.IndexOf('{'));
+                        msg = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(msg).GetValue("message")?.ToString() ?? msg;
+                    }
+                    catch (JsonException)
+                    {
+                        // Not one JSON object: the text is shown as it is.
+                    }
                 }
 
                 context.viewManager.ShowErrorPopup(msg);
@@ -243,13 +251,13 @@ namespace Resto.Front.Api.ZenbeNo
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             PluginContext.Log.Info("CurrentDomain_UnhandledException");
-            PluginContext.Log.Info(e.ToString());
+            PluginContext.Log.Info(e.ExceptionObject.ToString());
         }
 
         private void Processing()
         {
-            // Blocks until items arrive. The loop ends only when the collection is marked
-            // complete, and nothing shown does that.
+            // Blocks until items arrive. The loop ends when Dispose marks the collection
+            // complete.
             foreach (OrderAction orderAction in handleOrders.GetConsumingEnumerable())
             {
                 try

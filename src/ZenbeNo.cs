@@ -91,6 +91,7 @@ namespace Resto.Front.Api.ZenbeNo
             if (System.Windows.Application.Current != null)
                 return;
 
+            uiDispatcherStarted = true;
             using (ManualResetEvent uiThreadStartedSignal = new ManualResetEvent(false))
             {
                 Thread uiThread = new Thread(() =>
@@ -122,14 +123,22 @@ namespace Resto.Front.Api.ZenbeNo
             }
         }
 
+        /// <summary>
+        /// Set when InitializeUiDispatcher started the application, so that only an application
+        /// of the plugin's own is shut down, never one the host had already.
+        /// </summary>
+        private static bool uiDispatcherStarted;
+
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            if (uiDispatcherStarted)
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
 
         public void Dispose()
         {
             ShutdownUiDispatcher();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             // Subscriptions are disposed in reverse order of creation, so services built later,
             // which take earlier ones as dependencies, go first.
             while (subscriptions.Count > 0)
@@ -585,8 +594,15 @@ namespace Resto.Front.Api.ZenbeNo
                 // parsed and its "message" is shown, or the raw text when that key is absent.
                 if (message.Contains("{"))
                 {
-                    message = message.Substring(message.IndexOf('{'));
-                    message = JsonConvert.DeserializeObject<JObject>(message).GetValue("message")?.ToString() ?? message;
+                    try
+                    {
+                        message = message.Substring(message.IndexOf('{'));
+                        message = JsonConvert.DeserializeObject<JObject>(message).GetValue("message")?.ToString() ?? message;
+                    }
+                    catch (JsonException)
+                    {
+                        // Not one JSON object: the text is shown as it is.
+                    }
                 }
                 ctx.viewManager.ShowErrorPopup(message);
                 return;
@@ -597,6 +613,8 @@ namespace Resto.Front.Api.ZenbeNo
             {
                 Properties.Settings.Default.connect_to_socket = true;
                 SettingsSaver.SafeSaveSettings();
+                // The timer opens the socket from now on, so it is closed with the plugin.
+                subscriptions.Push(socket);
             }
 
             ctx.viewManager.ChangeProgressBarMessage("Обновляем и синхронизируем настройки с остальными терминалами");

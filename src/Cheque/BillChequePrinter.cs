@@ -21,9 +21,8 @@ namespace Resto.Front.Api.ZenbeNo.Cheque
 
         private BillCheque BillChequePrinting(Guid orderId)
         {
-            // No QR is added only when printing is off and no URL is set; either one alone is
-            // enough to print.
-            if (!Settings.Default.print_precheque && string.IsNullOrWhiteSpace(Settings.Default.precheque_url))
+            // No QR is added when printing is off or no URL is set.
+            if (!Settings.Default.print_precheque || string.IsNullOrWhiteSpace(Settings.Default.precheque_url))
             {
                 return null;
             }

@@ -95,10 +95,14 @@ namespace Resto.Front.Api.ZenbeNo.Setting
 					{
 
 						// Returns only for HTTP
-						var respMessage = new StreamReader(httpResponseStream).ReadToEnd();
+						using (webExc.Response)
+						using (var reader = new StreamReader(httpResponseStream))
+						{
+							var respMessage = reader.ReadToEnd();
 
-						error = respMessage;
-						return null;
+							error = respMessage;
+							return null;
+						}
 					}
 
 					// When there is no response at all, such as a network failure, the exception

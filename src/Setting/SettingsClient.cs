@@ -35,7 +35,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
             {
                 organization_id = _organizationId,
                 terminal_id = _terminalId,
-                crmId = _crmId,
+                crm_id = _crmId,
                 code = code
             };
 

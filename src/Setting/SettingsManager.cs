@@ -171,10 +171,9 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                 return d;
             }
             d["precheque_url"] = response.data.settings.obdatecQrPaymentUrl;
-            // Example: partner info {a: 1, b: 2} becomes "a: 1" and "b: 2" on two lines. Aggregate
-            // without a seed throws InvalidOperationException on an empty collection.
-            d["text"] = response.data.settings.obdatecPartnerInfo.Select(a => a.Key + ": " + a.Value)
-                .Aggregate((a, b) => a + Environment.NewLine + b);
+            // Example: partner info {a: 1, b: 2} becomes "a: 1" and "b: 2" on two lines; an empty
+            // one gives an empty text.
+            d["text"] = string.Join(Environment.NewLine, response.data.settings.obdatecPartnerInfo.Select(a => a.Key + ": " + a.Value));
             d["paymentHoldTimeout"] = response.data.settings.paymentHoldTimeout;
             d["print_precheque"] = response.data.settings.printObdatecQr;
             d["print_items_after_prepay_request"] = response.data.settings.printOrder;

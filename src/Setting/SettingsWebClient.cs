@@ -45,10 +45,13 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                     {
                         // This path returns without logging; only transport failures with no
                         // response body reach the log.
-                        var reader = new StreamReader(errorStream);
-                        var result = reader.ReadToEnd();
-                        error = result;
-                        return null;
+                        using (e.Response)
+                        using (var reader = new StreamReader(errorStream))
+                        {
+                            var result = reader.ReadToEnd();
+                            error = result;
+                            return null;
+                        }
                     }
                     error = e.Message;
                     PluginContext.Log.Info(e.ToString());
@@ -101,10 +104,13 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                     var errorStream = e.Response?.GetResponseStream();
                     if (errorStream != null)
                     {
-                        var reader = new StreamReader(errorStream);
-                        var result = reader.ReadToEnd();
-                        error = result;
-                        return null;
+                        using (e.Response)
+                        using (var reader = new StreamReader(errorStream))
+                        {
+                            var result = reader.ReadToEnd();
+                            error = result;
+                            return null;
+                        }
                     }
                     error = e.Message;
                     PluginContext.Log.Info(e.ToString());

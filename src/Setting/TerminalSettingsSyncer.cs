@@ -76,7 +76,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                 
                 // GetSettings returns only the sync names given to the constructor, not every init
                 // setting.
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, "GetSettings", _ => GetSettings());
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, "GetSettings", _ => GetSettings()));
             }
             else
             {
@@ -88,7 +88,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                 
                 // This is registered before the pull, so pushes from the main terminal are
                 // accepted even if the pull fails.
-                PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, "SetSettings", x => ApplySettingsFromMainTerminal(x.Item1));
+                Subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>(ServiceName, "SetSettings", x => ApplySettingsFromMainTerminal(x.Item1)));
                 GetAndApplySettingsFromMainTerminal();
             }
         }
@@ -304,7 +304,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                 .Where(g => g != null).ToList();
             _logger.Info("Terminals: " + string.Join(";", terminals.ConvertAll(t => t.Name + t.Id.ToString())), nameof(GetAndApplySettingsFromMainTerminal));
             var mainTerminal = PluginContext.Operations.GetHostTerminalsGroup().MainTerminal;
-            _logger.Info("Get settings from terminal: " + mainTerminal.Name, nameof(GetAndApplySettingsFromMainTerminal));
+            _logger.Info("Get settings from terminal: " + mainTerminal?.Name, nameof(GetAndApplySettingsFromMainTerminal));
             
             try
             {

@@ -89,7 +89,7 @@ app.MapPost("/api/obdatec/plugin/connect", (HttpContext ctx) =>
         ["hash"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(settings?.ToJsonString() ?? ""))),
         ["settings"] = settings?.DeepClone(),
     };
-    settingsByCrm[body!["crmId"]?.ToString() ?? ""] = data;
+    settingsByCrm[body!["crm_id"]?.ToString() ?? ""] = data;
     return Results.Json(new JsonObject { ["status"] = "success", ["data"] = data.DeepClone() });
 });
 

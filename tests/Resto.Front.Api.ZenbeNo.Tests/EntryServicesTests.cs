@@ -72,7 +72,7 @@ namespace Resto.Front.Api.ZenbeNo.Tests
         }
 
         [Fact]
-        public void BillCheque_CarriesTheQrOfThePrechequeUrlAndOrder_AndNoneWhenOffWithNoUrl()
+        public void BillCheque_CarriesTheQrOfThePrechequeUrlAndOrder_AndNoneWhenOffOrWithNoUrl()
         {
             using (var plugin = new PluginHarness(cloud, configure: s => { s.print_precheque = true; s.precheque_url = "https://pay.test/bill/"; }))
             {
@@ -84,6 +84,8 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Assert.Equal("https://pay.test/bill/" + orderId, (string)cheque.AfterFooter.Element("qrcode"));
 
                 PluginSettings.Default.print_precheque = false;
+                Assert.Empty(plugin.Front.Notifications.BillChequePrinting.Raise(orderId));
+                PluginSettings.Default.print_precheque = true;
                 PluginSettings.Default.precheque_url = "";
                 Assert.Empty(plugin.Front.Notifications.BillChequePrinting.Raise(orderId));
             }

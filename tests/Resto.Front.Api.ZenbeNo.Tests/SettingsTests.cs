@@ -44,6 +44,11 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Assert.Equal((true, "*3:00", 2, true, 500), (s.menu_upload_enabled, s.menu_upload_schedule, s.menu_upload_retries, s.stopList_push_enabled, s.stopList_push_debounce_ms));
                 Assert.Contains(("Obdatec настройка", "Настройки успешно получены" + Environment.NewLine + Environment.NewLine + text), main.Front.ViewManager.Popups);
                 Assert.Contains("Got settings from main terminal: {\"precheque_url\":\"http://cloud.test/qr/\"", Watch.LogSince(log));
+
+                // Settings without partner info give an empty text.
+                cloud.AddCode("333333", new { obdatecQrPaymentUrl = "http://cloud.test/qr3/", obdatecPartnerInfo = new { } });
+                settings.ApplyAndSyncMainTerminalSettings(settings.Connect("333333", out _), main.Front.ViewManager);
+                Assert.Equal(("", "http://cloud.test/qr3/"), (s.text, s.precheque_url));
             }
         }
 
@@ -60,6 +65,12 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 var log = Watch.LogLength();
                 using (new PluginHarness(main, main.Front.SecondTerminal))
                     Assert.Contains("GetSettingsResponse: {\"paymentHoldTimeout\":120,", Watch.LogSince(log));
+
+                // With no main terminal in its group, the second terminal still starts and says why it got no settings.
+                main.Front.Group.MainTerminal = null;
+                log = Watch.LogLength();
+                using (new PluginHarness(main, main.Front.SecondTerminal))
+                    Assert.Contains("Error while getting settings from main terminal", Watch.LogSince(log));
             }
         }
     }
