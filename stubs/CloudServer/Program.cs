@@ -124,12 +124,12 @@ app.MapPost("/api/command/plugin/result/{id}", Done);
 // Log uploads go to the URL that the request names (PUT multipart, POST text).
 app.MapMethods("/upload/{**rest}", new[] { "PUT", "POST" }, Done);
 
-// The bot API: documents sent to a chat; every media item must name an attached part.
+// The bot API: documents sent to a chat; every media item must name an attached part, and no file may be empty.
 app.MapPost("/{bot:regex(^bot.)}/sendDocument", async (HttpRequest r) =>
 {
     var form = await r.ReadFormAsync();
     var doc = form.Files.GetFile("document");
-    if (string.IsNullOrEmpty(form["chat_id"]) || doc == null)
+    if (string.IsNullOrEmpty(form["chat_id"]) || doc is not { Length: > 0 })
         return Results.Json(new { ok = false }, statusCode: 400);
     return Results.Json(new { ok = true });
 });
@@ -138,7 +138,7 @@ app.MapPost("/{bot:regex(^bot.)}/sendMediaGroup", async (HttpRequest r) =>
     var form = await r.ReadFormAsync();
     var media = Parse(form["media"].ToString()) as JsonArray;
     var files = media?.Select(m => form.Files.GetFile(m?["media"]?.ToString().Replace("attach://", "") ?? "")).ToList();
-    if (string.IsNullOrEmpty(form["chat_id"]) || files == null || files.Count is < 2 or > 10 || files.Contains(null))
+    if (string.IsNullOrEmpty(form["chat_id"]) || files == null || files.Count is < 2 or > 10 || files.Any(f => f is not { Length: > 0 }))
         return Results.Json(new { ok = false }, statusCode: 400);
     return Results.Json(new { ok = true });
 });

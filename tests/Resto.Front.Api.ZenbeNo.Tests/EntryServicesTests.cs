@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Resto.Front.Api.StandIn;
 using Resto.Front.Api.ZenbeNo.Ping;
 using Resto.Front.Api.ZenbeNo.RemoteCommands;
 using Resto.Front.Api.ZenbeNo.Setting;
@@ -68,6 +70,35 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Assert.Contains(uploaded["entries"], e => ((string)e["name"]).Contains("ObdatecQrPayment"));
                 var sent = cloud.Received("/bot").Skip(botCalls).Single();
                 Assert.Equal($"1001_{day}.zip", (string)sent["files"].Single()["fileName"]);
+            }
+        }
+
+        [Fact]
+        public void RemoteCommands_GetLogAndGetStoplistReadAHexLogTypeMask_AndABotUploadThatIsRefusedFails()
+        {
+            File.AppendAllText(Path.Combine(Log.Folder, "cash-server.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss,fff}] INFO  cash server line{Environment.NewLine}");
+            var empty = $"empty-{Guid.NewGuid():N}";
+            File.WriteAllText(Path.Combine(Log.Folder, empty + ".log"), "");
+            using (var plugin = new PluginHarness(cloud))
+            {
+                var day = DateTime.Today.ToString("yyyy-MM-dd");
+                var upload = "/upload/hex/" + Guid.NewGuid() + "/";
+                // 0x0A: the cash server's and the error log, not the plug-in's.
+                var commands = new[] { "GetLog", "GetStoplist" }.Select(type => cloud.QueueRemoteCommand(type, new Dictionary<string, string> { ["date"] = day, ["logTypes"] = "0x0A", ["serviceOptions"] = JsonConvert.SerializeObject(new { url = cloud.BaseUrl + upload + type }) })).ToList();
+                // The plug-in's log and an empty one, file by file: the bot API refuses the empty file.
+                commands.Add(cloud.QueueRemoteCommand("GetLog", new Dictionary<string, string> { ["date"] = day, ["logNames"] = JsonConvert.SerializeObject(new[] { empty }), ["target"] = "telegram", ["telegramOptions"] = "{\"loadType\":\"FileList\"}" }));
+
+                using (new RemoteCommandManager(plugin.Service<SettingsManager>("settingsManager")))
+                {
+                    Assert.Equal(new[] { 0, 0, 1 }, commands.Select(c => (int)cloud.WaitForReceived("/api/command/plugin/result/" + c["commandId"]).Single()["body"]["result"]));
+                }
+
+                foreach (var type in new[] { "GetLog", "GetStoplist" })
+                {
+                    var entries = cloud.Received(upload + type).Single()["files"].Single()["entries"].Select(e => (string)e["name"]).ToList();
+                    Assert.Contains("cash-server.log", entries);
+                    Assert.DoesNotContain("plugin-ObdatecQrPayment.log", entries);
+                }
             }
         }
 

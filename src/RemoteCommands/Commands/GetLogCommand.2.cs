@@ -159,8 +159,9 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands.Commands
         }
 
         /// <summary>
-        /// Accepts hex-looking input such as "0x0003": the "0x" prefix and leading zeros are
-        /// stripped, leaving "3", which Enum.TryParse reads as a number or flag names.
+        /// Accepts hex input such as "0x0003": the "0x" prefix and leading zeros are stripped,
+        /// leaving "3", and the digits are read in base 16 ("0x0A" gives 10); other input is read
+        /// by Enum.TryParse as a number or flag names.
         /// </summary>
         private bool TryGetLogTypes(string logTypeString, out LogRequestTypes logTypes)
         {
@@ -171,10 +172,15 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands.Commands
                 return false;
             }
 
+            var isHex = logTypeString.StartsWith("0x");
             logTypeString = logTypeString.Replace("0x", "");
             // A value of all zeros becomes empty here, so TryParse fails and the parameter is
             // rejected.
             logTypeString = logTypeString.TrimStart(new[] { '0' });
+            if (isHex && int.TryParse(logTypeString, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int hexMask))
+            {
+                logTypeString = hexMask.ToString(CultureInfo.InvariantCulture);
+            }
 
             return Enum.TryParse(logTypeString, out logTypes);
         }

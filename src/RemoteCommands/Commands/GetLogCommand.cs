@@ -142,10 +142,17 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands.Commands
                 return false;
             }
 
-            // "0x" is removed wherever it appears, then leading zeros. For example, "0x05" becomes
-            // "5", while an all-zero value becomes empty and is rejected.
+            // "0x" is removed wherever it appears, then leading zeros, and a value that began with
+            // "0x" is read in base 16. For example, "0x05" becomes "5" and "0x10" becomes "16",
+            // while an all-zero value becomes empty and is rejected.
+            bool isHex = logTypeString.StartsWith("0x");
             logTypeString = logTypeString.Replace("0x", "");
             logTypeString = logTypeString.TrimStart('0');
+            int hexMask;
+            if (isHex && int.TryParse(logTypeString, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out hexMask))
+            {
+                logTypeString = hexMask.ToString(CultureInfo.InvariantCulture);
+            }
 
             // Enum.TryParse also accepts member names and comma-separated lists of names.
             return Enum.TryParse(logTypeString, out logTypes);

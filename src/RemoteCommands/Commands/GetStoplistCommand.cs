@@ -141,9 +141,16 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands.Commands
                 return false;
             }
 
-            // For example, "0x05" becomes "5". An all-zero value becomes empty and fails to parse.
+            // A value with the "0x" prefix is read in base 16. For example, "0x05" becomes "5" and
+            // "0x0A" becomes "10". An all-zero value becomes empty and fails to parse.
+            bool isHex = logTypeString.StartsWith("0x");
             logTypeString = logTypeString.Replace("0x", "");
             logTypeString = logTypeString.TrimStart('0');
+            int hexMask;
+            if (isHex && int.TryParse(logTypeString, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out hexMask))
+            {
+                logTypeString = hexMask.ToString(CultureInfo.InvariantCulture);
+            }
 
             return Enum.TryParse(logTypeString, out logTypes);
         }

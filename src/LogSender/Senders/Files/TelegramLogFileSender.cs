@@ -97,9 +97,8 @@ namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
 
             string result = await response.Content.ReadAsStringAsync();
 
-            // Success here means only that the response body was non-empty; the HTTP status code
-            // is not checked.
-            return new LogSendResult(!string.IsNullOrEmpty(result), result);
+            // Success needs a success status code and a non-empty response body.
+            return new LogSendResult(response.IsSuccessStatusCode && !string.IsNullOrEmpty(result), result);
         }
 
         private async Task<LogSendResult> SendSeparateFiles(IEnumerable<(Func<Stream> getStream, string fileLogName)> streams, string caption)
@@ -107,6 +106,8 @@ namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
             using var client = new HttpClient();
 
             int batchNum = 0;
+            // The reply to a batch that the server refused, if any.
+            string failedResult = null;
             // Each batch is read fully into memory streams before sending, so the source streams
             // are closed right after copying.
             var batch = streams.Skip(batchNum * BATCH_SIZE).Take(BATCH_SIZE).Select(s =>
@@ -169,6 +170,8 @@ namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
                 var response = await client.SendAsync(request);
 
                 string result = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode)
+                    failedResult = result;
 
                 // A full batch means more files may follow, so the next ten are read; a shorter
                 // batch is the last one. For 20 files a third, empty batch is read and the loop
@@ -191,9 +194,8 @@ namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
                 }
             }
 
-            // Returns success whatever the responses said, since individual batch replies are
-            // discarded.
-            return new LogSendResult(true, null);
+            // Success only when the server accepted every batch.
+            return new LogSendResult(failedResult == null, failedResult);
         }
 
         /// <summary>
