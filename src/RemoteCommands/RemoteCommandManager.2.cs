@@ -52,9 +52,10 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
         private void ProcessComand(RemoteCommandResponse commandResponse)
         {
             _logger.SignedInfo($"Command '{commandResponse.CommandId}' with type '{commandResponse.Type}'");
+            BaseRemoteCommand command = null;
             try
             {
-                var command = RemoteCommandCreator.CreateCommand(commandResponse);
+                command = RemoteCommandCreator.CreateCommand(commandResponse);
                 if (command == null)
                 {
                     throw new NotSupportedException("Command type not supported");
@@ -64,6 +65,7 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
                 {
                     _logger.SignedInfo($"Command '{commandResponse.CommandId}' with type {commandResponse.Type} can not be execute ({description})");
                     SendCommandResult(command.Id, new RemoteCommandExecuteResult(RemoteCommandResult.Failed, description));
+                    command.Dispose();
                     return;
                 }
 
@@ -93,6 +95,7 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
             catch (Exception ex)
             {
                 _logger.SignedError($"Error on process command '{commandResponse.CommandId}' with type {commandResponse.Type}", ex);
+                command?.Dispose();
                 SendCommandResult(commandResponse.CommandId, new RemoteCommandExecuteResult(RemoteCommandResult.Failed, ex.Message ?? ""));
             }
         }
@@ -122,11 +125,12 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
         {
             lock (delayedCommandsSync)
             {
-                // A command id already waiting is not added twice, so the repeated one is neither
-                // tracked nor disposed.
+                // A command id already waiting is not added twice: the repeated one is disposed
+                // instead of tracked.
                 if (delayedCommands.Any(c => c.Id == command.Id))
                 {
                     _logger.SignedInfo($"Command with Id '{command.Id}' already delayed");
+                    command.Dispose();
                     return;
                 }
 
@@ -137,12 +141,13 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
         }
 
         /// <summary>
-        /// Creates a worker only when none exists; an existing worker is kept.
+        /// Installs and starts a worker only when none exists; an existing worker is kept.
         /// </summary>
         private void RestartDelayedCommandWorker()
         {
-            Interlocked.CompareExchange(ref checkDelayedCommandsWorker,
-                new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, true, true), null);
+            var worker = new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, true, false);
+            if (Interlocked.CompareExchange(ref checkDelayedCommandsWorker, worker, null) == null)
+                worker.StartPeriodicWork();
         }
 
         private void StopDelayedCommandWorker()
@@ -190,12 +195,13 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
 
         /// <summary>
         /// Stops polling and the delayed worker before disposing commands still waiting, which are
-        /// not reported.
+        /// not reported; a poll in progress ends before the client it uses is disposed.
         /// </summary>
         public void Dispose()
         {
-            client?.Dispose();
             getCommandsWorker?.Dispose();
+            SpinWait.SpinUntil(() => getCommandsWorker?.IsRunning != true);
+            client?.Dispose();
             StopDelayedCommandWorker();
             lock (delayedCommandsSync)
             {

@@ -58,9 +58,10 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
         {
             _logger.Info($"Command '{commandResponse.CommandId}' with type '{commandResponse.Type}'", nameof(ProcessComand));
 
+            BaseRemoteCommand remoteCommand = null;
             try
             {
-                BaseRemoteCommand remoteCommand = RemoteCommandCreator.CreateCommand(commandResponse);
+                remoteCommand = RemoteCommandCreator.CreateCommand(commandResponse);
                 if (remoteCommand == null)
                 {
                     throw new NotSupportedException("Command type not supported");
@@ -71,6 +72,7 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
                 {
                     _logger.Info($"Command '{commandResponse.CommandId}' with type {commandResponse.Type} can not be execute ({description})", nameof(ProcessComand));
                     SendCommandResult(remoteCommand.Id, new RemoteCommandExecuteResult(RemoteCommandResult.Failed, description));
+                    remoteCommand.Dispose();
                     return;
                 }
 
@@ -105,6 +107,7 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
             catch (Exception exception)
             {
                 _logger.Error($"Error on process command '{commandResponse.CommandId}' with type {commandResponse.Type}", exception, nameof(ProcessComand));
+                remoteCommand?.Dispose();
                 SendCommandResult(commandResponse.CommandId, new RemoteCommandExecuteResult(RemoteCommandResult.Failed, exception.Message ?? ""));
                 return;
             }
@@ -138,11 +141,12 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
         {
             lock (delayedCommandsSync)
             {
-                // A second command with the same Id is not added. The one already waiting keeps
-                // its place.
+                // A second command with the same Id is not added but disposed. The one already
+                // waiting keeps its place.
                 if (delayedCommands.Any(c => c.Id == command.Id))
                 {
                     _logger.Info($"Command with Id '{command.Id}' already delayed", nameof(AddDelayedCommand));
+                    command.Dispose();
                     return;
                 }
 
@@ -154,9 +158,13 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
 
         private void RestartDelayedCommandWorker()
         {
-            // A worker is installed only when the field is null, so a worker that is already
-            // running keeps running.
-            Interlocked.CompareExchange(ref checkDelayedCommandsWorker, new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, true, true), null);
+            // A worker is installed and started only when the field is null, so a worker that is
+            // already running keeps running and no other is started.
+            PeriodicWorker worker = new PeriodicWorker(CheckDelayedCommands, CHECK_DELAYED_COMMANDS_INTERVAL, true, false);
+            if (Interlocked.CompareExchange(ref checkDelayedCommandsWorker, worker, null) == null)
+            {
+                worker.StartPeriodicWork();
+            }
         }
 
         private void StopDelayedCommandWorker()
@@ -207,10 +215,12 @@ namespace Resto.Front.Api.ZenbeNo.RemoteCommands
 
         public void Dispose()
         {
-            // Polling stops before the delayed commands are disposed. Commands still waiting are
-            // disposed without their final result being sent.
-            client?.Dispose();
+            // Polling stops before the delayed commands are disposed, and a poll in progress ends
+            // before the client it uses is disposed. Commands still waiting are disposed without
+            // their final result being sent.
             getCommandsWorker?.Dispose();
+            SpinWait.SpinUntil(() => getCommandsWorker?.IsRunning != true);
+            client?.Dispose();
 
             StopDelayedCommandWorker();
             lock (delayedCommandsSync)
