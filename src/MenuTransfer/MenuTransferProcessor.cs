@@ -533,9 +533,10 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                 throw new ArgumentNullException(nameof(menuSnapshot));
             }
 
-            // Must run before the first attempt. It aborts any older loop that is waiting in its
-            // retry delay.
-            var oldSendCts = Interlocked.Exchange(ref _sendCts, new CancellationTokenSource());
+            // Must run before the first attempt. It aborts any older loop, in its retry delay or
+            // after its current attempt, since each loop checks only its own source.
+            var sendCts = new CancellationTokenSource();
+            var oldSendCts = Interlocked.Exchange(ref _sendCts, sendCts);
             oldSendCts?.Cancel();
             oldSendCts?.Dispose();
 
@@ -547,8 +548,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                 attempt++;
                 try
                 {
-                    // A null token source counts as cancelled.
-                    if (_sendCts?.IsCancellationRequested ?? true)
+                    if (sendCts.IsCancellationRequested)
     
                     {
                         return false;
@@ -589,7 +589,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                     _logger.Error($"Error on sending menu by '{reason}' on {attempt}/{Settings.Default.menu_upload_retries} attempt", exception);
                 }
 
-                if (_sendCts?.IsCancellationRequested ?? true)
+                if (sendCts.IsCancellationRequested)
                 {
                     return false;
                 }
@@ -617,7 +617,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                     _logger.Info($"Wait {TimeSpan.FromMilliseconds(delayMilliseconds)} ms before next attempt to send menu");
                     // Blocks this worker thread. Cancellation by a newer send or by dispose throws
                     // here and ends the loop with false.
-                    Task.Delay(delayMilliseconds, _sendCts.Token).GetAwaiter().GetResult();
+                    Task.Delay(delayMilliseconds, sendCts.Token).GetAwaiter().GetResult();
                 }
                 catch (Exception delayException)
                 {

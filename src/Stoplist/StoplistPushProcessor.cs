@@ -251,9 +251,11 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
         {
             if (stoplistSnapshot == null) throw new ArgumentNullException(nameof(stoplistSnapshot));
 
-            // Cancels the token an earlier send may be waiting on, so its backoff delay throws and
-            // that loop returns false. Only the newest snapshot keeps retrying.
-            var cts = Interlocked.Exchange(ref _sendCts, new CancellationTokenSource());
+            // Cancels the token an earlier send checks and may be waiting on, so its backoff delay
+            // throws or its next check ends that loop with false. Only the newest snapshot keeps
+            // retrying.
+            var sendCts = new CancellationTokenSource();
+            var cts = Interlocked.Exchange(ref _sendCts, sendCts);
             cts?.Cancel();
             cts?.Dispose();
 
@@ -265,8 +267,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 retryCount++;
                 try
                 {
-                    // A null source counts as cancelled, so the loop stops.
-                    if (_sendCts?.IsCancellationRequested ?? true)
+                    if (sendCts.IsCancellationRequested)
                         return false;
 
                     // The snapshot and its timestamp stay the same across attempts, but each
@@ -308,7 +309,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                     _logger.Error($"Error on sending stoplist by '{reason}' on {retryCount}/{Properties.Settings.Default.stopList_push_retries} attempt", e);
                 }
 
-                if (_sendCts?.IsCancellationRequested ?? true)
+                if (sendCts.IsCancellationRequested)
                     return false;
 
                 // The count includes the first attempt, so a setting of 0 or 1 means a single try
@@ -332,7 +333,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 try
                 {
                     _logger.Info($"Wait {TimeSpan.FromMilliseconds(delay)} ms before next attempt to send stoplist");
-                    Task.Delay(delay, _sendCts.Token)
+                    Task.Delay(delay, sendCts.Token)
                         .GetAwaiter()
                         .GetResult();
                 }

@@ -136,6 +136,43 @@ namespace Resto.Front.Api.ZenbeNo.Tests
             }
         }
 
+        [Fact]
+        public void ANewerSend_EndsTheRetriesOfTheMenuAndStopListSendsCaughtInTheirAttempt()
+        {
+            var log = Watch.LogLength();
+            // The service is out of reach: each attempt fails and waits 1 s to retry.
+            using (var plugin = new PluginHarness(cloud, configure: s =>
+            {
+                s["cloudSettings_Url"] = "http://cloud.test:1";
+                s.saved_websocket_server = "ws://cloud.test:1";
+                s.menu_upload_debounce_ms = s.stopList_push_debounce_ms = s.start_upload_random_delay_min = 0;
+                s.menu_upload_retry_delay_sec = s.stopList_push_retry_delay_sec = 1;
+            }))
+            {
+                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("Menu upload is disabled")));
+                PluginSettings.Default.menu_upload_enabled = PluginSettings.Default.stopList_push_enabled = true;
+                // The sends on request are held after their first attempt while the opening sends start.
+                var held = new HeldLog(plugin.Front.Log, "by 'Request' on 1/", 2);
+                PluginContext.Setup(PluginContext.Operations, PluginContext.Notifications, held, PluginContext.Integration);
+                try
+                {
+                    Assert.True(plugin.Service<MenuTransferProcessor>("menuTransferProvider").TrySendMenu(out _)
+                        && plugin.Service<StoplistPushProcessor>("stoplistProvider").TrySendStoplist(out _));
+                    Assert.True(held.Reached.Wait(TimeSpan.FromSeconds(15)));
+                    plugin.Front.CloseCafeSession();
+                    plugin.Front.OpenCafeSession();
+                    Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("send menu by 'CafeSessionOpened' on 1/") && Watch.LogSince(log).Contains("send stoplist by 'CafeSessionOpened' on 1/")));
+                    held.Release.Set();
+                    Assert.False(Watch.Until(() => Watch.LogSince(log).Contains("by 'Request' on 2/"), 4), "An earlier send kept retrying beside the newer one");
+                }
+                finally
+                {
+                    held.Release.Set();
+                    PluginContext.Setup(PluginContext.Operations, PluginContext.Notifications, plugin.Front.Log, PluginContext.Integration);
+                }
+            }
+        }
+
         /// <summary>The front's log, holding each thread that writes a warning with the given text until released.</summary>
         private sealed class HeldLog : ILog
         {
