@@ -17,6 +17,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
         private Action action;
         private CancellationTokenSource tokenSource;
         private CancellationToken token;
+        private readonly object tokenSourceSync = new object();
 
         public bool IsRunning => running > 0;
         public int CheckInterval { get; private set; }
@@ -97,10 +98,14 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
             }, token).ContinueWith(x =>
             {
                 // Runs when the loop ends, and also if the task was cancelled before it started;
-                // only then does IsRunning turn false.
-                tokenSource?.Dispose();
-                _logger.SignedInfo($"Action: {actionName} completed");
-                tokenSource = null;
+                // only then does IsRunning turn false. The lock keeps a stop from cancelling the
+                // source between its disposal and the clearing of the field.
+                lock (tokenSourceSync)
+                {
+                    tokenSource?.Dispose();
+                    _logger.SignedInfo($"Action: {actionName} completed");
+                    tokenSource = null;
+                }
                 Interlocked.CompareExchange(ref running, 0, 1);
             });
         }
@@ -115,7 +120,8 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
         {
             _logger.SignedInfo($"Action: {actionName}");
             // Only requests a stop; IsRunning stays true until the continuation has run.
-            tokenSource?.Cancel();
+            lock (tokenSourceSync)
+                tokenSource?.Cancel();
         }
 
         public void Dispose()

@@ -683,13 +683,15 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
             // gets sent. The session-opened send is never debounced.
             if (reason != MenuTransferReason.CafeSessionOpened && Settings.Default.menu_upload_debounce_ms > 0)
             {
-                _delayedSendTimer?.Change(-1, -1);
-                _delayedSendTimer?.Dispose();
-                Interlocked.Exchange(ref _delayedSendTimer, new Timer(
+                // The timer that the exchange takes out is the one stopped, so a timer set by a
+                // concurrent call is never left running.
+                var previousTimer = Interlocked.Exchange(ref _delayedSendTimer, new Timer(
                     _ => SendMenuInternal(reason),
                     null,
                     Settings.Default.menu_upload_debounce_ms,
                     -1));
+                previousTimer?.Change(-1, -1);
+                previousTimer?.Dispose();
 
                 description = $"Send menu delayed by debounce settings for {Settings.Default.menu_upload_debounce_ms} ms, waiting for possible new changes";
                 _logger.Info(description);

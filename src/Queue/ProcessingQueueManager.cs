@@ -187,7 +187,10 @@ namespace Resto.Front.Api.ZenbeNo.Queue
         /// </summary>
         public Guid Enqueue(TKey key, T data, bool isReplaceable = false)
         {
-            return GetOrCreateQueue(key).Enqueue(data, isReplaceable);
+            // The lookup and the add share the lock that a detach takes, so the item never goes
+            // into a queue that was emptied and detached in between.
+            lock (sync)
+                return GetOrCreateQueue(key).Enqueue(data, isReplaceable);
         }
 
         /// <summary>
@@ -543,26 +546,26 @@ namespace Resto.Front.Api.ZenbeNo.Queue
             Dictionary<TKey, IReadOnlyList<QueueItem<T>>> snapshot;
             var itemCount = 0;
 
-            // The snapshot needs sync and the write needs only storageSync, so concurrent writes
-            // run one at a time.
+            // The write stays under sync with its snapshot, so concurrent saves write in the order
+            // of their snapshots and an older one never overwrites a newer one.
             lock (sync)
             {
                 snapshot = GetItemsSnapshot();
                 foreach (var pair in snapshot)
                     itemCount += pair.Value.Count;
-            }
 
-            lock (storageSync)
-            {
-                try
+                lock (storageSync)
                 {
-                    storage.Save(snapshot);
-                    _logger.Info($"Queues saved to storage, {snapshot.Count} queue(s), " +
-                                 $"{itemCount} item(s) total");
-                }
-                catch (Exception exc)
-                {
-                    _logger.Error("Error on saving queues to storage", exc);
+                    try
+                    {
+                        storage.Save(snapshot);
+                        _logger.Info($"Queues saved to storage, {snapshot.Count} queue(s), " +
+                                     $"{itemCount} item(s) total");
+                    }
+                    catch (Exception exc)
+                    {
+                        _logger.Error("Error on saving queues to storage", exc);
+                    }
                 }
             }
         }
@@ -594,12 +597,12 @@ namespace Resto.Front.Api.ZenbeNo.Queue
                     else
                         SaveDelay();
                 }
-            }
 
-            // The detach happens after the lock block; DetachQueue takes the lock itself and
-            // re-checks the instance.
-            if (queueToDetach != null && DetachQueue(key, queueToDetach))
-                _logger.Info($"Empty queue '{key}' removed, {QueueCount} queue(s) left");
+                // The detach happens inside the lock block, so no Enqueue can add to the queue
+                // between the empty check and the detach; DetachQueue re-checks the instance.
+                if (queueToDetach != null && DetachQueue(key, queueToDetach))
+                    _logger.Info($"Empty queue '{key}' removed, {QueueCount} queue(s) left");
+            }
         }
 
         private bool IsCurrentQueue(TKey key, object sender, out ProcessingQueue<T> queue)

@@ -391,12 +391,14 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             // restarts the window, so a burst of changes produces one send after the last change.
             if (reason != StopListPushReason.CafeSessionOpened && Properties.Settings.Default.stopList_push_debounce_ms > 0)
             {
-                _delayedSendTimer?.Change(Timeout.Infinite, Timeout.Infinite);
-                _delayedSendTimer?.Dispose();
-                Interlocked.Exchange(ref _delayedSendTimer, new Timer(_ =>
+                // The timer that the exchange takes out is the one stopped, so a timer set by a
+                // concurrent call is never left running.
+                var previousTimer = Interlocked.Exchange(ref _delayedSendTimer, new Timer(_ =>
                 {
                     SendStoplistInternal(reason);
                 }, null, Properties.Settings.Default.stopList_push_debounce_ms, Timeout.Infinite));
+                previousTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                previousTimer?.Dispose();
 
                 description = $"Send stop list delayed by debounce settings for {Properties.Settings.Default.stopList_push_debounce_ms} ms, waiting for possible new changes";
                 _logger.Info(description);
