@@ -71,6 +71,18 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 var other = NewOrder(table, Product(plugin.Front, "Tea"));
                 Assert.Equal("SUM_MISMATCH", plugin.Run("PAY_AND_CLOSE", new { orderId = other.Id, sum = 50 }).Value<string>("errorCode"));
                 Assert.Empty(PluginContext.Operations.GetOrderById(other.Id).Payments);
+
+                // The burger is sold at another cash register: the order is split in two, each part
+                // paid and closed; the discount covers the rest of the last part.
+                var splitTable = plugin.Front.Sections[0].Tables[2];
+                Product(plugin.Front, "Burger").PointOfSale = new PointOfSale { Name = "Kitchen register" };
+                var split = NewOrder(splitTable, Product(plugin.Front, "Tea"), Product(plugin.Front, "Burger"));
+                var splitPaid = plugin.Run("PAY_AND_CLOSE", new { orderId = split.Id, sum = 340, discount = 20 });
+
+                Assert.True(splitPaid.Value<bool>("success"), splitPaid.ToString());
+                var parts = PluginContext.Operations.GetOrders(false, false).Where(o => o.Tables.Contains(splitTable)).OrderBy(o => o.Number);
+                Assert.Equal(new[] { "Closed 60 0", "Closed 280 20" }, parts.Select(o =>
+                    $"{o.Status} {o.Payments.Where(p => p.Type.Id == ZenbeNo.PaymentType.Id).Sum(p => p.Sum)} {o.Payments.Where(p => p.Type.Id == ZenbeNo.DiscountType.Id).Sum(p => p.Sum)}"));
             }
         }
 

@@ -253,7 +253,7 @@ public class PayAndCloseCommandHandler(
 
                     // Each part takes as much of the remaining request sum as it still lacks.
                     // Example: sum 10000, parts of 6000 and 4000 gives 6000 then 4000. If the sum
-                    // runs out, later parts get 0 and no payment is added to them.
+                    // runs out, later parts get 0 and no payment of the sum is added to them.
                     decimal paid_sum = Math.Min(data.sum,
                         new_order.ResultSum - new_order.Payments.Sum(a => a.Sum));
                     _logger.Info($"AddExternalPaymentItem {paid_sum}", nameof(Handle));
@@ -285,6 +285,39 @@ public class PayAndCloseCommandHandler(
                                 customer: null)
                         );
 
+                        new_order_with_payment = PluginContext.Operations.GetOrderById(
+                            new_order.Id
+                        );
+                    }
+
+                    // The discount covers what the part still lacks after the sum, under the
+                    // discount type. Example: sum 280 and discount 20 over a part of 300.
+                    decimal paid_discount = Math.Min(data.discount,
+                        new_order.ResultSum - new_order.Payments.Sum(a => a.Sum) - paid_sum);
+                    if (paid_discount > 0)
+                    {
+                        TryExecuteOperationWithIOperationServiceFallback(
+                            order_id,
+                            operationService,
+                            operService => operService.AddExternalPaymentItem(
+                                sum: paid_discount,
+                                excludeFromReports: false,
+                                additionalData: new ExternalPaymentItemAdditionalData
+                                {
+                                    CustomData = JsonConvert.SerializeObject(
+                                        PaymentDataHelper.Create(
+                                            uuid: request.id,
+                                            name: checkResult?.PointOfSale?.Name
+                                        )
+                                    )
+                                },
+                                organizationDetailsInfo: null,
+                                paymentType: discountType,
+                                order: PluginContext.Operations.GetOrderById(new_order.Id),
+                                credentials: CredentialsHelper.GetCredentials(),
+                                customer: null)
+                        );
+                        data.discount -= paid_discount;
                         new_order_with_payment = PluginContext.Operations.GetOrderById(
                             new_order.Id
                         );

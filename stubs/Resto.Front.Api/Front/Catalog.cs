@@ -29,6 +29,8 @@ namespace Resto.Front.Api.StandIn
         public IReadOnlyList<ISimpleModifier> SimpleModifiers { get; set; } = new ISimpleModifier[0];
         public IReadOnlyList<IGroupModifier> GroupModifiers { get; set; } = new IGroupModifier[0];
         public List<IProductSize> DisabledSizes { get; } = new List<IProductSize>();
+        /// <summary>The cash register that sells it; null: the terminal's.</summary>
+        public PointOfSale PointOfSale { get; set; }
 
         public IReadOnlyList<IRestaurantSection> GetIncludedInMenuSections() => MenuSections;
         public IReadOnlyList<ISimpleModifier> GetSimpleModifiers() => SimpleModifiers;

@@ -12,6 +12,7 @@ using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors;
+using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 
@@ -140,10 +141,36 @@ namespace Resto.Front.Api.StandIn
                 delivery.Status = OrderStatus.Deleted;
             });
 
-        /// <summary>The group has one cash register per terminal: no order needs a split.</summary>
-        public CheckSplitResultDto NeedToSplitOrderBeforePayment(IOrder order) => new CheckSplitResultDto { PointOfSale = Terminal.PointOfSale };
+        /// <summary>The cash register of an item: its product's, else the terminal's.</summary>
+        private PointOfSale Register(CookingItem item) => ((item as ProductItem)?.Product as Product)?.PointOfSale ?? Terminal.PointOfSale;
 
-        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials) => new[] { GetOrderById(order.Id) };
+        /// <summary>An order whose items are sold at more than one cash register needs a split.</summary>
+        public CheckSplitResultDto NeedToSplitOrderBeforePayment(IOrder order)
+        {
+            var registers = front.Order(order.Id).items.Where(i => !i.Deleted).Select(Register).Distinct().ToList();
+            return registers.Count > 1
+                ? new CheckSplitResultDto { CheckSplitRequiredResult = CheckSplitRequiredResult.Required }
+                : new CheckSplitResultDto { PointOfSale = registers.FirstOrDefault() ?? Terminal.PointOfSale };
+        }
+
+        /// <summary>The order keeps the items of its first cash register; those of each other one move to a new order.</summary>
+        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials)
+        {
+            var session = new EditSession();
+            var parts = new List<IOrderStub> { order };
+            foreach (var ids in front.Order(order.Id).items.Where(i => !i.Deleted).GroupBy(Register).Skip(1).Select(g => g.Select(i => i.Id).ToList()))
+            {
+                var part = new Order { tables = order.Tables.ToList(), Waiter = order.Waiter, Status = order.Status };
+                parts.Add(part);
+                session.Changes.Add(work =>
+                {
+                    work(part).items.AddRange(work(order).items.Where(i => ids.Contains(i.Id)));
+                    work(order).items.RemoveAll(i => ids.Contains(i.Id));
+                });
+            }
+            var submitted = front.Submit(this, session);
+            return parts.Select(submitted.GetOrder).ToList();
+        }
 
         // Edit sessions
         public IEditSession CreateEditSession() => new EditSession();
