@@ -506,6 +506,23 @@ namespace Resto.Front.Api.ZenbeNo
                                                     ));
                                                 }
 
+                                                // The discount covers what the part still lacks
+                                                // after the sum, under the discount type.
+                                                var paid_discount = Math.Min(data.discount, new_order.ResultSum - new_order.Payments.Sum(a => a.Sum) - paid_sum);
+                                                if (paid_discount > 0)
+                                                {
+                                                    TryExecuteOperationWithIOperationServiceFallback(orderId, operService, os => os.AddExternalPaymentItem(
+                                                        paid_discount,
+                                                        false,
+                                                        new ExternalPaymentItemAdditionalData { CustomData = JsonConvert.SerializeObject(new PaymentData { id = request.id, name = check_result?.PointOfSale?.Name }) },
+                                                        null,
+                                                        discount_type,
+                                                        PluginContext.Operations.GetOrderById(new_order.Id),
+                                                        CredentialsHelper.GetCredentials()
+                                                    ));
+                                                    data.discount -= paid_discount;
+                                                }
+
                                                 // Reduced even when paid_sum is 0, which leaves it
                                                 // unchanged, so the next part sees only what is
                                                 // left.
@@ -531,8 +548,8 @@ namespace Resto.Front.Api.ZenbeNo
                                                         response.errorCode = WebSocketErrorCode.ORDER_BLOCKED;
                                                         PluginContext.Operations.AddErrorMessage($"ObdatecQR - заказ заблокирован. Необходимо выйти из заказа.", "ObdatecQR");
                                                         // A held part is skipped and the loop moves on to
-                                                        // the next part. The success and data set after the
-                                                        // loop then replace this error response.
+                                                        // the next part. The ORDER_BLOCKED answer stays
+                                                        // after the loop.
                                                         continue;
                                                     }
                                                     catch (Resto.Front.Api.Exceptions.PaymentActionFailedException pe)
@@ -567,7 +584,7 @@ namespace Resto.Front.Api.ZenbeNo
                                             // status and its remainder truncated to whole units.
                                             // For example, 250.90 left is reported as 250.
                                             order = PluginContext.Operations.GetOrderById(data.orderId);
-                                            response.success = true;
+                                            response.success = response.errorCode != WebSocketErrorCode.ORDER_BLOCKED;
                                             response.data = new { order = order.Id, status = order.Status.ToString(), sum = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum), crmId = CrmId };
 
                                         }
