@@ -38,7 +38,7 @@ namespace Resto.Front.Api.ZenbeNo
         public bool CanPaySilently(decimal sum, Guid? orderId, Guid paymentTypeId, IPaymentDataContext context)
         {
             var currentOrderId = (CurrentScreen as IOrderPayScreen)?.Order.Id;
-            if (currentOrderId == orderId.Value)
+            if (orderId.HasValue && currentOrderId == orderId.Value)
             {
                 return false;
             }

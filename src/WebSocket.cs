@@ -850,7 +850,8 @@ namespace Resto.Front.Api.ZenbeNo
 
                         // Completes a payment that is waiting on a pay screen. It sets the paid
                         // sum, then blocks this handler, and with it the whole receive loop, until
-                        // the screen clears wait_for_payment.
+                        // the screen clears wait_for_payment, for two minutes at most: the
+                        // processor's own limit.
                         case Methods.CLOSE_CURRENT_ORDER:
                             {
                                 var data = ((JToken)request.data).ToObject<PaymentRequest>();
@@ -867,7 +868,8 @@ namespace Resto.Front.Api.ZenbeNo
                                     }
                                     orderId = screen.Order.Id;
                                     ObdatecPaymentProcessor.OrderPayInfo.paid = data.sum;
-                                    while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
+                                    var waitUntil = DateTime.Now.AddMinutes(2);
+                                    while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment && DateTime.Now < waitUntil)
                                     {
                                         Thread.Sleep(100);
                                     }
@@ -877,7 +879,9 @@ namespace Resto.Front.Api.ZenbeNo
                                     Thread.Sleep(1000);
                                     var order = PluginContext.Operations.GetOrderById(orderId);
                                     response.data = new PaymentResponse { paidOrderId = order.Id, orderStatus = order.Status.ToString(), sumToPay = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum), crmId = CrmId };
-                                    response.success = true;
+                                    // As for a remote terminal, success means nothing is left to pay.
+                                    response.success = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum) == 0;
+                                    response.description = response.success ? "Успешно" : "Оплата не прошла";
                                 }
                                 else
                                 {

@@ -292,7 +292,7 @@ namespace Resto.Front.Api.ZenbeNo
 
         /// <summary>
         /// Hands the paid sum to the processor and then blocks the calling thread until the
-        /// processor stops waiting. There is no timeout, so this call can wait indefinitely.
+        /// processor stops waiting, for two minutes at most: the processor's own limit.
         /// </summary>
         private string Payment((string message, string, int, Guid) ctx)
         {
@@ -300,7 +300,8 @@ namespace Resto.Front.Api.ZenbeNo
             if (!(CurrentScreen is IOrderPayScreen screen))
                 throw new Exception("The order does not exist.");
             ObdatecPaymentProcessor.OrderPayInfo.paid = request.sum;
-            while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
+            var waitUntil = DateTime.Now.AddMinutes(2);
+            while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment && DateTime.Now < waitUntil)
             {
                 Thread.Sleep(100);
             }

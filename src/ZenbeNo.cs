@@ -315,9 +315,11 @@ namespace Resto.Front.Api.ZenbeNo
             if (!(CurrentScreen is IOrderPayScreen screen))
                 throw new Exception($"The order does not exist.");
             ObdatecPaymentProcessor.OrderPayInfo.paid = request.sum;
-            // Blocks the calling thread, checking every 100 ms, until wait_for_payment is cleared.
-            // If the flag is already false, the loop is skipped.
-            while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
+            // Blocks the calling thread, checking every 100 ms, until wait_for_payment is cleared,
+            // for two minutes at most: the processor's own limit. If the flag is already false, the
+            // loop is skipped.
+            var waitUntil = DateTime.Now.AddMinutes(2);
+            while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment && DateTime.Now < waitUntil)
             {
                 Thread.Sleep(100);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.StandIn;
@@ -120,6 +121,8 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 {
                     ZenbeNo.CurrentScreen = new OrderPayScreen(order);
                     Assert.Empty(plugin.Run("GET_CURRENT_ORDER", new { })["data"]["order"]);
+                    // Only the order on the pay screen is paid by QR; a payment with no order is silent.
+                    Assert.True(new ObdatecPaymentProcessor().CanPaySilently(10, null, ZenbeNo.PaymentType.Id, null));
 
                     // The QR payment's Pay waits for the payment with these flags.
                     ObdatecPaymentProcessor.OrderPayInfo = new OrderPaymentInformation { wait_for_payment = true };
@@ -129,7 +132,21 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                     Assert.Equal(160, current["data"]["order"].Value<decimal>("sum"));
                     Assert.True(ObdatecPaymentProcessor.OrderPayInfo.payment_started);
 
+                    // A sum that does not cover the order: the QR payment fails and nothing is paid.
                     var processor = new Thread(() => PayAsTheQrPaymentDoes(order.Id));
+                    processor.Start();
+                    var partly = plugin.Run("CLOSE_CURRENT_ORDER", new { sum = 100 });
+                    processor.Join();
+                    Assert.Equal(new[] { "False", "PAYMENT_ERROR", "160" }, new[] { partly.Value<string>("success"), partly.Value<string>("errorCode"), partly["data"].Value<string>("sumToPay") });
+
+                    // A payment that never ends: the command gives up after the processor's two minutes.
+                    ObdatecPaymentProcessor.OrderPayInfo = new OrderPaymentInformation { wait_for_payment = true };
+                    var waiting = Task.Run(() => plugin.Run("CLOSE_CURRENT_ORDER", new { sum = 160 }));
+                    Assert.True(waiting.Wait(TimeSpan.FromMinutes(3)), "CLOSE_CURRENT_ORDER still waits");
+                    Assert.Equal("PAYMENT_ERROR", waiting.Result.Value<string>("errorCode"));
+
+                    ObdatecPaymentProcessor.OrderPayInfo = new OrderPaymentInformation { wait_for_payment = true };
+                    processor = new Thread(() => PayAsTheQrPaymentDoes(order.Id));
                     processor.Start();
                     var closed = plugin.Run("CLOSE_CURRENT_ORDER", new { sum = 160 });
                     processor.Join();
@@ -148,13 +165,17 @@ namespace Resto.Front.Api.ZenbeNo.Tests
 
         /// <summary>
         /// The part of ObdatecPaymentProcessor.Pay, which needs WPF: once the paid sum is set, it
-        /// returns, the front processes the payment and closes the order, and the waiting ends.
+        /// returns if the sum is what the order owes, the front processes the payment and closes
+        /// the order, and the waiting ends; another sum fails the payment.
         /// </summary>
         private static void PayAsTheQrPaymentDoes(Guid orderId)
         {
             try
             {
                 if (!WaitFor(() => ObdatecPaymentProcessor.OrderPayInfo.paid > 0))
+                    return;
+                var owed = PluginContext.Operations.GetOrderById(orderId);
+                if (Math.Abs(ObdatecPaymentProcessor.OrderPayInfo.paid - (owed.ResultSum - owed.ProcessedPaymentsSum)) >= 1)
                     return;
                 ObdatecPaymentProcessor.OrderPayInfo.payment_succesful = true;
                 var operations = PluginContext.Operations;

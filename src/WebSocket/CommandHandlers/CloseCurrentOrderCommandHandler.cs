@@ -48,9 +48,10 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
 
                     orderId = orderPayScreen.Order.Id;
                     ObdatecPaymentProcessor.OrderPayInfo.paid = paymentRequest.sum;
-                    // This loop blocks the thread with no time limit. It ends only when the
-                    // payment processor clears wait_for_payment.
-                    while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
+                    // This loop blocks the thread until the payment processor clears
+                    // wait_for_payment, for two minutes at most: the processor's own limit.
+                    var waitUntil = DateTime.Now.AddMinutes(2);
+                    while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment && DateTime.Now < waitUntil)
                     {
                         Thread.Sleep(100);
                     }
@@ -67,10 +68,11 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                         return result;
                     }
 
-                    result.success = true;
-                    result.description = "Success";
-                    // The local branch reports success whatever remains to pay. The fraction is
-                    // dropped, so ResultSum 1500.75 minus 1000 paid gives 500.
+                    // As for a remote terminal, success requires exactly zero left to pay. The
+                    // fraction is dropped, so ResultSum 1500.75 minus 1000 paid gives 500.
+                    result.success = Math.Truncate(newOrder.ResultSum - newOrder.ProcessedPaymentsSum) == decimal.Zero;
+                    result.description = result.success ? "Success" : "Payment failed";
+                    result.errorCode = !result.success ? "PAYMENT_ERROR" : null;
                     result.data = new PaymentResponse
                     {
                         paidOrderId = newOrder.Id,
