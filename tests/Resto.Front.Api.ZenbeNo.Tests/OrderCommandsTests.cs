@@ -91,13 +91,14 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 var teaPosition = created["data"]["items"].First(i => i.Value<string>("name") == "Tea").Value<string>("positionId");
                 var edited = plugin.Run("CREATE_ORDER", new
                 {
-                    orderId, delivery = true, customer, calculateDiscountsPause = 0,
+                    orderId, delivery = true, customer, calculateDiscountsPause = 0, comment = "Ring twice",
                     items = new[] { new { type = "Product", productId = tea.Id, amount = 3, positionId = teaPosition } }
                 });
 
                 Assert.True(edited.Value<bool>("success"), edited.ToString());
                 Assert.Equal(new[] { $"Tea 3 {teaPosition}" }, edited["data"]["items"].Select(i => $"{i["name"]} {i["quantity"]} {i["positionId"]}"));
                 Assert.Equal(3 * 60, PluginContext.Operations.GetOrderById(orderId).ResultSum);
+                Assert.Equal("Ring twice", PluginContext.Operations.GetOrderById(orderId).Comment);
                 Assert.Single(plugin.Front.Clients);
             }
         }

@@ -608,7 +608,8 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
         {
             try
             {
-                var originalComment = order.Comment;
+                // Read again: the order given may be the snapshot from before an edit of the comment.
+                var originalComment = TryExecuteOperationWithIOperationServiceFallback(order.Id, operationService, os => os.GetOrderById(order.Id)).Comment;
 
                 // нужно временно поменять комментарий, чтобы форсировать пересчет Discounts
                 TryExecuteOperationWithIOperationServiceFallback(order.Id, operationService, os =>
