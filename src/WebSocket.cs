@@ -1404,7 +1404,8 @@ namespace Resto.Front.Api.ZenbeNo
         {
             var station = request.data?.GetValue("station")?.ToString();
             // No station and no waiting pay screen: nothing is done here, and the caller goes on.
-            if (station == null)
+            // A station sent as JSON null reads as an empty string: no station either.
+            if (string.IsNullOrEmpty(station))
             {
                 if (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
                 {

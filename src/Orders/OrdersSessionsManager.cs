@@ -161,7 +161,8 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         {
             result = null;
             var station = request.data?.GetValue("station")?.ToString();
-            if (station == null)
+            // A station sent as JSON null reads as an empty string: no station either.
+            if (string.IsNullOrEmpty(station))
             {
                 // No station and no waiting pay screen: the caller goes on.
                 if (!ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)

@@ -42,6 +42,11 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 Assert.True(WaitFor(() => Comment(order.Id, "edit at the front")));
                 Assert.Equal("INVALID_INPUT", plugin.Run("BEGIN_PAYMENT", new { timeout = 60 }).Value<string>("errorCode"));
                 Assert.Equal("INVALID_INPUT", plugin.Run("CANCEL_PAYMENT", new { }).Value<string>("errorCode"));
+
+                // A station given as null is no station: the order is held here.
+                var noStation = plugin.Run("BEGIN_PAYMENT", new { orderId = order.Id, station = (string)null, timeout = 60 });
+                Assert.True(noStation.Value<bool>("success"), noStation.ToString());
+                Assert.True(WaitFor(() => sessions.GetOrderSession(order.Id) != null));
             }
         }
 
