@@ -906,7 +906,7 @@ namespace Resto.Front.Api.ZenbeNo
                                 var strTableId = request.data.GetValue("tableId")?.ToString();
                                 var strOrderId = request.data.GetValue("orderId")?.ToString();
                                 // Known status names map to order statuses. Any other value is
-                                // read as New.
+                                // read as New, and without a list only New orders are matched.
                                 var statusesString = request.data.GetValue("status")?.ToList()?.Select(
                                     x =>
                                     {
@@ -924,7 +924,7 @@ namespace Resto.Front.Api.ZenbeNo
                                                 return OrderStatus.New;
                                         };
                                     }
-                                );
+                                ) ?? new[] { OrderStatus.New };
 
                                 _logger.SignedInfo("Checking values");
 
