@@ -94,10 +94,11 @@ namespace Resto.Front.Api.ZenbeNo
                 callbackSemaphore?.Dispose();
                 // Only disposes the semaphores. Holds whose operation is still waiting on WaitOne
                 // end at their own timeout.
-                foreach (var sm in semaphores)
-                {
-                    sm.Value?.Dispose();
-                }
+                lock (semaphores)
+                    foreach (var sm in semaphores)
+                    {
+                        sm.Value?.Dispose();
+                    }
             }
             catch (Exception ex)
             {
@@ -129,7 +130,8 @@ namespace Resto.Front.Api.ZenbeNo
 
         /// <summary>
         /// One semaphore per held order. Releasing it ends the continuous operation that keeps the
-        /// order held. Keyed by order id, so one order can have only one hold.
+        /// order held. Keyed by order id, so one order can have only one hold. The receive loop and
+        /// the holds' threads share both maps: each access takes a lock on this one.
         /// </summary>
         private Dictionary<Guid, System.Threading.Semaphore> semaphores = new Dictionary<Guid, System.Threading.Semaphore>();
         /// <summary>
@@ -1082,7 +1084,10 @@ namespace Resto.Front.Api.ZenbeNo
 
                                 // An order already held by this plugin is refused rather than
                                 // having its hold renewed.
-                                if (blockedOrdersSessions.ContainsKey(orderId))
+                                bool held;
+                                lock (semaphores)
+                                    held = blockedOrdersSessions.ContainsKey(orderId);
+                                if (held)
                                 {
                                     response.success = false;
                                     response.errorCode = WebSocketErrorCode.ORDER_ALREADY_HOLDED;
@@ -1165,7 +1170,10 @@ namespace Resto.Front.Api.ZenbeNo
 
                                 // Cancelling an order that is not held still succeeds, so
                                 // repeating the request does no harm.
-                                if (!blockedOrdersSessions.ContainsKey(orderId))
+                                bool held;
+                                lock (semaphores)
+                                    held = blockedOrdersSessions.ContainsKey(orderId);
+                                if (!held)
                                 {
                                     response.success = true;
                                     response.description = $"crmId: {CrmId} Заказ уже разблокирован";
@@ -1453,30 +1461,34 @@ namespace Resto.Front.Api.ZenbeNo
             // Starts with no count, so WaitOne blocks until Release is called or the time runs
             // out.
             var sm = new System.Threading.Semaphore(0, 1);
-            semaphores.Add(order.Id, sm);
+            lock (semaphores)
+                semaphores.Add(order.Id, sm);
             PluginContext.Operations.ExecuteContinuousOperation(os =>
             {
                 os.ChangeOrderComment("Order editing by Obdatec...", order, CredentialsHelper.GetCredentials());
-                if (!blockedOrdersSessions.ContainsKey(order.Id))
-                {
-                    blockedOrdersSessions.Add(order.Id, os);
-                }
-                else
-                {
-                    blockedOrdersSessions[order.Id] = os;
-                }
+                lock (semaphores)
+                    if (!blockedOrdersSessions.ContainsKey(order.Id))
+                    {
+                        blockedOrdersSessions.Add(order.Id, os);
+                    }
+                    else
+                    {
+                        blockedOrdersSessions[order.Id] = os;
+                    }
 
                 // The session stays open, and the order stays held, until then.
                 sm.WaitOne(TimeSpan.FromSeconds(seconds));
 
                 // After a timeout the entry is still present and is cleaned up here. After
-                // UnblockOrder it is already gone, so nothing is disposed twice.
-                if (semaphores.TryGetValue(order.Id, out System.Threading.Semaphore blockSemaphore))
-                {
-                    blockSemaphore?.Dispose();
-                    semaphores.Remove(order.Id);
-                    blockedOrdersSessions.Remove(order.Id);
-                }
+                // UnblockOrder it is already gone, and a newer hold's entry is left alone, so
+                // nothing is disposed twice.
+                lock (semaphores)
+                    if (semaphores.TryGetValue(order.Id, out System.Threading.Semaphore blockSemaphore) && blockSemaphore == sm)
+                    {
+                        blockSemaphore?.Dispose();
+                        semaphores.Remove(order.Id);
+                        blockedOrdersSessions.Remove(order.Id);
+                    }
             });
         }
 
@@ -1486,25 +1498,26 @@ namespace Resto.Front.Api.ZenbeNo
         /// </summary>
         private void UnblockOrder(Guid id)
         {
-            if (semaphores.TryGetValue(id, out System.Threading.Semaphore sm))
-            {
-                try
+            lock (semaphores)
+                if (semaphores.TryGetValue(id, out System.Threading.Semaphore sm))
                 {
-                    // Release fails if the semaphore is already disposed or at its maximum count.
-                    // The error is logged and cleanup still runs.
-                    sm?.Release();
+                    try
+                    {
+                        // Release fails if the semaphore is already disposed or at its maximum count.
+                        // The error is logged and cleanup still runs.
+                        sm?.Release();
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.SignedError("Error", e);
+                    }
+                    finally
+                    {
+                        sm?.Dispose();
+                        semaphores.Remove(id);
+                        blockedOrdersSessions.Remove(id);
+                    }
                 }
-                catch (Exception e)
-                {
-                    _logger.SignedError("Error", e);
-                }
-                finally
-                {
-                    sm?.Dispose();
-                    semaphores.Remove(id);
-                    blockedOrdersSessions.Remove(id);
-                }
-            }
         }
 
         /// <summary>
@@ -1588,8 +1601,9 @@ namespace Resto.Front.Api.ZenbeNo
         /// </summary>
         private IOperationService GetOperationServiceFromSessionsOrDefault(Guid orderId)
         {
-            if (blockedOrdersSessions.TryGetValue(orderId, out IOperationService res) && (res != null))
-                return res;
+            lock (semaphores)
+                if (blockedOrdersSessions.TryGetValue(orderId, out IOperationService res) && (res != null))
+                    return res;
             return PluginContext.Operations;
         }
 
