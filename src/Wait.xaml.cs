@@ -62,6 +62,8 @@ namespace Resto.Front.Api.ZenbeNo
                     break;
                 }
             }
+            foreach (Process item in processes)
+                item.Dispose();
             if (wHandle != IntPtr.Zero)
             {
                 RECT rct;

@@ -98,6 +98,8 @@ namespace Resto.Front.Api.ZenbeNo
                     }
                 }
             }
+            foreach (var pr in processes)
+                pr.Dispose();
             if (phandle != IntPtr.Zero)
             {
                 NativeMethods.GetWindowRect(phandle, out RECT rect);

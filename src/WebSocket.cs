@@ -91,6 +91,7 @@ namespace Resto.Front.Api.ZenbeNo
                 source.Dispose();
 
                 Close();
+                ws_native?.Dispose();
                 callbackSemaphore?.Dispose();
                 // Only disposes the semaphores. Holds whose operation is still waiting on WaitOne
                 // end at their own timeout.
@@ -236,6 +237,7 @@ namespace Resto.Front.Api.ZenbeNo
             // Collects the fragments of one text message until EndOfMessage. It is cleared only
             // after a full message has been handled.
             string message = "";
+            var decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -274,9 +276,11 @@ namespace Resto.Front.Api.ZenbeNo
                         }
                         else if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            // A multi-byte UTF-8 character split across two fragments decodes
-                            // wrongly, because each fragment is decoded on its own.
-                            message += Encoding.UTF8.GetString(buffer.Take(result.Count).ToArray());
+                            // The one decoder keeps a multi-byte UTF-8 character split across
+                            // two fragments whole.
+                            var chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
+                            decoder.GetChars(buffer.Array, 0, result.Count, chars, 0);
+                            message += new string(chars);
                             _logger.SignedInfo($"Receive: ({result.EndOfMessage.ToString()}): {message}");
                             if (result.EndOfMessage)
                             {

@@ -62,6 +62,8 @@ namespace Resto.Front.Api.ZenbeNo.Views
 					}
 				}
 			}
+			foreach (var runningProcess in runningProcesses)
+				runningProcess.Dispose();
 
 			if (hWnd != IntPtr.Zero)
 			{

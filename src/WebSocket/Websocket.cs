@@ -74,6 +74,7 @@ public class Websocket : IDisposable
             this.source.Cancel();
             this.source.Dispose();
             this.Close();
+            this._ws_native?.Dispose();
             this.callbackSemaphore?.Dispose();
         }
         catch (Exception ex) 
@@ -206,8 +207,9 @@ public class Websocket : IDisposable
     {
         _logger.Info("Start listen socket");
         // Text frames are appended until EndOfMessage, so a message split across frames is handled
-        // once as a whole.
+        // once as a whole. The one decoder keeps a character split between two frames whole.
         string fullMessage = "";
+        var decoder = Encoding.UTF8.GetDecoder();
 
         while (true)
         {
@@ -243,7 +245,9 @@ public class Websocket : IDisposable
                     }
                     else if (result.MessageType == WebSocketMessageType.Text)
                     {
-                        fullMessage += Encoding.UTF8.GetString(newBuffer.Take(result.Count).ToArray());
+                        var chars = new char[decoder.GetCharCount(newBuffer.Array, 0, result.Count)];
+                        decoder.GetChars(newBuffer.Array, 0, result.Count, chars, 0);
+                        fullMessage += new string(chars);
                         _logger.Info("Receive: (" + result.EndOfMessage.ToString() + "): " + fullMessage);
 
                         // Messages are handled one at a time; the next receive waits for the
