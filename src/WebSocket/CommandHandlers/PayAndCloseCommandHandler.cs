@@ -430,7 +430,7 @@ public class PayAndCloseCommandHandler(
                     try
                     {
                         _logger.Info($"Delete payment: {p.Type.Name}", nameof(Handle));
-                        PluginContext.Operations.DeletePaymentItem(
+                        operationService.DeletePaymentItem(
                             p,
                             PluginContext.Operations.GetOrderById(
                                 order.Id
@@ -444,7 +444,7 @@ public class PayAndCloseCommandHandler(
                         {
                             _logger.Error("Error while deleting payment, trying to delete external payment", e, "Handle");
                             _logger.Info($"Delete external payment: {p.Type.Name}", nameof(Handle));
-                            PluginContext.Operations.DeleteExternalPaymentItem(
+                            operationService.DeleteExternalPaymentItem(
                                 p,
                                 PluginContext.Operations.GetOrderById(
                                     order.Id
