@@ -614,7 +614,7 @@ namespace Resto.Front.Api.ZenbeNo
                                                     try
                                                     {
                                                         _logger.SignedInfo($"Delete: {processingPayment.Type.Name}");
-                                                        PluginContext.Operations.DeletePaymentItem(processingPayment, PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
+                                                        operService.DeletePaymentItem(processingPayment, PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
                                                     }
                                                     catch (Exception e)
                                                     {
