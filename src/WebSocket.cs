@@ -91,13 +91,15 @@ namespace Resto.Front.Api.ZenbeNo
                 source.Dispose();
 
                 Close();
+                ws_native?.Dispose();
                 callbackSemaphore?.Dispose();
                 // Only disposes the semaphores. Holds whose operation is still waiting on WaitOne
                 // end at their own timeout.
-                foreach (var sm in semaphores)
-                {
-                    sm.Value?.Dispose();
-                }
+                lock (semaphores)
+                    foreach (var sm in semaphores)
+                    {
+                        sm.Value?.Dispose();
+                    }
             }
             catch (Exception ex)
             {
@@ -129,7 +131,8 @@ namespace Resto.Front.Api.ZenbeNo
 
         /// <summary>
         /// One semaphore per held order. Releasing it ends the continuous operation that keeps the
-        /// order held. Keyed by order id, so one order can have only one hold.
+        /// order held. Keyed by order id, so one order can have only one hold. The receive loop and
+        /// the holds' threads share both maps: each access takes a lock on this one.
         /// </summary>
         private Dictionary<Guid, System.Threading.Semaphore> semaphores = new Dictionary<Guid, System.Threading.Semaphore>();
         /// <summary>
@@ -234,6 +237,7 @@ namespace Resto.Front.Api.ZenbeNo
             // Collects the fragments of one text message until EndOfMessage. It is cleared only
             // after a full message has been handled.
             string message = "";
+            var decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -272,9 +276,11 @@ namespace Resto.Front.Api.ZenbeNo
                         }
                         else if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            // A multi-byte UTF-8 character split across two fragments decodes
-                            // wrongly, because each fragment is decoded on its own.
-                            message += Encoding.UTF8.GetString(buffer.Take(result.Count).ToArray());
+                            // The one decoder keeps a multi-byte UTF-8 character split across
+                            // two fragments whole.
+                            var chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
+                            decoder.GetChars(buffer.Array, 0, result.Count, chars, 0);
+                            message += new string(chars);
                             _logger.SignedInfo($"Receive: ({result.EndOfMessage.ToString()}): {message}");
                             if (result.EndOfMessage)
                             {
@@ -506,6 +512,23 @@ namespace Resto.Front.Api.ZenbeNo
                                                     ));
                                                 }
 
+                                                // The discount covers what the part still lacks
+                                                // after the sum, under the discount type.
+                                                var paid_discount = Math.Min(data.discount, new_order.ResultSum - new_order.Payments.Sum(a => a.Sum) - paid_sum);
+                                                if (paid_discount > 0)
+                                                {
+                                                    TryExecuteOperationWithIOperationServiceFallback(orderId, operService, os => os.AddExternalPaymentItem(
+                                                        paid_discount,
+                                                        false,
+                                                        new ExternalPaymentItemAdditionalData { CustomData = JsonConvert.SerializeObject(new PaymentData { id = request.id, name = check_result?.PointOfSale?.Name }) },
+                                                        null,
+                                                        discount_type,
+                                                        PluginContext.Operations.GetOrderById(new_order.Id),
+                                                        CredentialsHelper.GetCredentials()
+                                                    ));
+                                                    data.discount -= paid_discount;
+                                                }
+
                                                 // Reduced even when paid_sum is 0, which leaves it
                                                 // unchanged, so the next part sees only what is
                                                 // left.
@@ -531,8 +554,8 @@ namespace Resto.Front.Api.ZenbeNo
                                                         response.errorCode = WebSocketErrorCode.ORDER_BLOCKED;
                                                         PluginContext.Operations.AddErrorMessage($"ObdatecQR - заказ заблокирован. Необходимо выйти из заказа.", "ObdatecQR");
                                                         // A held part is skipped and the loop moves on to
-                                                        // the next part. The success and data set after the
-                                                        // loop then replace this error response.
+                                                        // the next part. The ORDER_BLOCKED answer stays
+                                                        // after the loop.
                                                         continue;
                                                     }
                                                     catch (Resto.Front.Api.Exceptions.PaymentActionFailedException pe)
@@ -567,7 +590,7 @@ namespace Resto.Front.Api.ZenbeNo
                                             // status and its remainder truncated to whole units.
                                             // For example, 250.90 left is reported as 250.
                                             order = PluginContext.Operations.GetOrderById(data.orderId);
-                                            response.success = true;
+                                            response.success = response.errorCode != WebSocketErrorCode.ORDER_BLOCKED;
                                             response.data = new { order = order.Id, status = order.Status.ToString(), sum = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum), crmId = CrmId };
 
                                         }
@@ -591,7 +614,7 @@ namespace Resto.Front.Api.ZenbeNo
                                                     try
                                                     {
                                                         _logger.SignedInfo($"Delete: {processingPayment.Type.Name}");
-                                                        PluginContext.Operations.DeletePaymentItem(processingPayment, PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
+                                                        operService.DeletePaymentItem(processingPayment, PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
                                                     }
                                                     catch (Exception e)
                                                     {
@@ -833,7 +856,8 @@ namespace Resto.Front.Api.ZenbeNo
 
                         // Completes a payment that is waiting on a pay screen. It sets the paid
                         // sum, then blocks this handler, and with it the whole receive loop, until
-                        // the screen clears wait_for_payment.
+                        // the screen clears wait_for_payment, for two minutes at most: the
+                        // processor's own limit.
                         case Methods.CLOSE_CURRENT_ORDER:
                             {
                                 var data = ((JToken)request.data).ToObject<PaymentRequest>();
@@ -850,7 +874,8 @@ namespace Resto.Front.Api.ZenbeNo
                                     }
                                     orderId = screen.Order.Id;
                                     ObdatecPaymentProcessor.OrderPayInfo.paid = data.sum;
-                                    while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
+                                    var waitUntil = DateTime.Now.AddMinutes(2);
+                                    while (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment && DateTime.Now < waitUntil)
                                     {
                                         Thread.Sleep(100);
                                     }
@@ -860,7 +885,9 @@ namespace Resto.Front.Api.ZenbeNo
                                     Thread.Sleep(1000);
                                     var order = PluginContext.Operations.GetOrderById(orderId);
                                     response.data = new PaymentResponse { paidOrderId = order.Id, orderStatus = order.Status.ToString(), sumToPay = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum), crmId = CrmId };
-                                    response.success = true;
+                                    // As for a remote terminal, success means nothing is left to pay.
+                                    response.success = Math.Truncate(order.ResultSum - order.ProcessedPaymentsSum) == 0;
+                                    response.description = response.success ? "Успешно" : "Оплата не прошла";
                                 }
                                 else
                                 {
@@ -885,7 +912,7 @@ namespace Resto.Front.Api.ZenbeNo
                                 var strTableId = request.data.GetValue("tableId")?.ToString();
                                 var strOrderId = request.data.GetValue("orderId")?.ToString();
                                 // Known status names map to order statuses. Any other value is
-                                // read as New.
+                                // read as New, and without a list only New orders are matched.
                                 var statusesString = request.data.GetValue("status")?.ToList()?.Select(
                                     x =>
                                     {
@@ -903,7 +930,7 @@ namespace Resto.Front.Api.ZenbeNo
                                                 return OrderStatus.New;
                                         };
                                     }
-                                );
+                                ) ?? new[] { OrderStatus.New };
 
                                 _logger.SignedInfo("Checking values");
 
@@ -1061,7 +1088,10 @@ namespace Resto.Front.Api.ZenbeNo
 
                                 // An order already held by this plugin is refused rather than
                                 // having its hold renewed.
-                                if (blockedOrdersSessions.ContainsKey(orderId))
+                                bool held;
+                                lock (semaphores)
+                                    held = blockedOrdersSessions.ContainsKey(orderId);
+                                if (held)
                                 {
                                     response.success = false;
                                     response.errorCode = WebSocketErrorCode.ORDER_ALREADY_HOLDED;
@@ -1144,7 +1174,10 @@ namespace Resto.Front.Api.ZenbeNo
 
                                 // Cancelling an order that is not held still succeeds, so
                                 // repeating the request does no harm.
-                                if (!blockedOrdersSessions.ContainsKey(orderId))
+                                bool held;
+                                lock (semaphores)
+                                    held = blockedOrdersSessions.ContainsKey(orderId);
+                                if (!held)
                                 {
                                     response.success = true;
                                     response.description = $"crmId: {CrmId} Заказ уже разблокирован";
@@ -1383,7 +1416,8 @@ namespace Resto.Front.Api.ZenbeNo
         {
             var station = request.data?.GetValue("station")?.ToString();
             // No station and no waiting pay screen: nothing is done here, and the caller goes on.
-            if (station == null)
+            // A station sent as JSON null reads as an empty string: no station either.
+            if (string.IsNullOrEmpty(station))
             {
                 if (ObdatecPaymentProcessor.OrderPayInfo.wait_for_payment)
                 {
@@ -1431,30 +1465,34 @@ namespace Resto.Front.Api.ZenbeNo
             // Starts with no count, so WaitOne blocks until Release is called or the time runs
             // out.
             var sm = new System.Threading.Semaphore(0, 1);
-            semaphores.Add(order.Id, sm);
+            lock (semaphores)
+                semaphores.Add(order.Id, sm);
             PluginContext.Operations.ExecuteContinuousOperation(os =>
             {
                 os.ChangeOrderComment("Order editing by Obdatec...", order, CredentialsHelper.GetCredentials());
-                if (!blockedOrdersSessions.ContainsKey(order.Id))
-                {
-                    blockedOrdersSessions.Add(order.Id, os);
-                }
-                else
-                {
-                    blockedOrdersSessions[order.Id] = os;
-                }
+                lock (semaphores)
+                    if (!blockedOrdersSessions.ContainsKey(order.Id))
+                    {
+                        blockedOrdersSessions.Add(order.Id, os);
+                    }
+                    else
+                    {
+                        blockedOrdersSessions[order.Id] = os;
+                    }
 
                 // The session stays open, and the order stays held, until then.
                 sm.WaitOne(TimeSpan.FromSeconds(seconds));
 
                 // After a timeout the entry is still present and is cleaned up here. After
-                // UnblockOrder it is already gone, so nothing is disposed twice.
-                if (semaphores.TryGetValue(order.Id, out System.Threading.Semaphore blockSemaphore))
-                {
-                    blockSemaphore?.Dispose();
-                    semaphores.Remove(order.Id);
-                    blockedOrdersSessions.Remove(order.Id);
-                }
+                // UnblockOrder it is already gone, and a newer hold's entry is left alone, so
+                // nothing is disposed twice.
+                lock (semaphores)
+                    if (semaphores.TryGetValue(order.Id, out System.Threading.Semaphore blockSemaphore) && blockSemaphore == sm)
+                    {
+                        blockSemaphore?.Dispose();
+                        semaphores.Remove(order.Id);
+                        blockedOrdersSessions.Remove(order.Id);
+                    }
             });
         }
 
@@ -1464,25 +1502,26 @@ namespace Resto.Front.Api.ZenbeNo
         /// </summary>
         private void UnblockOrder(Guid id)
         {
-            if (semaphores.TryGetValue(id, out System.Threading.Semaphore sm))
-            {
-                try
+            lock (semaphores)
+                if (semaphores.TryGetValue(id, out System.Threading.Semaphore sm))
                 {
-                    // Release fails if the semaphore is already disposed or at its maximum count.
-                    // The error is logged and cleanup still runs.
-                    sm?.Release();
+                    try
+                    {
+                        // Release fails if the semaphore is already disposed or at its maximum count.
+                        // The error is logged and cleanup still runs.
+                        sm?.Release();
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.SignedError("Error", e);
+                    }
+                    finally
+                    {
+                        sm?.Dispose();
+                        semaphores.Remove(id);
+                        blockedOrdersSessions.Remove(id);
+                    }
                 }
-                catch (Exception e)
-                {
-                    _logger.SignedError("Error", e);
-                }
-                finally
-                {
-                    sm?.Dispose();
-                    semaphores.Remove(id);
-                    blockedOrdersSessions.Remove(id);
-                }
-            }
         }
 
         /// <summary>
@@ -1566,8 +1605,9 @@ namespace Resto.Front.Api.ZenbeNo
         /// </summary>
         private IOperationService GetOperationServiceFromSessionsOrDefault(Guid orderId)
         {
-            if (blockedOrdersSessions.TryGetValue(orderId, out IOperationService res) && (res != null))
-                return res;
+            lock (semaphores)
+                if (blockedOrdersSessions.TryGetValue(orderId, out IOperationService res) && (res != null))
+                    return res;
             return PluginContext.Operations;
         }
 
