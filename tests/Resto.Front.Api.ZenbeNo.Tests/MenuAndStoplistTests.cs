@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -109,10 +110,10 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 s.menu_upload_debounce_ms = s.stopList_push_debounce_ms = 0;
             }))
             {
-                // The start-up send, with the upload off, lets sends on request go.
-                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("Menu upload is disabled")));
-                PluginSettings.Default.menu_upload_enabled = PluginSettings.Default.stopList_push_enabled = true;
+                // The start-up send, with the upload off, lets sends on request go once it has ended.
                 var menu = plugin.Service<MenuTransferProcessor>("menuTransferProvider");
+                Assert.True(Watch.Until(() => StartUpSendEnded(menu)));
+                PluginSettings.Default.menu_upload_enabled = PluginSettings.Default.stopList_push_enabled = true;
                 var stoplist = plugin.Service<StoplistPushProcessor>("stoplistProvider");
                 Assert.True(menu.TrySendMenu(out _) && stoplist.TrySendStoplist(out _));
                 Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("before next attempt to send menu") && Watch.LogSince(log).Contains("before next attempt to send stoplist")));
@@ -149,14 +150,17 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                 s.menu_upload_retry_delay_sec = s.stopList_push_retry_delay_sec = 1;
             }))
             {
-                Assert.True(Watch.Until(() => Watch.LogSince(log).Contains("Menu upload is disabled")));
+                // Requests wait for the menu's session-opened send at start-up: it sets its flag after its log line, then leaves its lock.
+                // The stop list makes none here (with the menu upload off it waits for the next session opening).
+                var menu = plugin.Service<MenuTransferProcessor>("menuTransferProvider");
+                Assert.True(Watch.Until(() => StartUpSendEnded(menu)));
                 PluginSettings.Default.menu_upload_enabled = PluginSettings.Default.stopList_push_enabled = true;
                 // The sends on request are held after their first attempt while the opening sends start.
                 var held = new HeldLog(plugin.Front.Log, "by 'Request' on 1/", 2);
                 PluginContext.Setup(PluginContext.Operations, PluginContext.Notifications, held, PluginContext.Integration);
                 try
                 {
-                    Assert.True(plugin.Service<MenuTransferProcessor>("menuTransferProvider").TrySendMenu(out _)
+                    Assert.True(menu.TrySendMenu(out _)
                         && plugin.Service<StoplistPushProcessor>("stoplistProvider").TrySendStoplist(out _));
                     Assert.True(held.Reached.Wait(TimeSpan.FromSeconds(15)));
                     plugin.Front.CloseCafeSession();
@@ -171,6 +175,13 @@ namespace Resto.Front.Api.ZenbeNo.Tests
                     PluginContext.Setup(PluginContext.Operations, PluginContext.Notifications, plugin.Front.Log, PluginContext.Integration);
                 }
             }
+        }
+
+        /// <summary>Whether the menu's session-opened send set its flag, which requests wait for, and no send holds its lock any more.</summary>
+        private static bool StartUpSendEnded(MenuTransferProcessor menu)
+        {
+            object Field(string name) => typeof(MenuTransferProcessor).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+            return (bool)Field("_cafeSessionOpenedMenuTransfered") && ((ReaderWriterLockSlim)Field("_sendLock")).CurrentReadCount == 0;
         }
 
         /// <summary>The front's log, holding each thread that writes a warning with the given text until released.</summary>
