@@ -30,9 +30,9 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
         /// <summary>
         /// Payments of the plugin's discount type are reported as a discount, not as a payment.
         /// </summary>
-        public static Order ConvertToOrder(IOrder a, IPointOfSale pos = null, PendingPrepayManager pendingPrepayManager = null)
+        public static Order ConvertToOrder(IOrder order, IPointOfSale pos = null, PendingPrepayManager pendingPrepayManager = null)
         {
-            a.CustomerIds?
+            order.CustomerIds?
                 .Select(x => PluginContext.Operations.GetClientById(x))
                 .FirstOrDefault();
 
@@ -42,37 +42,37 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
             // whenCreated has no time zone offset.
             Order o = new Order
             {
-                id = a.Id.ToString(),
+                id = order.Id.ToString(),
                 organizationId = organizationId,
                 crmId = crmId,
                 terminalId = terminalId,
-                status = a.Status.ToString(),
-                whenCreated = a.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss"),
-                number = a.Number,
+                status = order.Status.ToString(),
+                whenCreated = order.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                number = order.Number,
 
                 waiter = new Waiter()
                 {
-                    id = a.Waiter?.Id,
-                    name = a.Waiter?.Name,
-                    phone = a.Waiter?.CellPhone,
+                    id = order.Waiter?.Id,
+                    name = order.Waiter?.Name,
+                    phone = order.Waiter?.CellPhone,
                 },
                 
-                tableId = a.Tables?.FirstOrDefault()?.Id.ToString(),
-                tableNumber = a.Tables?.FirstOrDefault()?.Number.ToString() ?? "",
+                tableId = order.Tables?.FirstOrDefault()?.Id.ToString(),
+                tableNumber = order.Tables?.FirstOrDefault()?.Number.ToString() ?? "",
 
-                total = a.FullSum,
-                sum = Math.Truncate(a.ResultSum),
+                total = order.FullSum,
+                sum = Math.Truncate(order.ResultSum),
 
-                items = GetOrderItems(a, a.Items, pos),
+                items = GetOrderItems(order, order.Items, pos),
 
-                discounts = a.AppliedDiscounts?.Select(x => new Discount()
+                discounts = order.AppliedDiscounts?.Select(x => new Discount()
                 {
                     name = x.Discount?.DiscountType?.Name?.ToString(),
                     sum = x.DiscountSum,
                     type = x.DiscountSum > 0 ? "Discount" : "Fee"
                 }).ToList() ?? new List<Discount>(),
 
-                payments = a.Payments?
+                payments = order.Payments?
                     .Where(x => x.Type == null || x.Type.Id != ZenbeNo.DiscountType?.Id)
                     .Select(x => new AppliedPayment()
                     {
@@ -83,15 +83,15 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
                     })
                     .ToList() ?? new List<AppliedPayment>(),
 
-                processedPaymentSum = a.Payments?
-                    .Where(x => a.Status == OrderStatus.Closed || x.Type == null || x.Type.Id != ZenbeNo.PaymentType?.Id)
+                processedPaymentSum = order.Payments?
+                    .Where(x => order.Status == OrderStatus.Closed || x.Type == null || x.Type.Id != ZenbeNo.PaymentType?.Id)
                     .Sum(x => x.Sum) ?? decimal.Zero,
 
-                waitingPrepay = pendingPrepayManager?.IsWaitingForPrepay(a.Id) ?? false
+                waitingPrepay = pendingPrepayManager?.IsWaitingForPrepay(order.Id) ?? false
             };
 
             // Only the first payment of the discount type is added.
-            var paymentItem = a.Payments?.FirstOrDefault(x => x.Type != null && x.Type.Id == ZenbeNo.DiscountType?.Id);
+            var paymentItem = order.Payments?.FirstOrDefault(x => x.Type != null && x.Type.Id == ZenbeNo.DiscountType?.Id);
 
             if (paymentItem != null)
             {
