@@ -134,25 +134,25 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
         {
             var result = new List<Item>();
 
-            foreach (var item1 in items)
+            foreach (var item in items)
             {
-                if (item1.Deleted)
+                if (item.Deleted)
                 {
                     continue;
                 }
 
-                if (item1 is IOrderProductItem)
+                if (item is IOrderProductItem)
                 {
-                    result.Add(ConvertProductItem(item1 as IOrderProductItem));
+                    result.Add(ConvertProductItem(item as IOrderProductItem));
                 }
-                else if (item1 is IOrderCompoundItem)
+                else if (item is IOrderCompoundItem)
                 {
                     // One compound item becomes up to two entries, primary first.
-                    result.AddRange(ConvertCompoundItems(item1 as IOrderCompoundItem));
+                    result.AddRange(ConvertCompoundItems(item as IOrderCompoundItem));
                 }
                 else
                 {
-                    _logger.Info(item1.Id.ToString() + " " + item1.GetType().FullName.ToString(), "GetOrderItems");
+                    _logger.Info(item.Id.ToString() + " " + item.GetType().FullName.ToString(), "GetOrderItems");
                 }
             }
 
