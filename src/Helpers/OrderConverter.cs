@@ -67,7 +67,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
 
                 discounts = order.AppliedDiscounts?.Select(x => new Discount()
                 {
-                    name = x.Discount?.DiscountType?.Name?.ToString(),
+                    name = x.Discount?.DiscountType?.Name,
                     sum = x.DiscountSum,
                     type = x.DiscountSum > 0 ? "Discount" : "Fee"
                 }).ToList() ?? new List<Discount>(),
@@ -152,7 +152,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
                 }
                 else
                 {
-                    _logger.Info(item.Id.ToString() + " " + item.GetType().FullName.ToString(), "GetOrderItems");
+                    _logger.Info(item.Id.ToString() + " " + item.GetType().FullName, "GetOrderItems");
                 }
             }
 
