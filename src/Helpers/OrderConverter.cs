@@ -243,7 +243,7 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
 
             // quantity is the amount of the whole compound. cost and discount scale component
             // values by that same amount.
-            CompoundItem item = new CompoundItem()
+            return new CompoundItem()
             {
                 id = component.Product.Id.ToString(),
                 positionId = component.Id,
@@ -258,8 +258,6 @@ namespace Resto.Front.Api.ZenbeNo.Helpers
                 markings = GetMarkings(component.Product.BarcodeContainers),
                 compound = GetCompoundInfo(compoundItem, isPrimary)
             };
-
-            return item;
         }
 
         /// <summary>
