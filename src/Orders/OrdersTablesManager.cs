@@ -37,12 +37,12 @@ namespace Resto.Front.Api.ZenbeNo.Orders
         private BlockingCollection<OrderAction> ordersActions =
             new BlockingCollection<OrderAction>();
 
-        private readonly System.Collections.Generic.Stack<IDisposable> subscriptions =
-            new System.Collections.Generic.Stack<IDisposable>();
+        private readonly Stack<IDisposable> subscriptions =
+            new Stack<IDisposable>();
 
-        private System.Collections.Generic.List<System.Guid> tables = new System.Collections.Generic.List<System.Guid>();
+        private List<Guid> tables = new List<Guid>();
 
-        public System.Collections.Generic.IReadOnlyList<System.Guid> Tables => this.tables;
+        public IReadOnlyList<Guid> Tables => this.tables;
 
         public OrdersTablesManager()
         {
