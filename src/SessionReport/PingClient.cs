@@ -21,7 +21,7 @@ namespace Resto.Front.Api.ZenbeNo.SessionReport
         /// </summary>
         public void SendPing(PluginPingRequest request)
         {
-            var result = Post(UrlHelper.CombineUrl(_serverAddress, _relativePath), request);
+            Post(UrlHelper.CombineUrl(_serverAddress, _relativePath), request);
         }
 
         #endregion

@@ -24,8 +24,7 @@ namespace Resto.Front.Api.ZenbeNo.SessionReport
         /// </summary>
         public void SendReport(SessionReportRequest request)
         {
-            string responseStr;
-            var result = Put(UrlHelper.CombineUrl(_serverAddress, _relativePath), out responseStr, request);
+            Put(UrlHelper.CombineUrl(_serverAddress, _relativePath), out _, request);
         }
 
         #endregion
