@@ -14,7 +14,7 @@ using Resto.Front.Api.ZenbeNo.LogSender.Helpers;
 using Resto.Front.Api.ZenbeNo.LogSender.Models;
 using Resto.Front.Api.ZenbeNo.Models.ReqResp;
 
-using _PluginLogger = Resto.Front.Api.ZenbeNo.Logger.PluginLogger;
+using Resto.Front.Api.ZenbeNo.Logger;
 
 namespace Resto.Front.Api.ZenbeNo.LogSender
 {
@@ -25,7 +25,7 @@ namespace Resto.Front.Api.ZenbeNo.LogSender
         private const string API_LOG_NAME = "api";
         private const string ERROR_LOG_NAME = "error";
 
-        private static readonly _PluginLogger _logger = new _PluginLogger("LogSenderProvider");
+        private static readonly PluginLogger _logger = new PluginLogger("LogSenderProvider");
         private static List<ILogFileSender> logFileSenders = LogSenderTypes()
             .Where(x => typeof(ILogFileSender).IsAssignableFrom(x) && x.IsClass)
             .Select(x => (ILogFileSender)Activator.CreateInstance(x)).ToList()

@@ -11,7 +11,7 @@ using Resto.Front.Api.ZenbeNo.LogSender.Models;
 using Resto.Front.Api.ZenbeNo.LogSender.Senders.Files;
 using Resto.Front.Api.ZenbeNo.LogSender.Senders.Text;
 
-using _PluginLogger = Resto.Front.Api.ZenbeNo.Logger.PluginLogger;
+using Resto.Front.Api.ZenbeNo.Logger;
 
 namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
 {
@@ -20,7 +20,7 @@ namespace Resto.Front.Api.ZenbeNo.LogSender.Senders.Files
     /// </summary>
     internal class ServiceLogFileSender : ServiceLogSenderBase, ILogFileSender
     {
-        private static readonly _PluginLogger _logger = new _PluginLogger(nameof(ServiceLogFileSender));
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(ServiceLogFileSender));
 
         public async Task<LogSendResult> SendFiles(IEnumerable<(Func<Stream>, string)> streams, string crmId, GetLogFilesFromPluginRequestData requestData, Guid? requestId = null)
         {
