@@ -6,43 +6,42 @@ using Resto.Front.Api.ZenbeNo.Models.ReqResp;
 namespace Resto.Front.Api.ZenbeNo.SessionReport.Models
 {
     /// <summary>
-    /// The wire form of a session report plus the base request fields. The new members hide any
-    /// base members of the same names.
+    /// The wire form of a session report plus the base request fields.
     /// </summary>
     public class SessionReportRequest : BaseReqRespModel
     {
         [JsonProperty("reportId")]
-        public new Guid ReportId { get; set; }
+        public Guid ReportId { get; set; }
 
         [JsonProperty("sessionId")]
-        public new Guid SessionId { get; set; }
+        public Guid SessionId { get; set; }
 
         [JsonProperty("sessionNumber")]
-        public new int SessionNumber { get; set; }
+        public int SessionNumber { get; set; }
 
         [JsonProperty("openTime")]
-        public new DateTime OpenTime { get; set; }
+        public DateTime OpenTime { get; set; }
 
         [JsonProperty("closeTime")]
-        public new DateTime CloseTime { get; set; }
+        public DateTime CloseTime { get; set; }
 
         [JsonProperty("orders")]
         public List<SessionOrderReport> Orders { get; set; } = new List<SessionOrderReport>();
 
         [JsonProperty("ordersCount")]
-        public new int OrdersCount { get; set; }
+        public int OrdersCount { get; set; }
 
         [JsonProperty("typeOrdersCount")]
-        public new int TypeOrdersCount { get; set; }
+        public int TypeOrdersCount { get; set; }
 
         [JsonProperty("fullSum")]
-        public new decimal FullSum { get; set; }
+        public decimal FullSum { get; set; }
 
         [JsonProperty("resultSum")]
-        public new decimal ResultSum { get; set; }
+        public decimal ResultSum { get; set; }
 
         [JsonProperty("typeSum")]
-        public new decimal TypeSum { get; set; }
+        public decimal TypeSum { get; set; }
 
         /// <summary>
         /// Scalars are copied at call time, so later changes to the report's totals are not seen.
