@@ -46,7 +46,7 @@ namespace Resto.Front.Api.ZenbeNo.Extensions
 
         public static bool IsClientError(this HttpStatusCode code) => (int)code >= 400 && (int)code < 500;
 
-        public static string f(this string format, params object[] args) => string.Format(format, args);
+        public static string FormatWith(this string format, params object[] args) => string.Format(format, args);
 
         public static bool IsNullOrEmpty<T>(this ICollection<T> collection) => collection == null || collection.Count == 0;
     }

@@ -131,7 +131,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             if (v != valOnStart)
             {
                 string message = $"{{0}} settings: Value changed from {{1}} to {{2}} by {{3}} (id: {{4}})"
-                    .f(nameof(Properties.Settings.Default.stopList_push_enabled), valOnStart, v, operationUser?.Name, operationUser?.Id);
+                    .FormatWith(nameof(Properties.Settings.Default.stopList_push_enabled), valOnStart, v, operationUser?.Name, operationUser?.Id);
                 _logger.Info(message);
                 IEditSession editSession = PluginContext.Operations.CreateEditSession();
                 editSession.CreateJournalEvent("Resto.Front.Api.ZenbeNo", Resto.Front.Api.Data.JournalEvents.Severity.Operational, message);
