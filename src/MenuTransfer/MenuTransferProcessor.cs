@@ -564,7 +564,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                         crmId = _crmId,
                         organizationId = _organizationId,
                         terminalId = _terminalId,
-                        pluginModuleId = 21090318.ToString(),
+                        pluginModuleId = ZenbeNo.MODULE_ID.ToString(),
                         pluginName = "Resto.Front.Api.ZenbeNo"
                     }, out var status);
 

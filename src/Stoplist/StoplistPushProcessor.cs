@@ -281,7 +281,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                         crmId = _crmId,
                         organizationId = _organizationId,
                         terminalId = _terminalId,
-                        pluginModuleId = 21090318.ToString(),
+                        pluginModuleId = ZenbeNo.MODULE_ID.ToString(),
                         pluginName = "Resto.Front.Api.ZenbeNo"
                     };
 
