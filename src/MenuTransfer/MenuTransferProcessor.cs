@@ -341,21 +341,21 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                 .Select(size => size.Id));
             var sizes = PluginContext.Operations.GetProductScaleSizes(product.Scale) ?? new List<IProductSize>();
             var dto = new List<MenuProductSizeDto>();
-            foreach (var page in sizes)
+            foreach (var size in sizes)
             {
-                if (page == null)
+                if (size == null)
                 {
                     continue;
                 }
 
                 // A size is reported as available unless it is in the product's disabled list. It
                 // is still sent either way.
-                var isAvailableForSale = !disabledSizesIds.Contains(page.Id);
+                var isAvailableForSale = !disabledSizesIds.Contains(size.Id);
 
                 dto.Add(new MenuProductSizeDto()
                 {
-                    size = MenuSizeDto.From(page, isAvailableForSale),
-                    price = PluginContext.Operations.GetPrice(product, page, null, priceDate)
+                    size = MenuSizeDto.From(size, isAvailableForSale),
+                    price = PluginContext.Operations.GetPrice(product, size, null, priceDate)
                 });
             }
 
