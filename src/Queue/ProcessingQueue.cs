@@ -176,14 +176,14 @@ namespace Resto.Front.Api.ZenbeNo.Queue
                 // Finds the first item that is not replaceable. For [R, R, N, R] this selects
                 // index 2 and removes three items. The replaceable items in front of it are
                 // dropped without processing.
-                int lastNonReplaceableIndex = items.FindIndex(x => !x.IsReplaceable);
+                int firstNonReplaceableIndex = items.FindIndex(x => !x.IsReplaceable);
 
-                int removeCount = lastNonReplaceableIndex + 1;
-                int selectedIndex = lastNonReplaceableIndex;
+                int removeCount = firstNonReplaceableIndex + 1;
+                int selectedIndex = firstNonReplaceableIndex;
 
                 // When all items are replaceable, only the newest one is returned and the whole
                 // queue is emptied. For example, [R, R, R] gives index 2 and removes 3 items.
-                if (lastNonReplaceableIndex < 0)
+                if (firstNonReplaceableIndex < 0)
                 {
                     selectedIndex = items.Count - 1;
                     removeCount = items.Count;
