@@ -490,13 +490,13 @@ namespace Resto.Front.Api.ZenbeNo.Queue
 
             try
             {
-                var wasRestored = storage.Load();
+                var storedQueues = storage.Load();
                 // A null result means nothing is stored.
-                if (wasRestored == null)
+                if (storedQueues == null)
                     return;
 
                 var removedEmptyQueues = 0;
-                foreach (var pair in wasRestored)
+                foreach (var pair in storedQueues)
                 {
                     var key = pair.Key;
                     // Dictionary rejects null keys, so such records are skipped.
