@@ -214,9 +214,9 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
 
                 // Takes the pending debounce timer atomically and stops it. A send that starts now
                 // covers any change the timer was waiting to send.
-                var tmp = Interlocked.Exchange(ref _delayedSendTimer, null);
-                tmp?.Change(Timeout.Infinite, Timeout.Infinite);
-                tmp?.Dispose();
+                var debounceTimer = Interlocked.Exchange(ref _delayedSendTimer, null);
+                debounceTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                debounceTimer?.Dispose();
 
                 if (!Properties.Settings.Default.stopList_push_enabled)
                 {
@@ -255,9 +255,9 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             // throws or its next check ends that loop with false. Only the newest snapshot keeps
             // retrying.
             var sendCts = new CancellationTokenSource();
-            var cts = Interlocked.Exchange(ref _sendCts, sendCts);
-            cts?.Cancel();
-            cts?.Dispose();
+            var oldSendCts = Interlocked.Exchange(ref _sendCts, sendCts);
+            oldSendCts?.Cancel();
+            oldSendCts?.Dispose();
 
             int retryCount = 0;
             int delay = 0;
