@@ -61,7 +61,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
         /// its result, and cleared when the session closes.
         /// </summary>
         private bool _cafeSessionOpenedMenuTransfered;
-        private static readonly Logger.PluginLogger _logger = new Logger.PluginLogger("MenuTransferProcessor");
+        private static readonly PluginLogger _logger = new PluginLogger("MenuTransferProcessor");
 
         /// <summary>
         /// 0 = not disposed, 1 = disposing, 2 = disposed.

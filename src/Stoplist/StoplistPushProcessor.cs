@@ -31,7 +31,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
     {
         #region Fields
 
-        private static readonly PluginLogger _logger = new PluginLogger($"{nameof(StoplistPushProcessor)}");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(StoplistPushProcessor));
 
         private readonly string _organizationId;
         private readonly string _crmId;
