@@ -185,7 +185,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             var remainingAmounts = PluginContext.Operations.GetStopListProductsRemainingAmounts();
 
             // The timestamp marks when the snapshot was captured in UTC, not when it was sent.
-            StoplistSnapshot result = new StoplistSnapshot
+            return new StoplistSnapshot
             {
                 data = remainingAmounts.Select(x => new StoplistPositionDto
                 {
@@ -195,7 +195,6 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 }).ToArray(),
                 timestamp = DateTime.UtcNow
             };
-            return result;
         }
 
         /// <summary>
