@@ -139,21 +139,21 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
         /// Does nothing when the value is unchanged. The journal event is submitted before the
         /// setting is saved, so a failing submit leaves the setting untouched.
         /// </summary>
-        private void ChangeMenuUploadSettings(bool v)
+        private void ChangeMenuUploadSettings(bool enabled)
         {
             var oldValue = Settings.Default.menu_upload_enabled;
             var currentUser = PluginContext.Operations.GetCurrentUser();
 
-            if (v != oldValue)
+            if (enabled != oldValue)
             {
-                var message = $"MenuUploadEnabled changed from {oldValue} to {v} by {currentUser?.Name} (id: {currentUser?.Id})";
+                var message = $"MenuUploadEnabled changed from {oldValue} to {enabled} by {currentUser?.Name} (id: {currentUser?.Id})";
                 _logger.Info(message);
 
                 IEditSession session = PluginContext.Operations.CreateEditSession();
                 session.CreateJournalEvent("Resto.Front.Api.ZenbeNo", Resto.Front.Api.Data.JournalEvents.Severity.Info, message);
                 PluginContext.Operations.SubmitChanges(session, CredentialsHelper.GetCredentials());
 
-                Settings.Default.menu_upload_enabled = v;
+                Settings.Default.menu_upload_enabled = enabled;
                 SettingsSaver.SafeSaveSettings();
                 PluginContext.Operations.AddNotificationMessage("ObdatecQR: передача меню " + (Settings.Default.menu_upload_enabled ? "активирована" : "деактивирована"), "ObdatecQR");
             }

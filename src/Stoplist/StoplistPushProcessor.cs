@@ -122,22 +122,22 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 TrySendStoplist(StopListPushReason.CafeSessionOpened, out _);
         }
 
-        private void ChangeStopListPushEnabledSettings(bool v)
+        private void ChangeStopListPushEnabledSettings(bool enabled)
         {
             bool valOnStart = Properties.Settings.Default.stopList_push_enabled;
             var operationUser = PluginContext.Operations.GetCurrentUser();
             // Acts only on an actual change. The journal event is submitted before the setting is
             // saved, and the notification reads back the saved value.
-            if (v != valOnStart)
+            if (enabled != valOnStart)
             {
                 string message = $"{{0}} settings: Value changed from {{1}} to {{2}} by {{3}} (id: {{4}})"
-                    .FormatWith(nameof(Properties.Settings.Default.stopList_push_enabled), valOnStart, v, operationUser?.Name, operationUser?.Id);
+                    .FormatWith(nameof(Properties.Settings.Default.stopList_push_enabled), valOnStart, enabled, operationUser?.Name, operationUser?.Id);
                 _logger.Info(message);
                 IEditSession editSession = PluginContext.Operations.CreateEditSession();
                 editSession.CreateJournalEvent("Resto.Front.Api.ZenbeNo", Resto.Front.Api.Data.JournalEvents.Severity.Operational, message);
                 PluginContext.Operations.SubmitChanges(editSession, CredentialsHelper.GetCredentials());
 
-                Properties.Settings.Default.stopList_push_enabled = v;
+                Properties.Settings.Default.stopList_push_enabled = enabled;
                 SettingsSaver.SafeSaveSettings();
                 PluginContext.Operations.AddNotificationMessage($"ObdatecQR: передача стоплиста {(Properties.Settings.Default.stopList_push_enabled ? "активирована" : "деактивирована")}", "ObdatecQR", null);
             }
