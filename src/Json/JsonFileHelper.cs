@@ -16,11 +16,11 @@ namespace Resto.Front.Api.ZenbeNo.Json
 
             // If serialization fails without throwing, null is still written, which leaves an
             // empty file.
-            string bodyRequestStr = null;
+            string json = null;
 
             try
             {
-                bodyRequestStr = JsonConvert.SerializeObject(data);
+                json = JsonConvert.SerializeObject(data);
             }
             catch (Exception ex)
             {
@@ -34,18 +34,18 @@ namespace Resto.Front.Api.ZenbeNo.Json
 
             try
             {
-                File.WriteAllText(filePath, bodyRequestStr);
+                File.WriteAllText(filePath, json);
             }
             catch (Exception ex)
             {
-                _logger.SignedError($"Error on write serilized data '{bodyRequestStr}' to file '{filePath}'", ex);
+                _logger.SignedError($"Error on write serilized data '{json}' to file '{filePath}'", ex);
 
                 if (throwException)
                     throw;
             }
 
             if (log)
-                _logger.SignedInfo($"Data '{bodyRequestStr}' saved to file '{filePath}'");
+                _logger.SignedInfo($"Data '{json}' saved to file '{filePath}'");
         }
 
         /// <summary>
@@ -78,11 +78,11 @@ namespace Resto.Front.Api.ZenbeNo.Json
             if (string.IsNullOrEmpty(filePath))
                 throw new ArgumentNullException(nameof(filePath));
 
-            string bodyRequestStr = null;
+            string json = null;
 
             try
             {
-                bodyRequestStr = JsonConvert.SerializeObject(data);
+                json = JsonConvert.SerializeObject(data);
             }
             catch (Exception ex)
             {
@@ -94,18 +94,18 @@ namespace Resto.Front.Api.ZenbeNo.Json
 
             try
             {
-                File.WriteAllText(filePath, bodyRequestStr);
+                File.WriteAllText(filePath, json);
             }
             catch (Exception ex)
             {
                 if (throwException)
                     throw;
 
-                _logger.SignedError($"Error on write serilized data '{bodyRequestStr}' to file '{filePath}'", ex);
+                _logger.SignedError($"Error on write serilized data '{json}' to file '{filePath}'", ex);
             }
 
             if (log)
-                _logger.SignedInfo($"Data '{bodyRequestStr}' saved to file '{filePath}'");
+                _logger.SignedInfo($"Data '{json}' saved to file '{filePath}'");
         }
 
         public static T DeserilizeFromFile<T>(string filePath, bool throwException = false) where T : class
@@ -118,11 +118,11 @@ namespace Resto.Front.Api.ZenbeNo.Json
             if (!File.Exists(filePath))
                 return null;
 
-            string bodyRequestStr = null;
+            string json = null;
 
             try
             {
-                bodyRequestStr = File.ReadAllText(filePath);
+                json = File.ReadAllText(filePath);
             }
             catch (Exception ex)
             {
@@ -132,14 +132,14 @@ namespace Resto.Front.Api.ZenbeNo.Json
                 _logger.SignedError($"Error on read data from file '{filePath}'", ex);
             }
 
-            if (string.IsNullOrEmpty(bodyRequestStr))
+            if (string.IsNullOrEmpty(json))
                 return null;
 
             T result = null;
 
             try
             {
-                result = JsonConvert.DeserializeObject<T>(bodyRequestStr);
+                result = JsonConvert.DeserializeObject<T>(json);
             }
             catch (Exception ex)
             {
