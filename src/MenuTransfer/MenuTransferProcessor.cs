@@ -61,7 +61,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
         /// its result, and cleared when the session closes.
         /// </summary>
         private bool _cafeSessionOpenedMenuTransfered;
-        private static readonly Logger.PluginLogger _logger = new Logger.PluginLogger("MenuTransferProcessor");
+        private static readonly PluginLogger _logger = new PluginLogger("MenuTransferProcessor");
 
         /// <summary>
         /// 0 = not disposed, 1 = disposing, 2 = disposed.
@@ -139,21 +139,21 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
         /// Does nothing when the value is unchanged. The journal event is submitted before the
         /// setting is saved, so a failing submit leaves the setting untouched.
         /// </summary>
-        private void ChangeMenuUploadSettings(bool v)
+        private void ChangeMenuUploadSettings(bool enabled)
         {
             var oldValue = Settings.Default.menu_upload_enabled;
             var currentUser = PluginContext.Operations.GetCurrentUser();
 
-            if (v != oldValue)
+            if (enabled != oldValue)
             {
-                var message = $"MenuUploadEnabled changed from {oldValue} to {v} by {currentUser?.Name} (id: {currentUser?.Id})";
+                var message = $"MenuUploadEnabled changed from {oldValue} to {enabled} by {currentUser?.Name} (id: {currentUser?.Id})";
                 _logger.Info(message);
 
                 IEditSession session = PluginContext.Operations.CreateEditSession();
                 session.CreateJournalEvent("Resto.Front.Api.ZenbeNo", Resto.Front.Api.Data.JournalEvents.Severity.Info, message);
                 PluginContext.Operations.SubmitChanges(session, CredentialsHelper.GetCredentials());
 
-                Settings.Default.menu_upload_enabled = v;
+                Settings.Default.menu_upload_enabled = enabled;
                 SettingsSaver.SafeSaveSettings();
                 PluginContext.Operations.AddNotificationMessage("ObdatecQR: передача меню " + (Settings.Default.menu_upload_enabled ? "активирована" : "деактивирована"), "ObdatecQR");
             }
@@ -341,21 +341,21 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                 .Select(size => size.Id));
             var sizes = PluginContext.Operations.GetProductScaleSizes(product.Scale) ?? new List<IProductSize>();
             var dto = new List<MenuProductSizeDto>();
-            foreach (var page in sizes)
+            foreach (var size in sizes)
             {
-                if (page == null)
+                if (size == null)
                 {
                     continue;
                 }
 
                 // A size is reported as available unless it is in the product's disabled list. It
                 // is still sent either way.
-                var isAvailableForSale = !disabledSizesIds.Contains(page.Id);
+                var isAvailableForSale = !disabledSizesIds.Contains(size.Id);
 
                 dto.Add(new MenuProductSizeDto()
                 {
-                    size = MenuSizeDto.From(page, isAvailableForSale),
-                    price = PluginContext.Operations.GetPrice(product, page, null, priceDate)
+                    size = MenuSizeDto.From(size, isAvailableForSale),
+                    price = PluginContext.Operations.GetPrice(product, size, null, priceDate)
                 });
             }
 
@@ -564,7 +564,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
                         crmId = _crmId,
                         organizationId = _organizationId,
                         terminalId = _terminalId,
-                        pluginModuleId = 21090318.ToString(),
+                        pluginModuleId = ZenbeNo.MODULE_ID.ToString(),
                         pluginName = "Resto.Front.Api.ZenbeNo"
                     }, out var status);
 

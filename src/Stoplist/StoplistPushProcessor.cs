@@ -31,7 +31,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
     {
         #region Fields
 
-        private static readonly PluginLogger _logger = new PluginLogger($"{nameof(StoplistPushProcessor)}");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(StoplistPushProcessor));
 
         private readonly string _organizationId;
         private readonly string _crmId;
@@ -122,22 +122,22 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 TrySendStoplist(StopListPushReason.CafeSessionOpened, out _);
         }
 
-        private void ChangeStopListPushEnabledSettings(bool v)
+        private void ChangeStopListPushEnabledSettings(bool enabled)
         {
             bool valOnStart = Properties.Settings.Default.stopList_push_enabled;
             var operationUser = PluginContext.Operations.GetCurrentUser();
             // Acts only on an actual change. The journal event is submitted before the setting is
             // saved, and the notification reads back the saved value.
-            if (v != valOnStart)
+            if (enabled != valOnStart)
             {
                 string message = $"{{0}} settings: Value changed from {{1}} to {{2}} by {{3}} (id: {{4}})"
-                    .f(nameof(Properties.Settings.Default.stopList_push_enabled), valOnStart, v, operationUser?.Name, operationUser?.Id);
+                    .FormatWith(nameof(Properties.Settings.Default.stopList_push_enabled), valOnStart, enabled, operationUser?.Name, operationUser?.Id);
                 _logger.Info(message);
                 IEditSession editSession = PluginContext.Operations.CreateEditSession();
                 editSession.CreateJournalEvent("Resto.Front.Api.ZenbeNo", Resto.Front.Api.Data.JournalEvents.Severity.Operational, message);
                 PluginContext.Operations.SubmitChanges(editSession, CredentialsHelper.GetCredentials());
 
-                Properties.Settings.Default.stopList_push_enabled = v;
+                Properties.Settings.Default.stopList_push_enabled = enabled;
                 SettingsSaver.SafeSaveSettings();
                 PluginContext.Operations.AddNotificationMessage($"ObdatecQR: передача стоплиста {(Properties.Settings.Default.stopList_push_enabled ? "активирована" : "деактивирована")}", "ObdatecQR", null);
             }
@@ -185,7 +185,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             var remainingAmounts = PluginContext.Operations.GetStopListProductsRemainingAmounts();
 
             // The timestamp marks when the snapshot was captured in UTC, not when it was sent.
-            StoplistSnapshot result = new StoplistSnapshot
+            return new StoplistSnapshot
             {
                 data = remainingAmounts.Select(x => new StoplistPositionDto
                 {
@@ -195,7 +195,6 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                 }).ToArray(),
                 timestamp = DateTime.UtcNow
             };
-            return result;
         }
 
         /// <summary>
@@ -214,9 +213,9 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
 
                 // Takes the pending debounce timer atomically and stops it. A send that starts now
                 // covers any change the timer was waiting to send.
-                var tmp = Interlocked.Exchange(ref _delayedSendTimer, null);
-                tmp?.Change(Timeout.Infinite, Timeout.Infinite);
-                tmp?.Dispose();
+                var debounceTimer = Interlocked.Exchange(ref _delayedSendTimer, null);
+                debounceTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+                debounceTimer?.Dispose();
 
                 if (!Properties.Settings.Default.stopList_push_enabled)
                 {
@@ -255,9 +254,9 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             // throws or its next check ends that loop with false. Only the newest snapshot keeps
             // retrying.
             var sendCts = new CancellationTokenSource();
-            var cts = Interlocked.Exchange(ref _sendCts, sendCts);
-            cts?.Cancel();
-            cts?.Dispose();
+            var oldSendCts = Interlocked.Exchange(ref _sendCts, sendCts);
+            oldSendCts?.Cancel();
+            oldSendCts?.Dispose();
 
             int retryCount = 0;
             int delay = 0;
@@ -281,7 +280,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
                         crmId = _crmId,
                         organizationId = _organizationId,
                         terminalId = _terminalId,
-                        pluginModuleId = 21090318.ToString(),
+                        pluginModuleId = ZenbeNo.MODULE_ID.ToString(),
                         pluginName = "Resto.Front.Api.ZenbeNo"
                     };
 
