@@ -238,7 +238,7 @@ namespace Resto.Front.Api.ZenbeNo
             }
         }
         
-        private void NavigatingToPaymentScreen((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext arg5) ctx)
+        private void NavigatingToPaymentScreen((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) ctx)
         {
             try
             {
