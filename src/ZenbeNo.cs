@@ -266,15 +266,15 @@ namespace Resto.Front.Api.ZenbeNo
                         ctx.operationService.ChangePaymentItemSum(sum, sum, sum, payment, ctx.order, CredentialsHelper.GetCredentials());                    
                     }
                 }
-                var prepaySumPart = ctx.operationService.TryGetOrderExternalDataByKey(ctx.order, "Resto.Front.Api.ZenbeNo.PrepayDiscount");
+                var prepayDiscountSum = ctx.operationService.TryGetOrderExternalDataByKey(ctx.order, "Resto.Front.Api.ZenbeNo.PrepayDiscount");
                
-                if (prepaySumPart != null)
+                if (prepayDiscountSum != null)
                 {
                     // Reads the order again, because ctx.order is a snapshot taken before the
                     // Obdatec prepayment above may have been added.
                     var order = ctx.operationService.GetOrderById(ctx.order.Id);
-                    _logger.Info("Discount Prepayment sum for obdatec " + prepaySumPart);
-                    var sum = decimal.Parse(prepaySumPart);
+                    _logger.Info("Discount Prepayment sum for obdatec " + prepayDiscountSum);
+                    var sum = decimal.Parse(prepayDiscountSum);
                     var payment = order.Payments.FirstOrDefault(x => x.Type.Id == DiscountType.Id);
                     if (payment == null)
                     {
