@@ -175,10 +175,8 @@ namespace Resto.Front.Api.ZenbeNo
             subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(ScreenChanged));
             subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigatingToPaymentScreen));
 
-            var obdatecPaymentProcessor = new ObdatecPaymentProcessor();
-            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(obdatecPaymentProcessor));
-            var obdatecDiscountPaymentProcessor = new ObdatecDiscountPaymentProcessor();
-            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(obdatecDiscountPaymentProcessor));
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecPaymentProcessor()));
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecDiscountPaymentProcessor()));
 
             _logger.Info("Registered payment types: " + JsonExtensions.ToJson(PluginContext.Operations.GetPaymentTypes()));
 
@@ -336,8 +334,7 @@ namespace Resto.Front.Api.ZenbeNo
             // from a fresh snapshot and not from screen.Order.
             Thread.Sleep(1000);
 
-            var id = screen.Order.Id;
-            var orderResponse = PluginContext.Operations.GetOrderById(id);
+            var orderResponse = PluginContext.Operations.GetOrderById(screen.Order.Id);
             // sumToPay is truncated toward zero: ResultSum 1500.75 with 1000 already processed
             // gives 500.
             return JsonConvert.SerializeObject(new PaymentResponse()
