@@ -88,7 +88,7 @@ namespace Resto.Front.Api.ZenbeNo
         {
             // A WPF Application already exists in this process, so its dispatcher is reused
             // instead of starting a second one.
-            if (System.Windows.Application.Current != null)
+            if (Application.Current != null)
                 return;
 
             uiDispatcherStarted = true;
@@ -223,14 +223,14 @@ namespace Resto.Front.Api.ZenbeNo
                         {
                             PluginContext.Operations.ClosePersonalSession(CredentialsHelper.GetCredentials());
                         }
-                        catch (System.Exception e)
+                        catch (Exception e)
                         {
                             _logger.Error("Error on close personal session", e);
                         }
                     }));
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 _logger.Error("Error on add button to close default user session", e);
             }
@@ -287,7 +287,7 @@ namespace Resto.Front.Api.ZenbeNo
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 _logger.Error("Error on navigating to payment screen", e);
             }
@@ -381,7 +381,7 @@ namespace Resto.Front.Api.ZenbeNo
                 throw new ArgumentNullException(nameof(orderScreen));
             
             // Permissions are checked once, outside the edit callback.
-            var userHasPermissions = Helpers.UserPermissionsHelper.UserHasPermissionToAssignOrder(user, PluginContext.Operations);
+            var userHasPermissions = UserPermissionsHelper.UserHasPermissionToAssignOrder(user, PluginContext.Operations);
             PluginContext.Operations.TryEditCurrentOrder(((IOrder order, IOperationService operationService, IViewManager viewManager) ctx) =>
             {
                 if (userHasPermissions)
@@ -400,7 +400,7 @@ namespace Resto.Front.Api.ZenbeNo
                         return;
                     }
 
-                    var users = Helpers.UserPermissionsHelper.GetUsersToAssignOrder(ctx.operationService).ToArray();
+                    var users = UserPermissionsHelper.GetUsersToAssignOrder(ctx.operationService).ToArray();
                     if (users.Length == 0)
                     {
                         _logger.InfoOrder($"No users to assign order", orderScreen.Order);

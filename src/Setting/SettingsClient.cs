@@ -23,14 +23,14 @@ namespace Resto.Front.Api.ZenbeNo.Setting
 
         public ObdatecSettingsResponse GetObdatecSettings()
         {
-            string path = Http.UrlHelper.CombineUrl(_serverAddress, _relativePathForGetSettingsWithCrmId);
+            string path = UrlHelper.CombineUrl(_serverAddress, _relativePathForGetSettingsWithCrmId);
 
             return Get<ObdatecSettingsResponse>(path, out HttpStatusCode statusCode, query: $"organization_id={_organizationId}&terminal_id={_terminalId}&crm_id={_crmId}");
         }
 
         public ObdatecSettingsResponse ConnectAndGetSettings(string code, out string error)
         {
-            string url = Http.UrlHelper.CombineUrl(_serverAddress, _relativePathForConnect);
+            string url = UrlHelper.CombineUrl(_serverAddress, _relativePathForConnect);
             var requestData = new
             {
                 organization_id = _organizationId,
@@ -60,7 +60,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                 NullValueHandling = NullValueHandling.Ignore,
                 Formatting = Formatting.Indented
             });
-            using (var client = new System.Net.WebClient())
+            using (var client = new WebClient())
             {
                 client.Headers.Add("Content-Type", "application/json");
                 client.Headers.Add("Authorization", $"Bearer {_token}");

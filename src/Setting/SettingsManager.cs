@@ -123,9 +123,9 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                 
                 // Writing only on a real change avoids saving the settings file on every start. An
                 // empty value is never saved.
-                if (!string.IsNullOrEmpty(websocketServer) && websocketServer != Resto.Front.Api.ZenbeNo.Properties.Settings.Default.saved_websocket_server)
+                if (!string.IsNullOrEmpty(websocketServer) && websocketServer != Settings.Default.saved_websocket_server)
                 {
-                    Resto.Front.Api.ZenbeNo.Properties.Settings.Default.saved_websocket_server = websocketServer;
+                    Settings.Default.saved_websocket_server = websocketServer;
                     _logger.Info($"Saving new websocket server address: {websocketServer}", nameof(GetAndUpdateWebSocketServerAddress));
                     SettingsSaver.SafeSaveSettings();
                 }
@@ -153,7 +153,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
             vm.ShowOkPopup("Obdatec настройка",
                 "Настройки успешно получены" +
                 Environment.NewLine + Environment.NewLine +
-                Resto.Front.Api.ZenbeNo.Properties.Settings.Default.text, null);
+                Settings.Default.text, null);
 
             vm.ChangeProgressBarMessage("Синхронизируем настройки с остальными терминалами");
             SendSettingsToSecondaryTerminals(obdatecConvertedSettings);
