@@ -38,12 +38,10 @@ namespace Resto.Front.Api.ZenbeNo.Setting
             // Reads the setting on every call, so a change applies without recreating the client.
             var url = UrlHelper.CombineUrl(Settings.Default.cloudSettings_Url ?? DEFAULT_CLOUD_SETTINGS_URL, relativePath);
 
-            string path = url;
-            bool? skipLogResponseData = null;
             // Without a host restaurant, crmId is sent empty.
             string query = $"crmId={PluginContext.Operations.GetHostRestaurant()?.CrmId}";
 
-            return Get<CloudSettings>(path, out HttpStatusCode statusCode, skipLogResponseData, query);
+            return Get<CloudSettings>(url, out HttpStatusCode statusCode, query: query);
         }
     }
 }

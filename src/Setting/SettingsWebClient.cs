@@ -48,8 +48,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                         using (e.Response)
                         using (var reader = new StreamReader(errorStream))
                         {
-                            var result = reader.ReadToEnd();
-                            error = result;
+                            error = reader.ReadToEnd();
                             return null;
                         }
                     }
@@ -107,8 +106,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                         using (e.Response)
                         using (var reader = new StreamReader(errorStream))
                         {
-                            var result = reader.ReadToEnd();
-                            error = result;
+                            error = reader.ReadToEnd();
                             return null;
                         }
                     }
