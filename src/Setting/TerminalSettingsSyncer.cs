@@ -112,7 +112,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
             }), nameof(SendSettingsToSecondaryTerminals));
             // These are the ids of every group's main terminal. They are skipped, so only non-main
             // terminals in the host group receive SetSettings.
-            var terminals = PluginContext.Operations.GetTerminalsGroups()
+            var mainTerminalIds = PluginContext.Operations.GetTerminalsGroups()
                 .Select(g => g.MainTerminal?.Id)
                 .Where(g => g.HasValue)
                 .ToList();
@@ -132,7 +132,7 @@ namespace Resto.Front.Api.ZenbeNo.Setting
                     // 3".
                     try
                     {
-                        if (terminals.Contains(terminal.Id))
+                        if (mainTerminalIds.Contains(terminal.Id))
                         {
                             continue;
                         }
@@ -287,11 +287,11 @@ namespace Resto.Front.Api.ZenbeNo.Setting
         /// otherwise the missing names joined by ", ". Except also drops duplicates. Example: ["a",
         /// "zz"] with only "a" existing gives "zz".
         /// </summary>
-        private string CheckSettingsNames(List<string> syncSettingsNames)
+        private string CheckSettingsNames(List<string> settingsNames)
         {
-            if (syncSettingsNames == null || syncSettingsNames.Count == 0)
+            if (settingsNames == null || settingsNames.Count == 0)
                 return null;
-            var keysWithoutSettings = syncSettingsNames.Except(settingsPropertiesNames);
+            var keysWithoutSettings = settingsNames.Except(settingsPropertiesNames);
             return String.Join(", ", keysWithoutSettings);
         }
         
