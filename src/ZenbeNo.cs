@@ -88,7 +88,7 @@ namespace Resto.Front.Api.ZenbeNo
         {
             // A WPF Application already exists in this process, so its dispatcher is reused
             // instead of starting a second one.
-            if (System.Windows.Application.Current != null)
+            if (Application.Current != null)
                 return;
 
             uiDispatcherStarted = true;
@@ -175,10 +175,8 @@ namespace Resto.Front.Api.ZenbeNo
             subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(ScreenChanged));
             subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigatingToPaymentScreen));
 
-            var obdatecPaymentProcessor = new ObdatecPaymentProcessor();
-            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(obdatecPaymentProcessor));
-            var obdatecDiscountPaymentProcessor = new ObdatecDiscountPaymentProcessor();
-            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(obdatecDiscountPaymentProcessor));
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecPaymentProcessor()));
+            subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(new ObdatecDiscountPaymentProcessor()));
 
             _logger.Info("Registered payment types: " + JsonExtensions.ToJson(PluginContext.Operations.GetPaymentTypes()));
 
@@ -225,20 +223,20 @@ namespace Resto.Front.Api.ZenbeNo
                         {
                             PluginContext.Operations.ClosePersonalSession(CredentialsHelper.GetCredentials());
                         }
-                        catch (System.Exception e)
+                        catch (Exception e)
                         {
                             _logger.Error("Error on close personal session", e);
                         }
                     }));
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 _logger.Error("Error on add button to close default user session", e);
             }
         }
         
-        private void NavigatingToPaymentScreen((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext arg5) ctx)
+        private void NavigatingToPaymentScreen((IOrder order, IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) ctx)
         {
             try
             {
@@ -266,15 +264,15 @@ namespace Resto.Front.Api.ZenbeNo
                         ctx.operationService.ChangePaymentItemSum(sum, sum, sum, payment, ctx.order, CredentialsHelper.GetCredentials());                    
                     }
                 }
-                var prepaySumPart = ctx.operationService.TryGetOrderExternalDataByKey(ctx.order, "Resto.Front.Api.ZenbeNo.PrepayDiscount");
+                var prepayDiscountSum = ctx.operationService.TryGetOrderExternalDataByKey(ctx.order, "Resto.Front.Api.ZenbeNo.PrepayDiscount");
                
-                if (prepaySumPart != null)
+                if (prepayDiscountSum != null)
                 {
                     // Reads the order again, because ctx.order is a snapshot taken before the
                     // Obdatec prepayment above may have been added.
                     var order = ctx.operationService.GetOrderById(ctx.order.Id);
-                    _logger.Info("Discount Prepayment sum for obdatec " + prepaySumPart);
-                    var sum = decimal.Parse(prepaySumPart);
+                    _logger.Info("Discount Prepayment sum for obdatec " + prepayDiscountSum);
+                    var sum = decimal.Parse(prepayDiscountSum);
                     var payment = order.Payments.FirstOrDefault(x => x.Type.Id == DiscountType.Id);
                     if (payment == null)
                     {
@@ -289,7 +287,7 @@ namespace Resto.Front.Api.ZenbeNo
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 _logger.Error("Error on navigating to payment screen", e);
             }
@@ -336,8 +334,7 @@ namespace Resto.Front.Api.ZenbeNo
             // from a fresh snapshot and not from screen.Order.
             Thread.Sleep(1000);
 
-            var id = screen.Order.Id;
-            var orderResponse = PluginContext.Operations.GetOrderById(id);
+            var orderResponse = PluginContext.Operations.GetOrderById(screen.Order.Id);
             // sumToPay is truncated toward zero: ResultSum 1500.75 with 1000 already processed
             // gives 500.
             return JsonConvert.SerializeObject(new PaymentResponse()
@@ -384,7 +381,7 @@ namespace Resto.Front.Api.ZenbeNo
                 throw new ArgumentNullException(nameof(orderScreen));
             
             // Permissions are checked once, outside the edit callback.
-            var userHasPermissions = Helpers.UserPermissionsHelper.UserHasPermissionToAssignOrder(user, PluginContext.Operations);
+            var userHasPermissions = UserPermissionsHelper.UserHasPermissionToAssignOrder(user, PluginContext.Operations);
             PluginContext.Operations.TryEditCurrentOrder(((IOrder order, IOperationService operationService, IViewManager viewManager) ctx) =>
             {
                 if (userHasPermissions)
@@ -403,7 +400,7 @@ namespace Resto.Front.Api.ZenbeNo
                         return;
                     }
 
-                    var users = Helpers.UserPermissionsHelper.GetUsersToAssignOrder(ctx.operationService).ToArray();
+                    var users = UserPermissionsHelper.GetUsersToAssignOrder(ctx.operationService).ToArray();
                     if (users.Length == 0)
                     {
                         _logger.InfoOrder($"No users to assign order", orderScreen.Order);
