@@ -98,11 +98,11 @@ public class CommandHandlerFactory
     /// </summary>
     public IWebSocketCommandHandler GetHandler(WebSocketRequest request)
     {
-        var handler = this.handlers.TryGetValue(request.pluginMethod, out IWebSocketCommandHandler value);
+        var found = this.handlers.TryGetValue(request.pluginMethod, out IWebSocketCommandHandler handler);
 
-        if (handler)
+        if (found)
         {
-            return value;
+            return handler;
         }
         else
         {
