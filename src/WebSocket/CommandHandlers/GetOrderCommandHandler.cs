@@ -50,7 +50,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 // Matching ignores case. Null or unknown status values count as New, so "paid"
                 // behaves like "new". The query is lazy and is re-evaluated for each order it
                 // tests.
-                var statusesString = statuses.Select(x => x?.ToLowerInvariant() switch
+                var orderStatuses = statuses.Select(x => x?.ToLowerInvariant() switch
                 {
                     "new" => OrderStatus.New,
                     "bill" => OrderStatus.Bill,
@@ -134,7 +134,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 // apply. Otherwise it is every kept table order whose status is in the requested
                 // set.
                 var orders = orderId == Guid.Empty
-                    ? nonDeletedTableOrders.Where(x => statusesString.Contains(x.Status)).ToList()
+                    ? nonDeletedTableOrders.Where(x => orderStatuses.Contains(x.Status)).ToList()
                     : new List<IOrder> { PluginContext.Operations.GetOrderById(orderId) };
 
                 _logger.Info($"Get orders by tableId '{tableId}' done", nameof(Handle));
