@@ -23,12 +23,12 @@ namespace Resto.Front.Api.ZenbeNo
         public WaitWindow(string message, Action on_close_command)
         {
             InitializeComponent();
-            this.Loaded += CardWindow_Loaded;
+            this.Loaded += WaitWindow_Loaded;
             txtHeader.Text = message;
             this.on_close_command = on_close_command;
         }
 
-        private void CardWindow_Loaded(object sender, RoutedEventArgs e)
+        private void WaitWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Looks for another process whose main window has this window's title, or the Front
             // host, and brings it to the foreground.

@@ -39,13 +39,13 @@ namespace Resto.Front.Api.ZenbeNo
         public WaitWindow(string message, Action on_close_command)
         {
             InitializeComponent();
-            this.Loaded += CardWindow_Loaded;
+            this.Loaded += WaitWindow_Loaded;
 
             txtHeader.Text = message;
             this.on_close_command = on_close_command;
         }
 
-        private void CardWindow_Loaded(object sender, RoutedEventArgs e)
+        private void WaitWindow_Loaded(object sender, RoutedEventArgs e)
         {
             TopMostWindow(Title);
             Activate();
