@@ -573,7 +573,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             if (guest == null)
             {
                 _logger.InfoOrder("Add guest", existOrder, nameof(EditOrder));
-                guest = GetOrderGuests(session, existOrder, request);
+                guest = AddOrderGuests(session, existOrder, request);
             }
 
             // Синхронизация блюд/комбо только в рамках плагина
@@ -732,7 +732,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             if (!string.IsNullOrEmpty(request.comment))
                 editSession.ChangeOrderComment(request.comment, newOrder);
 
-            var guest = GetOrderGuests(editSession, newOrder, request);
+            var guest = AddOrderGuests(editSession, newOrder, request);
 
             var addItemsResult = AddOrderItems(editSession, newOrder, guest, request.items, true);
             if (addItemsResult != null) return addItemsResult;
@@ -762,7 +762,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
         /// <param name="order"></param>
         /// <param name="request">Данные запроса</param>
         /// <returns></returns>
-        private static IOrderGuestItemStub GetOrderGuests(IEditSession session, IOrderStub order, OrderCreateRequest request)
+        private static IOrderGuestItemStub AddOrderGuests(IEditSession session, IOrderStub order, OrderCreateRequest request)
         {
             IOrderGuestItemStub guest = null;
             if (request.guests?.count > 0)
@@ -1003,7 +1003,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 editSession.ChangeDeliveryComment(request.comment, unsubmittedOrder);
             }
 
-            var guest = GetOrderGuests(editSession, unsubmittedOrder, request);
+            var guest = AddOrderGuests(editSession, unsubmittedOrder, request);
 
             var addItemsResult = AddOrderItems(editSession, unsubmittedOrder, guest, request.items, true);
             if (addItemsResult != null) return addItemsResult;
