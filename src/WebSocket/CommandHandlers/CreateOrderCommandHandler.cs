@@ -1318,7 +1318,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 .Any(x => x.Product.Id == modifierProductId) ?? false;
 
             var availableGroups = itemTemplate.GetCommonGroupModifiers()?
-                .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                 .ToList() ?? new List<IGroupModifier>();
 
             return ResolveModifierGroup(
@@ -2686,7 +2686,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     .Any(x => x.Product.Id == modifierProductId) ?? false;
 
                 var availableGroups = compoundTemplate.GetSplittableGroupModifiers()?
-                    .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                    .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                     .ToList() ?? new List<IGroupModifier>();
 
                 return ResolveModifierGroup(
@@ -2703,7 +2703,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 .Any(x => x.Product.Id == modifierProductId) ?? false;
 
             var groups = parentProduct.GetGroupModifiers()?
-                .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                 .ToList() ?? new List<IGroupModifier>();
 
             return ResolveModifierGroup(
@@ -2792,7 +2792,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             // Признак того, что продукт не просто включен в группу, а т.н. простой модификатор
             var isSimpleModifier = product.GetSimpleModifiers().Any(x => x.Product.Id == modifierProductId);
             var groups = product.GetGroupModifiers()
-                                .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                                .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                                 .ToList();
 
             if (specifiedGroupId.HasValue)
