@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.ZenbeNo.Logger;
 using Resto.Front.Api.ZenbeNo.Models;
@@ -29,7 +28,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             CommandHandleResult result = new CommandHandleResult();
             try
             {
-                PaymentRequest paymentRequest = ((JToken)request.data).ToObject<PaymentRequest>();
+                PaymentRequest paymentRequest = request.data.ToObject<PaymentRequest>();
                 Guid orderId = Guid.Empty;
 
                 // No station, or this terminal's own id, means the payment is handled locally.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
@@ -330,7 +329,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             {
                 _logger.InfoCallerOnly(nameof(Handle));
 
-                var data = ((JToken)request.data).ToObject<OrderCreateRequest>();
+                var data = request.data.ToObject<OrderCreateRequest>();
 
                 _logger.Info("Try to parse request data", nameof(Handle));
 

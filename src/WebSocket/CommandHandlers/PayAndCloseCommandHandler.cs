@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.DataTransferObjects;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
@@ -40,10 +39,9 @@ public class PayAndCloseCommandHandler(
         try
         {
             PaymentRequest? data;
-            // A payload that is not a JToken throws InvalidCastException here, which the outer
-            // catch reports as INTERNAL_ERROR.
-            var request_data = (JToken)request.data;
-            data = request_data.ToObject<PaymentRequest>();
+            // A missing payload throws NullReferenceException here, which the outer catch
+            // reports as INTERNAL_ERROR.
+            data = request.data.ToObject<PaymentRequest>();
             _logger.Info("Try to parse request data", nameof(Handle));
             if (data == null)
             {
