@@ -86,7 +86,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     // station is non-null here, so the cast holds. The call runs the Pay operation
                     // on the named terminal, and any failure there ends as INTERNAL_ERROR.
                     string jsonResponse = PluginContext.Operations.CallExternalOperation<string, string>(
-                        21090318,
+                        ZenbeNo.MODULE_ID,
                         ZenbeNo.ServiceName,
                         "Pay",
                         JsonConvert.SerializeObject(paymentRequest),

@@ -81,7 +81,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     // this handler there. That terminal treats the request as local only if it
                     // sees its own ID as the station.
                     var response = PluginContext.Operations.CallExternalOperation<string, string>(
-                        21090318,
+                        ZenbeNo.MODULE_ID,
                         ZenbeNo.ServiceName,
                         "GetCurrentOrder",
                         JsonConvert.SerializeObject(data),
