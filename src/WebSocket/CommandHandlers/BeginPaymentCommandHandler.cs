@@ -44,7 +44,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 // or less falls back to 300 seconds.
                 string _timeout = request.data.GetValue("timeout")?.ToString() ??
                                  (Settings.Default.paymentHoldTimeout <= 0
-                                     ? "300"
+                                     ? PendingPrepayManager.DEFAULT_TIMEOUT_SECONDS.ToString()
                                      : Settings.Default.paymentHoldTimeout.ToString());
                 // Both fields are read before orderId is checked, so a timeout that is not an
                 // integer ends as INTERNAL_ERROR, not INVALID_INPUT.
