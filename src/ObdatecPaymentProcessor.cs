@@ -112,7 +112,7 @@ namespace Resto.Front.Api.ZenbeNo
                 _logger.SignedInfo("Fastfood payment for order " + order.Id.ToString(), nameof(Pay));
 
                 bool cancel = false;
-                System.Windows.Application.Current.Dispatcher.Invoke(() => {
+                Application.Current.Dispatcher.Invoke(() => {
                     wait_window = new WaitWindow("Пожалуйста, подождите", () => { cancel = true; }) { }; 
                     wait_window.Show(); 
                 });
@@ -127,13 +127,13 @@ namespace Resto.Front.Api.ZenbeNo
                         wait_for_phone_number = 1;
                         stopWatch.Reset();
                         stopWatch.Start();
-                        System.Windows.Application.Current.Dispatcher.Invoke(() => { wait_window?.Close(); wait_window = null; });
+                        Application.Current.Dispatcher.Invoke(() => { wait_window?.Close(); wait_window = null; });
                     }
 
                     if (wait_for_phone_number == 1 && stopWatch.Elapsed > TimeSpan.FromSeconds(15))
                     {
                         wait_for_phone_number = 2;
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             wait_window = new WaitWindow("Пожалуйста, подождите", () => { cancel = true; }) { };
                             wait_window.Show();
@@ -183,7 +183,7 @@ namespace Resto.Front.Api.ZenbeNo
             {
                 stopWatch.Stop();
                 _logger.SignedInfo("Finally for payment for order " + order.Number.ToString(), nameof(Pay));
-                System.Windows.Application.Current.Dispatcher.Invoke(() => { wait_window?.Close(); });
+                Application.Current.Dispatcher.Invoke(() => { wait_window?.Close(); });
                 OrderPayInfo.wait_for_payment = false;
             }
         }
