@@ -113,7 +113,7 @@ namespace Resto.Front.Api.ZenbeNo
 
                 bool cancel = false;
                 Application.Current.Dispatcher.Invoke(() => {
-                    wait_window = new WaitWindow("Пожалуйста, подождите", () => { cancel = true; }) { }; 
+                    wait_window = new WaitWindow("Пожалуйста, подождите", () => { cancel = true; }); 
                     wait_window.Show(); 
                 });
                 stopWatch.Start();
@@ -135,7 +135,7 @@ namespace Resto.Front.Api.ZenbeNo
                         wait_for_phone_number = 2;
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            wait_window = new WaitWindow("Пожалуйста, подождите", () => { cancel = true; }) { };
+                            wait_window = new WaitWindow("Пожалуйста, подождите", () => { cancel = true; });
                             wait_window.Show();
                         });
                     }
