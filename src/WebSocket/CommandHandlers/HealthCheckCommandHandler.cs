@@ -33,7 +33,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             {
                 _logger.InfoCallerOnly();
                 // Of these handlers, only this one sets needAnswer explicitly.
-                var result = new CommandHandleResult()
+                return new CommandHandleResult()
                 {
                     success = true,
                     description = "Success",
@@ -45,7 +45,6 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                         crmId = crmId,
                     }
                 };
-                return result;
             }
             catch (Exception e)
             {
