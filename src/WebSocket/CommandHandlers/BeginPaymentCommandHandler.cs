@@ -39,29 +39,29 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     return blockResult;
                 }
 
-                string _orderId = request.data.GetValue("orderId")?.ToString();
+                string orderIdString = request.data.GetValue("orderId")?.ToString();
                 // The request's timeout wins. Otherwise the setting is used, and a setting of zero
                 // or less falls back to 300 seconds.
-                string _timeout = request.data.GetValue("timeout")?.ToString() ??
+                string timeoutString = request.data.GetValue("timeout")?.ToString() ??
                                  (Settings.Default.paymentHoldTimeout <= 0
                                      ? PendingPrepayManager.DEFAULT_TIMEOUT_SECONDS.ToString()
                                      : Settings.Default.paymentHoldTimeout.ToString());
                 // Both fields are read before orderId is checked, so a timeout that is not an
                 // integer ends as INTERNAL_ERROR, not INVALID_INPUT.
-                int duration = int.Parse(_timeout);
+                int duration = int.Parse(timeoutString);
 
-                if (string.IsNullOrEmpty(_orderId))
+                if (string.IsNullOrEmpty(orderIdString))
                 {
                     result.success = false;
                     result.errorCode = "INVALID_INPUT";
                     result.description = $"CrmId: {crmId} Missing required field 'orderId'";
                     return result;
                 }
-                if (!Guid.TryParse(_orderId, out var orderId))
+                if (!Guid.TryParse(orderIdString, out var orderId))
                 {
                     result.success = false;
                     result.errorCode = "INVALID_INPUT";
-                    result.description = $"CrmId: {crmId}. Invalid orderId={_orderId}. Must be Guid";
+                    result.description = $"CrmId: {crmId}. Invalid orderId={orderIdString}. Must be Guid";
                     return result;
                 }
 

@@ -39,19 +39,19 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 }
 
                 // Null data or a missing orderId yields a null id, which is reported as INVALID_INPUT below.
-                string _orderId = request.data?.GetValue("orderId")?.ToString();
-                if (string.IsNullOrEmpty(_orderId))
+                string orderIdString = request.data?.GetValue("orderId")?.ToString();
+                if (string.IsNullOrEmpty(orderIdString))
                 {
                     result.success = false;
                     result.errorCode = "INVALID_INPUT";
                     result.description = $"CrmId: {crmId}. Missing required field 'orderId'";
                     return result;
                 }
-                if (!Guid.TryParse(_orderId, out var orderId))
+                if (!Guid.TryParse(orderIdString, out var orderId))
                 {
                     result.success = false;
                     result.errorCode = "INVALID_INPUT";
-                    result.description = $"CrmId: {crmId}. Invalid orderId={_orderId}. It must be Guid";
+                    result.description = $"CrmId: {crmId}. Invalid orderId={orderIdString}. It must be Guid";
                     return result;
                 }
                 var order = PluginContext.Operations.TryGetOrderById(orderId);
