@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.ZenbeNo.Logger;
 using Resto.Front.Api.ZenbeNo.Models;
@@ -29,7 +28,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             CommandHandleResult result = new CommandHandleResult();
             try
             {
-                PaymentRequest paymentRequest = ((JToken)request.data).ToObject<PaymentRequest>();
+                PaymentRequest paymentRequest = request.data.ToObject<PaymentRequest>();
                 Guid orderId = Guid.Empty;
 
                 // No station, or this terminal's own id, means the payment is handled locally.
@@ -87,7 +86,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     // station is non-null here, so the cast holds. The call runs the Pay operation
                     // on the named terminal, and any failure there ends as INTERNAL_ERROR.
                     string jsonResponse = PluginContext.Operations.CallExternalOperation<string, string>(
-                        21090318,
+                        ZenbeNo.MODULE_ID,
                         ZenbeNo.ServiceName,
                         "Pay",
                         JsonConvert.SerializeObject(paymentRequest),

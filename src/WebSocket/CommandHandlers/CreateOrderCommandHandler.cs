@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
@@ -330,7 +329,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             {
                 _logger.InfoCallerOnly(nameof(Handle));
 
-                var data = ((JToken)request.data).ToObject<OrderCreateRequest>();
+                var data = request.data.ToObject<OrderCreateRequest>();
 
                 _logger.Info("Try to parse request data", nameof(Handle));
 
@@ -573,7 +572,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             if (guest == null)
             {
                 _logger.InfoOrder("Add guest", existOrder, nameof(EditOrder));
-                guest = GetOrderGuests(session, existOrder, request);
+                guest = AddOrderGuests(session, existOrder, request);
             }
 
             // Синхронизация блюд/комбо только в рамках плагина
@@ -732,7 +731,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             if (!string.IsNullOrEmpty(request.comment))
                 editSession.ChangeOrderComment(request.comment, newOrder);
 
-            var guest = GetOrderGuests(editSession, newOrder, request);
+            var guest = AddOrderGuests(editSession, newOrder, request);
 
             var addItemsResult = AddOrderItems(editSession, newOrder, guest, request.items, true);
             if (addItemsResult != null) return addItemsResult;
@@ -762,7 +761,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
         /// <param name="order"></param>
         /// <param name="request">Данные запроса</param>
         /// <returns></returns>
-        private static IOrderGuestItemStub GetOrderGuests(IEditSession session, IOrderStub order, OrderCreateRequest request)
+        private static IOrderGuestItemStub AddOrderGuests(IEditSession session, IOrderStub order, OrderCreateRequest request)
         {
             IOrderGuestItemStub guest = null;
             if (request.guests?.count > 0)
@@ -1003,7 +1002,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 editSession.ChangeDeliveryComment(request.comment, unsubmittedOrder);
             }
 
-            var guest = GetOrderGuests(editSession, unsubmittedOrder, request);
+            var guest = AddOrderGuests(editSession, unsubmittedOrder, request);
 
             var addItemsResult = AddOrderItems(editSession, unsubmittedOrder, guest, request.items, true);
             if (addItemsResult != null) return addItemsResult;
@@ -1318,7 +1317,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 .Any(x => x.Product.Id == modifierProductId) ?? false;
 
             var availableGroups = itemTemplate.GetCommonGroupModifiers()?
-                .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                 .ToList() ?? new List<IGroupModifier>();
 
             return ResolveModifierGroup(
@@ -2686,7 +2685,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                     .Any(x => x.Product.Id == modifierProductId) ?? false;
 
                 var availableGroups = compoundTemplate.GetSplittableGroupModifiers()?
-                    .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                    .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                     .ToList() ?? new List<IGroupModifier>();
 
                 return ResolveModifierGroup(
@@ -2703,7 +2702,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
                 .Any(x => x.Product.Id == modifierProductId) ?? false;
 
             var groups = parentProduct.GetGroupModifiers()?
-                .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                 .ToList() ?? new List<IGroupModifier>();
 
             return ResolveModifierGroup(
@@ -2792,7 +2791,7 @@ namespace Resto.Front.Api.ZenbeNo.WebSocket.CommandHandlers
             // Признак того, что продукт не просто включен в группу, а т.н. простой модификатор
             var isSimpleModifier = product.GetSimpleModifiers().Any(x => x.Product.Id == modifierProductId);
             var groups = product.GetGroupModifiers()
-                                .Where(group => @group.Items.Any(item => item.Product.Id == modifierProductId))
+                                .Where(group => group.Items.Any(item => item.Product.Id == modifierProductId))
                                 .ToList();
 
             if (specifiedGroupId.HasValue)
