@@ -27,13 +27,13 @@ namespace Resto.Front.Api.ZenbeNo.Models
 
             // A missing or unknown type falls through to plain Item, so modifiers and compound
             // data in the JSON are dropped.
-            if (string.Equals(type, Models.Item.CompoundType, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, Item.CompoundType, StringComparison.OrdinalIgnoreCase))
                 return jsonObject.ToObject<CompoundItem>(serializer);
 
-            if (string.Equals(type, Models.Item.ProductType, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, Item.ProductType, StringComparison.OrdinalIgnoreCase))
                 return jsonObject.ToObject<ProductItem>(serializer);
 
-            return jsonObject.ToObject<Models.Item>(serializer);
+            return jsonObject.ToObject<Item>(serializer);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
