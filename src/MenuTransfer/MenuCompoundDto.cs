@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Resto.Front.Api.Data.Assortment;
+using Resto.Front.Api.ZenbeNo.Models;
 
 namespace Resto.Front.Api.ZenbeNo.MenuTransfer
 {
@@ -44,7 +45,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
     /// </summary>
     public class MenuSimpleModifierDto
     {
-        public StoplistProductDto product { get; set; }
+        public MenuProductDto product { get; set; }
         /// <summary>
         /// Amount limits are copied as given, without checking that minimum, default and maximum
         /// are ordered.
@@ -69,7 +70,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
 
             return new MenuSimpleModifierDto
             {
-                product = StoplistProductDto.From(modifier.Product),
+                product = MenuProductDto.From(modifier.Product),
                 minimumAmount = modifier.MinimumAmount,
                 maximumAmount = modifier.MaximumAmount,
                 defaultAmount = modifier.DefaultAmount,

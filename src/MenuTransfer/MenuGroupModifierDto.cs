@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.ZenbeNo.MenuTransfer.Models;
+using Resto.Front.Api.ZenbeNo.Models;
 
 namespace Resto.Front.Api.ZenbeNo.MenuTransfer
 {
@@ -11,7 +12,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
     public class MenuGroupModifierDto
     {
         public MenuProductGroupDto productGroup { get; set; }
-        public List<StoplistProductDto> items { get; set; }
+        public List<MenuProductDto> items { get; set; }
 
         /// <summary>
         /// A null modifier gives null, so callers building lists may get null entries.
@@ -24,7 +25,7 @@ namespace Resto.Front.Api.ZenbeNo.MenuTransfer
             return new MenuGroupModifierDto
             {
                 productGroup = MenuProductGroupDto.From(modifier.ProductGroup),
-                items = modifier.Items?.Select(item => StoplistProductDto.From(item.Product)).ToList()
+                items = modifier.Items?.Select(item => MenuProductDto.From(item.Product)).ToList()
             };
         }
     }

@@ -1,5 +1,3 @@
-// The stop list and menu modifiers name this class StoplistProductDto.
-global using StoplistProductDto = Resto.Front.Api.ZenbeNo.Models.MenuProductDto;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Common;
 using System;

@@ -189,7 +189,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist
             {
                 data = remainingAmounts.Select(x => new StoplistPositionDto
                 {
-                    product = StoplistProductDto.From(x.Key.Product),
+                    product = MenuProductDto.From(x.Key.Product),
                     size = x.Key.ProductSize,
                     remainings = x.Value,
                 }).ToArray(),

@@ -1,5 +1,6 @@
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.ZenbeNo.MenuTransfer;
+using Resto.Front.Api.ZenbeNo.Models;
 using Resto.Front.Api.ZenbeNo.Models.ReqResp;
 using System;
 
@@ -32,7 +33,7 @@ namespace Resto.Front.Api.ZenbeNo.Stoplist.Models
 
     public class StoplistPositionDto
     {
-        public StoplistProductDto product { get; set; }
+        public MenuProductDto product { get; set; }
 
         public IProductSize size { get; set; }
 
